@@ -1038,8 +1038,4 @@ namespace Allfather
         }
     }
 
-    /// <summary>
-    /// None, the default, means no wheel is open. WheelOpen relies on that.
-    /// </summary>
-    public enum WheelKind { None, Left, Right, Armory, Shapeshift, Weather, Ragnarok }
 }
