@@ -149,7 +149,7 @@ namespace Allfather
         {
             var seen = new HashSet<IDestructible>();
             var targets = new List<KeyValuePair<IDestructible, Collider>>();
-            bool buildings = Plugin.PowerBlastBuildings.Value;
+            bool buildings = Plugin.Destruction;
             foreach (var c in Physics.OverlapSphere(at, R, Combat.SolidMask, QueryTriggerInteraction.Ignore))
             {
                 var d = c.GetComponentInParent<IDestructible>();

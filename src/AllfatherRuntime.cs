@@ -37,7 +37,7 @@ namespace Allfather
         static void Prefix(Character __instance, HitData hit)
         {
             if (hit == null || __instance != Player.m_localPlayer || !Plugin.Mantle) return;
-            if (Plugin.Health.Value == HealthMode.Vulnerable) return;
+            if (Plugin.Health.Value == HealthMode.Mortal) return;
             if (Plugin.Health.Value == HealthMode.Invulnerable) { hit.m_damage.Modify(0f); return; }
             float dmg = hit.GetTotalDamage();
             float hp = __instance.GetHealth();

@@ -87,6 +87,7 @@ namespace Allfather
             }
             if (mainItem.m_customData == null) mainItem.m_customData = new System.Collections.Generic.Dictionary<string, string>();
             mainItem.m_customData[Mark] = "1";
+            if (slot.Super != null) mainItem.m_customData[Ragnarok.Mark] = slot.Super;
             if (quiet) mainItem.m_customData[Plain] = "1";
             // Starts at full durability. Tick keeps it there.
             mainItem.m_durability = mainItem.GetMaxDurability();

@@ -85,7 +85,7 @@ namespace Allfather
             // null check on _bg also rebuilds them if the texture has been destroyed.
             if (_win != null && _bg != null) return;
 
-            _bg    = Theme.Frame(Theme.Panel, Theme.Bronze, border: 3);
+            _bg    = Theme.Frame(Theme.Panel, Theme.Bronze, trimPx: 3);
             _row   = Theme.Frame(new Color(0.13f, 0.10f, 0.075f, 0.75f),
                                  new Color(0.30f, 0.22f, 0.13f, 0.9f), 1);
             _gold  = Theme.Frame(new Color(0.38f, 0.24f, 0.09f, 1f), Theme.Orange, 2);

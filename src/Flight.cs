@@ -150,8 +150,8 @@ public static class Flight
         }
         else
         {
-            _aura = Ascension.Particles(new Vector3(0f, 1f, 0f), p.transform, 60f, 0.8f, 2f, 0.3f, 0.6f, 0.25f, FlightLook.Main, FlightLook.Soft);
-            _wake = Ascension.Particles(new Vector3(0f, 1f, 0f), p.transform, 0f, 0.5f, 0f, -0.5f, 0.9f, 0.5f, FlightLook.Main, FlightLook.Soft);
+            _aura = Ascension.Particles(new Vector3(0f, 1f, 0f), p.transform, 60f, 0.8f, 2f, 0.3f, 0.6f, 0.25f, FlightLook.Main, FlightLook.Soft, 0f);
+            _wake = Ascension.Particles(new Vector3(0f, 1f, 0f), p.transform, 0f, 0.5f, 0f, -0.5f, 0.9f, 0.5f, FlightLook.Main, FlightLook.Soft, 0f);
         }
         var vis = p.GetVisual();
         if (vis == null) return;
@@ -501,7 +501,7 @@ public static class Flight
             else
             {
                 Fx.Flash(at, Color.white, 10f, 30f, 0.4f);
-                var ring = Ascension.Particles(at, null, 0f, 0.4f, 0f, 14f, 0.5f, 0.6f, Color.white, FlightLook.Soft);
+                var ring = Ascension.Particles(at, null, 0f, 0.4f, 0f, 14f, 0.5f, 0.6f, Color.white, FlightLook.Soft, 0f);
                 var sh = ring.shape;
                 sh.shapeType = ParticleSystemShapeType.Circle;
                 sh.radius = 1.5f;

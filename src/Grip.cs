@@ -401,7 +401,7 @@ namespace Allfather
             var zdo = nv != null ? nv.GetZDO() : null;
             var pf = zdo != null && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
             if (pf == null) return null;
-            var copy = Fx.VisualCopy(pf);
+            var copy = Fx.VisualCopy(pf, false);
             copy.name = "Allfather_torn_" + pf.name;
             copy.transform.position = rock.transform.position;
             copy.transform.rotation = rock.transform.rotation;

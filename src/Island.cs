@@ -116,6 +116,10 @@ namespace Allfather
             return Mathf.Lerp(rise, lift, Smooth(0f, CliffIn, d));
         }
 
+        // The island's own ground: its shape does not depend on the world's height beneath, so
+        // none is passed in.
+        public static float Height(float x, float z) { return Height(x, z, 0f); }
+
         public static BiomeSector Sector { get { if (_sector == null) _sector = new BiomeSector((AltBiomeWorldData)null, Heightmap.Biome.Meadows); return _sector; } }
 
         // Inside the realm the edge of the world neither pushes, kills nor drowns.
@@ -582,6 +586,29 @@ namespace Allfather
             }
             _grounds[h.Prefab] = ground;
             return ground;
+        }
+
+        // A place for one more of a herd: within 40 m of one of its grounds, or on the bank of
+        // the pond for the kinds that keep to the water. Not within 40 m of the player, so they
+        // wander in rather than appear beside him, and never out at sea.
+        static bool Spot(Player p, Herd h, out Vector3 at)
+        {
+            at = Vector3.zero;
+            Vector2 c;
+            float r;
+            if (h.ByWater) { c = new Vector2(PX, PZ); r = UnityEngine.Random.Range(18f, 26f); }
+            else
+            {
+                var ground = Grounds(h);
+                if (ground.Count == 0) return false;
+                c = ground[UnityEngine.Random.Range(0, ground.Count)];
+                r = UnityEngine.Random.Range(0f, 40f);
+            }
+            float a = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
+            float x = c.x + Mathf.Cos(a) * r, z = c.y + Mathf.Sin(a) * r;
+            if (S(x, z) < Meadow) return false;
+            at = new Vector3(x, Height(x, z), z);
+            return (at - p.transform.position).sqrMagnitude >= 40f * 40f;
         }
 
         // ------------------------------------------------------------- 4. Journeys

@@ -68,7 +68,7 @@ public class Meteor : MonoBehaviour
 
         if (_prefab != null)
         {
-            var visual = Fx.VisualCopy(_prefab, withLight: true);
+            var visual = Fx.VisualCopy(_prefab, true);
             visual.transform.SetParent(go.transform, false);
             visual.transform.localPosition = Vector3.zero;
             visual.transform.rotation = Quaternion.LookRotation(target - start);
@@ -186,7 +186,7 @@ public class Meteor : MonoBehaviour
             // Objects are smashed over at least the blast radius, and farther out when 1.2 times
             // the crater radius is larger.
             Combat.SmashObjects(owner, pos, Mathf.Max(r, Plugin.CraterRadius.Value*1.2f),
-                Plugin.MeteorDamage.Value*3f, new HashSet<IDestructible>(), Plugin.MeteorBreaksBuildings.Value);
+                Plugin.MeteorDamage.Value*3f, new HashSet<IDestructible>(), Plugin.Destruction);
         }
 
         Crater(pos, Plugin.CraterRadius.Value, Plugin.CraterDepth.Value);

@@ -55,7 +55,7 @@ static class Patch_Controls
         // powers replace combat input: a shot must never swing the axe
         if (Plugin.WheelOpen) { attack = attackHold = secondaryAttack = secondaryAttackHold = false; }
         // With a power selected, only the primary attack is dropped.
-        if (Plugin.Current != Power.None) { attack = attackHold = false; }
+        if (Plugin.Current != Power.Normal) { attack = attackHold = false; }
         if (Plugin.Flying) { jump = false; crouch = false; dodge = false; }  // flight uses space/ctrl; no roll
         if (ChargedJump.Suppress) jump = false;                              // held to charge
         if (Shapeshift.Active) { attack = attackHold = secondaryAttack = secondaryAttackHold = false; }

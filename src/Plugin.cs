@@ -577,7 +577,7 @@ namespace Allfather
             // open.
             if (!Mantle)
             {
-                if (Supreme.Active) Supreme.Descend(p);
+                if (Supreme.Active) Supreme.Descend(p, false);
                 if (Judgements.DecreeOn) Judgements.DecreeTick(p);
                 Usurp.Tick(p);
                 if (Flying) Flight.Stop(p);
@@ -745,7 +745,7 @@ namespace Allfather
                 Elements.StopBreath();
 
             // casting (left-click powers)
-            if (!blocked && !WheelOpen && !Shapeshift.Active && Current != Power.None && !p.InPlaceMode() && !p.IsTeleporting() && !p.InCutscene())
+            if (!blocked && !WheelOpen && !Shapeshift.Active && Current != Power.Normal && !p.InPlaceMode() && !p.IsTeleporting() && !p.InCutscene())
             {
                 // LastCast keeps moving forward for as long as the attack button is held, not just
                 // on the first press.
@@ -860,7 +860,7 @@ namespace Allfather
             }
             if (slot.Form != null)
             {
-                if (Supreme.Active) Supreme.Descend(p);
+                if (Supreme.Active) Supreme.Descend(p, false);
                 Shapeshift.Become(p, slot.Form);
                 return;
             }

@@ -1285,4 +1285,21 @@ namespace Allfather
             Fx.Shake(home, 6f);
         }
     }
+
+    /// <summary>
+    /// The One Above All's levitation. Land brings him down to the ground beneath him; in flight
+    /// or in water there is nothing to bring down.
+    /// </summary>
+    public static class Levitate
+    {
+        public static void Land(Player p)
+        {
+            if (p == null || Plugin.Flying || p.InWater()) return;
+            Vector3 at = p.transform.position, ground = Combat.Ground(at);
+            // Only ever down, and only when he stands clear of the ground.
+            if (at.y - ground.y < 0.05f) return;
+            // Warp resets the fall reference, so the way down is not a fall.
+            Flight.Warp(p, ground);
+        }
+    }
 }

@@ -443,6 +443,21 @@ namespace Allfather
 
         private static string V2S(Vector3 v) { return v.x.ToString("R") + ";" + v.y.ToString("R") + ";" + v.z.ToString("R"); }
 
+        // Reads back the "x;y;z;yaw" that Use stored. False when nothing is stored or it cannot
+        // be read, and Leave then goes to the start temple.
+        private static bool ReturnPoint(Player p, out Vector3 back, out float yaw)
+        {
+            back = Vector3.zero; yaw = 0f;
+            string s;
+            if (p == null || p.m_customData == null || !p.m_customData.TryGetValue(ReturnKey, out s) || s == null) return false;
+            string[] v = s.Split(';');
+            float x, y, z;
+            if (v.Length != 4 || !float.TryParse(v[0], out x) || !float.TryParse(v[1], out y)
+                || !float.TryParse(v[2], out z) || !float.TryParse(v[3], out yaw)) return false;
+            back = new Vector3(x, y, z);
+            return true;
+        }
+
         public static void Tick(Player p)
         {
             if (p == null) return;

@@ -14,6 +14,7 @@ public class Slot
     /// </summary>
     public string Weather;                                // the environment to set ("" for natural)
     public string Form;
+    public string Super;                                  // a Ragnarok weapon's kind (Ragnarok.Mark)
     public string[] Extra;
     public string Name, Desc;
     public string[] Icons;                               // item names to take the entry's icons from

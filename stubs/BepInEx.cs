@@ -62,6 +62,7 @@ namespace BepInEx.Logging
             Logged?.Invoke(line);
         }
 
+        public void LogDebug(object data) => Write("Debug  ", data);
         public void LogInfo(object data) => Write("Info   ", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error  ", data);

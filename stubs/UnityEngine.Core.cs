@@ -16,8 +16,18 @@ namespace UnityEngine
     public class Object
     {
         private static int _nextId = 1;
-        private readonly int _id = _nextId++;
+        private int _id = _nextId++;
         internal bool Destroyed;
+        // The objects made outside the scene (fonts, materials, textures, ...), for Resources.
+        private static readonly List<WeakReference<Object>> _made = new List<WeakReference<Object>>();
+
+        public Object() { if (!(this is Component) && !(this is GameObject)) _made.Add(new WeakReference<Object>(this)); }
+
+        internal static IEnumerable<Object> Made()
+        {
+            _made.RemoveAll(w => !w.TryGetTarget(out Object o) || o.Destroyed);
+            return _made.Select(w => w.TryGetTarget(out Object o) ? o : null).Where(o => o != null).ToList();
+        }
 
         public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
@@ -63,7 +73,15 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type)
             => Engine.Live.SelectMany(g => g.Components).Where(c => type.IsInstanceOfType(c) && !Dead(c)).ToArray();
 
-        internal Object MemberwiseCopy() => (Object)MemberwiseClone();
+        // A copy of this object with its own id; types that hold arrays or other state of their
+        // own copy it too.
+        internal virtual Object Duplicate()
+        {
+            var o = (Object)MemberwiseClone();
+            o._id = _nextId++;
+            if (!(o is Component)) _made.Add(new WeakReference<Object>(o));
+            return o;
+        }
     }
 
     public class ScriptableObject : Object
@@ -113,6 +131,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             Components.Add(c);
+            if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>();
             if (activeInHierarchy) Engine.Awaken(c);
             return c;
         }
@@ -334,6 +353,10 @@ namespace UnityEngine
         }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+        {
+            if (relativeTo == Space.Self) Rotate(axis, angle); else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+        }
         public void RotateAround(Vector3 point, Vector3 axis, float angle)
         {
             Quaternion q = Quaternion.AngleAxis(angle, axis);
@@ -386,8 +409,8 @@ namespace UnityEngine
         /// <summary>Every live GameObject, in the order they were made.</summary>
         public static IReadOnlyList<GameObject> Objects => Live;
 
-        /// <summary>Runs one frame: time moves on by dt, then Start, FixedUpdate, Update,
-        /// the coroutines, LateUpdate and OnGUI of every live, enabled behaviour.</summary>
+        /// <summary>Runs one frame: time moves on by dt, then Start, FixedUpdate, the bodies'
+        /// movement, Update, the coroutines, LateUpdate and OnGUI of every live, enabled behaviour.</summary>
         public static void Frame(float dt = 1f / 60f)
         {
             Time.Advance(dt);
@@ -396,6 +419,7 @@ namespace UnityEngine
             var all = Behaviours();
             foreach (var b in all) if (Runs(b) && !b.Started) { b.Started = true; Run(b, "Start"); }
             foreach (var b in all) if (Runs(b)) Call(b, "FixedUpdate");
+            Physics.Step(dt);
             foreach (var b in all) if (Runs(b)) Call(b, "Update");
             foreach (var c in Routines.ToList())
                 if (!c.Done && c.Owner.isActiveAndEnabled && c.WaitUntil <= Time.time && (c.WaitFor == null || c.WaitFor.Done)) Step(c);
@@ -494,7 +518,7 @@ namespace UnityEngine
                 .First(x => x.GetType() == comp.GetType() && comp.gameObject.Components.IndexOf(comp) == x.gameObject.Components.IndexOf(x));
             if (!(original is GameObject go))
             {
-                Object o = original.MemberwiseCopy();
+                Object o = original.Duplicate();
                 o.name = original.name + "(Clone)";
                 return o;
             }
@@ -521,7 +545,7 @@ namespace UnityEngine
             foreach (var c in go.Components)
             {
                 if (c is Transform) continue;
-                var cc = (Component)c.MemberwiseCopy();
+                var cc = (Component)c.Duplicate();
                 if (cc is MonoBehaviour mb) { mb.Awoken = false; mb.Started = false; }
                 cc.Attach(copy);
                 copy.Components.Add(cc);

@@ -223,6 +223,11 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+        public string ToString(string format)
+        {
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            return "(" + x.ToString(format, c) + ", " + y.ToString(format, c) + ", " + z.ToString(format, c) + ")";
+        }
     }
 
     public struct Vector4
