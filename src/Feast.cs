@@ -171,7 +171,7 @@ namespace Allfather
             if (prefab != null) Fx.SpawnNamed(prefab, at);
         }
 
-        private static void Clear()
+        internal static void Clear()
         {
             // Destroying the root also destroys every viking, Odin and dish under it. The cached
             // dish, hair and beard lists are kept.

@@ -496,7 +496,16 @@ namespace Allfather
             }
         }
 
-        public static void CheckStranded(Player p) { }
+        // A newcomer who is not in the realm, or no player at all, is no part of the saga that
+        // brought someone in: the transfer under way is dropped, and the island's mist and water
+        // and the feast's people go.
+        public static void CheckStranded(Player p)
+        {
+            if (p != null && Island.InRealm(p.transform.position)) return;
+            _going = false;
+            Island.TickLook(null);
+            Feast.Clear();
+        }
         public static void Reset() { _going = false; }
 
         private static void Bridge(Vector3 at)

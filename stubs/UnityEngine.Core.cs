@@ -69,9 +69,9 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object
-            => Engine.Live.SelectMany(g => g.Components).OfType<T>().Where(c => !Dead(c)).ToArray();
+            => Engine.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<T>().Where(c => !Dead(c)).ToArray();
         public static Object[] FindObjectsOfType(Type type)
-            => Engine.Live.SelectMany(g => g.Components).Where(c => type.IsInstanceOfType(c) && !Dead(c)).ToArray();
+            => Engine.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).Where(c => type.IsInstanceOfType(c) && !Dead(c)).ToArray();
 
         // A copy of this object with its own id; types that hold arrays or other state of their
         // own copy it too.
@@ -461,8 +461,9 @@ namespace UnityEngine
             MethodInfo m = Find(b.GetType(), name);
             if (m == null) return;
             object r;
+            // As in the engine, an exception in one behaviour is logged and the frame goes on.
             try { r = m.Invoke(b, null); }
-            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); return; }
             if (r is IEnumerator routine) b.StartCoroutine(routine);
         }
 
@@ -500,7 +501,10 @@ namespace UnityEngine
             while (c.Routines.Count > 0)
             {
                 IEnumerator top = c.Routines.Peek();
-                if (!top.MoveNext()) { c.Routines.Pop(); continue; }
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception e) { Debug.LogException(e); c.Done = true; return; }
+                if (!more) { c.Routines.Pop(); continue; }
                 switch (top.Current)
                 {
                     case WaitForSeconds w: c.WaitUntil = Time.time + w.Seconds; return;
