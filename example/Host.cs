@@ -45,6 +45,14 @@ namespace Allfather.Example
                 ZNetScene.instance.m_prefabs.Add(Creature(name, _prefabs, 60f).gameObject);
             foreach (string name in new[] { "SwordIron", "SledgeIron", "THSwordGold_BloodLightning", "THSwordSlayerBlood", "ShieldFlametal" })
                 ObjectDB.instance.m_items.Add(Item(name));
+            // The staffs' projectiles, which the fire and ice powers launch.
+            foreach (string name in new[] { "staff_fireball_projectile", "staff_iceshard_projectile" })
+            {
+                var shot = new GameObject(name);
+                shot.transform.SetParent(_prefabs, false);
+                shot.AddComponent<Projectile>();
+                ZNetScene.instance.m_prefabs.Add(shot);
+            }
 
             Player = NewPlayer(new Vector3(0f, 0f, 0f));
             Creature("Boar", null, 60f).transform.position = new Vector3(3f, 0f, 8f);

@@ -18,14 +18,15 @@ namespace Allfather
         private static readonly FieldInfo F_Body = AccessTools.Field(typeof(Character), "m_body");
 
         /// <summary>
-        /// Slots follow this order. "" is the own shape, "guise" is the disguise, and the rest are
-        /// prefab names looked up in ZNetScene.
+        /// Slots follow this order. "" is the own shape, "guise" is the disguise, "supreme" the One
+        /// Above All, and the rest are prefab names looked up in ZNetScene.
         /// </summary>
         public static readonly List<FormDef> Forms = new List<FormDef>
         {
             F("Odin", "", "HelmetDNHeavy", 1f, 1f, 1f, false, "Return to the Allfather's own shape."),
             F("Mortal Guise", "guise", "HelmetLeather", 1f, 1f, 1f, false,
                 "Look like an ordinary viking: normal size, your own armor, no glow. You keep every power."),
+            F(Wheel.Info(Power.OneAboveAll).Name, Supreme.Form, Wheel.Info(Power.OneAboveAll).Icons[0], 1f, 1f, 1f, false, Wheel.Info(Power.OneAboveAll).Desc),
             F("Fenrir", "Wolf", "TrophyWolf", 1.8f, 1.6f, 2f, false, "The great black wolf. Fast and savage.", true),
             F("Deer", "Deer", "TrophyDeer", 1f, 1.8f, 0.8f, false, "Swift and graceful."),
             F("Boar", "Boar", "TrophyBoar", 1.6f, 1.4f, 1.2f, false, "A charging boar."),

@@ -175,7 +175,9 @@ namespace Allfather
                         bool rock = col != null && col.GetComponentInParent<IDestructible>() != null
                             && col.GetComponentInParent<Character>() == null;
                         if (rock) Fx.SpawnNamed(_sMine, at);
-                        Combat.SmashObjects(p, at, Mathf.Min(r * 0.6f, 2.5f), 1500f, new HashSet<IDestructible>(), false);
+                        Combat.Mining = true;
+                        try { Combat.SmashObjects(p, at, Mathf.Min(r * 0.6f, 2.5f), 1500f, new HashSet<IDestructible>(), false); }
+                        finally { Combat.Mining = false; }
                     }
                     break;
                 case Power.Raise:

@@ -519,7 +519,7 @@ namespace Allfather
 
             // A new character must not wake up wearing the armour the previous one had. The mod's
             // state belongs to a player, and when that player is gone the state is void.
-            if (p != _owner)
+            if (!ReferenceEquals(p, _owner))
             {
                 // A changed reference, including becoming null on logout, counts as a new owner.
                 _owner = p;

@@ -105,6 +105,10 @@ namespace Allfather
                     HammerTick(p, down, held);
                     break;
 
+                case Power.Grip:
+                    Grip.Tick(p, down, held);
+                    break;
+
                 case Power.Trial:
                     if (down)
                     {
@@ -117,8 +121,35 @@ namespace Allfather
                     if (down) ChallengeOdin.Begin(p);
                     break;
 
+                // The One Above All's Radiance and Dominion.
+                case Power.LetThereBeLight: if (down) Supreme.LetThereBeLight(p); break;
+                case Power.Sunbeam: Supreme.Sunbeam(p, held); break;
+                case Power.Starfall: Supreme.Starfall(p, held); break;
+                case Power.EventHorizon: if (down) Supreme.EventHorizon(p); break;
+                case Power.Unmake: if (down) Supreme.Unmake(p); break;
+                case Power.Supernova: if (down) Supreme.Supernova(p); break;
+                case Power.FinalJudgement: if (down) Supreme.Judgement(p); break;
+                case Power.Benediction: if (down) Supreme.Benediction(p); break;
+                case Power.Omnipresence: if (down) Supreme.Omnipresence(p); break;
+                case Power.Rewrite: if (down) Supreme.Rewrite(p); break;
+                case Power.EternalDawn: if (down) Supreme.EternalDawn(p); break;
+                case Power.HaloOfBlades: if (down) Supreme.HaloOfBlades(p); break;
+                case Power.Usurp: if (down) Usurp.Begin(p); break;
+
                 case Power.Draupnir:
                     if (down) Draupnir.Use(p);
+                    break;
+
+                case Power.Decree:
+                    if (down) Judgements.Decree(p);
+                    break;
+
+                case Power.Valhalla:
+                    if (down) Valhalla.Use(p);
+                    break;
+
+                case Power.RestoreHall:
+                    if (down) Castle.Restore(p);
                     break;
 
                 case Power.ValknutBlast:
@@ -610,6 +641,7 @@ namespace Allfather
                 r.Clockwise = i == 0;
             }
             Scout.Scan(p);
+            Scout.Structures(p);
         }
     }
 

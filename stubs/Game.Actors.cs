@@ -4,8 +4,9 @@
 // A small loop of its own runs in the engine's frame: PlayerController reads ZInput into
 // Player.SetControls (moving, jumping, dodging, attacking) and the mouse look, Character.FixedUpdate
 // moves or flies the character, Player.Update starts the guardian power (F) and uses the nearest
-// Interactable in front (E), BaseAI runs UpdateAI, CharacterAnimEvent and GameCamera call their
-// per-frame updates. The host sets Player.m_localPlayer and fills ObjectDB's lists.
+// Interactable in front (E), BaseAI runs UpdateAI (a wild MonsterAI targets the local player it
+// senses), CharacterAnimEvent and GameCamera call their per-frame updates. The host sets
+// Player.m_localPlayer and fills ObjectDB's lists.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -232,6 +233,7 @@ public class Humanoid : Character
     protected Attack m_currentAttack;
     protected bool m_currentAttackIsSecondary;
     protected bool m_blocking;
+    private int m_attackFrame;
 
     protected override void Awake()
     {
@@ -243,7 +245,7 @@ public class Humanoid : Character
     // An attack lands the moment it starts; it counts as under way until the next physics step.
     protected override void FixedUpdate()
     {
-        m_currentAttack = null;
+        if (m_attackFrame != Time.frameCount) m_currentAttack = null;
         base.FixedUpdate();
     }
 
@@ -280,6 +282,7 @@ public class Humanoid : Character
         Attack attack = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
         if (attack == null) return false;
         m_currentAttack = attack.Clone();
+        m_attackFrame = Time.frameCount;
         m_currentAttackIsSecondary = secondaryAttack;
         m_currentAttack.Start(this, weapon);
         return true;
@@ -557,6 +560,11 @@ public class MonsterAI : BaseAI
     {
         if (!base.UpdateAI(dt)) return false;
         if (m_targetCreature != null && m_targetCreature.IsDead()) m_targetCreature = null;
+        // A wild creature with no target takes the local player once it hears or sees him.
+        Player p = Player.m_localPlayer;
+        if (m_targetCreature == null && !m_character.IsTamed() && p != null && !p.IsDead() && IsEnemy(m_character, p)
+            && CanSenseTarget(transform, m_character.GetEyePoint(), 20f, 40f, 90f, m_alerted, false, p, false, false))
+            m_targetCreature = p;
         return true;
     }
 }
@@ -878,7 +886,7 @@ public class Attack
         OnAttackTrigger();
     }
 
-    // The swing lands at once: every other character within range and in front takes the weapon's damage.
+    // The swing lands at once: every enemy (BaseAI.IsEnemy) within range and in front takes the weapon's damage.
     public void OnAttackTrigger()
     {
         Transform t = m_character.transform;
@@ -886,7 +894,7 @@ public class Attack
         Character.GetCharactersInRange(t.position, m_attackRange, hits);
         foreach (Character c in hits)
         {
-            if (c == m_character || Vector3.Angle(t.forward, c.transform.position - t.position) > m_attackAngle * 0.5f) continue;
+            if (!BaseAI.IsEnemy(m_character, c) || Vector3.Angle(t.forward, c.transform.position - t.position) > m_attackAngle * 0.5f) continue;
             var hit = new HitData { m_damage = m_weapon.GetDamage(m_weapon.m_quality, 0f), m_skill = m_weapon.m_shared.m_skillType, m_point = c.transform.position, m_dir = t.forward };
             hit.SetAttacker(m_character);
             c.Damage(hit);
@@ -1095,7 +1103,8 @@ public class PlayerController : MonoBehaviour
 {
     private Player m_character;
 
-    private void Awake() { m_character = GetComponent<Player>(); }
+    // Start, not Awake: the host adds the Player after this component.
+    private void Start() { m_character = GetComponent<Player>(); }
 
     private bool TakeInput() => m_character != null && m_character == Player.m_localPlayer && !m_character.IsDead();
 
@@ -1126,7 +1135,8 @@ public class PlayerController : MonoBehaviour
     }
 }
 
-// The camera: follows the local player from behind at m_distance, and shakes.
+// The camera: follows the local player from behind at m_distance, and shakes (by up to the
+// shake's strength in centimetres, for as many seconds).
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
@@ -1150,7 +1160,7 @@ public class GameCamera : MonoBehaviour
         Player p = Player.m_localPlayer;
         if (p == null) return;
         Vector3 look = p.GetLookDir();
-        transform.position = p.GetEyePoint() - look * m_distance + Vector3.up * (m_shake * Mathf.Sin(Time.time * 50f));
+        transform.position = p.GetEyePoint() - look * m_distance + Vector3.up * (m_shake * 0.01f * Mathf.Sin(Time.time * 50f));
         transform.rotation = Quaternion.LookRotation(look);
         m_shake = Mathf.Max(0f, m_shake - dt);
     }

@@ -80,8 +80,8 @@ public class ZNetScene : MonoBehaviour
         foreach (KeyValuePair<ZDO, ZNetView> kv in m_instances.ToList())
         {
             if (kv.Key.IsValid()) continue;
-            m_instances.Remove(kv.Key);
             UnityEngine.Object.Destroy(kv.Value.gameObject);
+            m_instances.Remove(kv.Key);
         }
     }
 
@@ -256,7 +256,8 @@ public class ZPackage
 
 /// <summary>
 /// The world's shape: a flat disc of Meadows at height 0 within WorldRadius of the centre, and
-/// Ocean (height -40) beyond. The host sets instance.
+/// Ocean (height -40) beyond. The host sets instance; the physics ground then follows its heights
+/// and carries a Heightmap, as the game's terrain does.
 /// </summary>
 public class WorldGenerator
 {
@@ -264,6 +265,8 @@ public class WorldGenerator
     public const float OceanDepth = -40f;
 
     public static WorldGenerator instance;
+
+    public WorldGenerator() { Physics.GroundHeight = GetHeight; Physics.GroundComponent = typeof(Heightmap); }
 
     private readonly Dictionary<Heightmap.Biome, BiomeSector> m_sectors = new Dictionary<Heightmap.Biome, BiomeSector>();
 

@@ -1,7 +1,9 @@
 // Stands in for the Unity engine: physics. The queries (Physics.Raycast, SphereCast, OverlapSphere,
 // ...) answer from the colliders of the live scene with simple sphere and ray tests, filtered by
-// layer mask and trigger setting, plus a flat ground at y = 0 (a collider on the layer "terrain").
-// Rigidbodies move under their velocity in the frame loop (and fall under gravity onto the ground).
+// layer mask and trigger setting, plus the ground (a collider on the layer "terrain"): flat at
+// y = 0, or the terrain's height where the game's stand-in sets Physics.GroundHeight, and carrying
+// the component it sets in Physics.GroundComponent. Rigidbodies move under their velocity in the
+// frame loop and fall under gravity onto the ground.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -147,6 +149,17 @@ namespace UnityEngine
         internal override Bounds WorldBounds() { Bounds b = Box(); return BoxBounds(transform, b.center, b.size); }
     }
 
+    // The ground: solid below its height at each (x, z).
+    internal class GroundCollider : Collider
+    {
+        internal override Vector3 Closest(Vector3 p)
+        {
+            float h = Physics.GroundHeight(p.x, p.z);
+            return p.y <= h ? p : new Vector3(p.x, h, p.z);
+        }
+        internal override Bounds WorldBounds() => new Bounds(new Vector3(0f, -50f, 0f), new Vector3(2e7f, 100f, 2e7f));
+    }
+
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
@@ -166,19 +179,22 @@ namespace UnityEngine
     {
         private const float Gravity = -9.81f;
         private static GameObject _ground;
+        // The ground's height at (x, z), and the component the ground carries: the game's terrain
+        // where its stand-in sets them.
+        internal static System.Func<float, float, float> GroundHeight = (x, z) => 0f;
+        internal static System.Type GroundComponent;
 
-        // The flat ground at y = 0: a wide box on the terrain layer whose top face is y = 0. It is
-        // kept out of the scene's list of objects, so Engine.Clear and the Find calls never meet it.
+        // The ground on the terrain layer. It is kept out of the scene's list of objects, so
+        // Engine.Clear and the Find calls never meet it.
         private static Collider Ground()
         {
             if (_ground == null)
             {
                 _ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("terrain") };
                 Engine.Live.Remove(_ground);
-                var box = _ground.AddComponent<BoxCollider>();
-                box.Center = new Vector3(0f, -50f, 0f);
-                box.Size = new Vector3(2e7f, 100f, 2e7f);
+                _ground.AddComponent<GroundCollider>();
             }
+            if (GroundComponent != null && _ground.GetComponent(GroundComponent) == null) _ground.AddComponent(GroundComponent);
             return _ground.GetComponent<Collider>();
         }
 
@@ -276,7 +292,7 @@ namespace UnityEngine
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
 
         // One step of the bodies: each free body moves by its velocity, gaining speed downward
-        // under gravity, and comes to rest on the ground at y = 0 when it falls onto it.
+        // under gravity, and comes to rest on the ground (GroundHeight) when it falls onto it.
         internal static void Step(float dt)
         {
             foreach (GameObject g in Engine.Live.ToArray())
@@ -288,7 +304,8 @@ namespace UnityEngine
                     Vector3 v = b.linearVelocity;
                     if (b.useGravity) v.y += Gravity * dt;
                     Vector3 from = b.position, to = from + v * dt;
-                    if (from.y >= 0f && to.y < 0f) { to.y = 0f; v.y = 0f; }
+                    float ground = GroundHeight(to.x, to.z);
+                    if (from.y >= GroundHeight(from.x, from.z) && to.y < ground) { to.y = ground; v.y = 0f; }
                     b.linearVelocity = v;
                     b.position = to;
                 }

@@ -27,6 +27,8 @@ namespace Allfather.Tests
         {
             if (!_loaded) { _loaded = true; Host.Load(ConfigDir); }
             foreach (var c in Character.GetAllCharacters()) UnityEngine.Object.Destroy(c.gameObject);
+            Player.m_localPlayer = null;
+            Frames(1);   // with no player the mod lets go of the last one's state
             Host.Player = Host.NewPlayer(Vector3.zero);
             Boar = Spawn("Boar", new Vector3(3f, 0f, 8f));
             Greyling = Spawn("Greyling", new Vector3(-4f, 0f, 10f));

@@ -74,15 +74,23 @@ namespace Allfather.Tests
         public void ANewPlayerStartsClean()
         {
             Press(KeyCode.F9);
-            Assert.True(Plugin.Mantle);
             Flight.Start(P);
-            Assert.True(Plugin.Flying);
-
-            Object.Destroy(P.gameObject);
-            Host.Player = Host.NewPlayer(Vector3.zero);
+            Host.Player = Host.NewPlayer(Vector3.zero);              // another character takes over
             Frames(1);
             Assert.False(Plugin.Mantle);
             Assert.False(Plugin.Flying);
+
+            Press(KeyCode.F9);
+            Plugin.SetDisguise(P, true);
+            Object.Destroy(P.gameObject);                             // logging out: the player is gone
+            Player.m_localPlayer = null;
+            Frames(1);
+            Host.Player = Host.NewPlayer(Vector3.zero);
+            Frames(1);
+            Assert.False(Plugin.Disguised);
+            Press(KeyCode.F9);
+            Assert.True(Plugin.Mantle);
+            Assert.False(Plugin.Disguised);
         }
     }
 }
