@@ -10,15 +10,11 @@ namespace Allfather.Tests
     /// power attack's blast (middle mouse), all while mantled.</summary>
     public class SecondPowerTests : ModTest, System.IDisposable
     {
-        // After each test: the second power back to its start, and the camera at rest.
+        // After each test: the second power back to its start.
         public void Dispose()
         {
             Plugin.CurrentRight = Power.Bifrost;
-            Steady();
         }
-
-        // The powers shake the camera, which lifts the aim for a while: this stills it.
-        private static void Steady() => AccessTools.Field(typeof(GameCamera), "m_shake").SetValue(GameCamera.instance, 0f);
 
         // Mantled, with this second power chosen (as the wheel's Select sets it).
         private static void Mantled(Power power)
@@ -143,7 +139,6 @@ namespace Allfather.Tests
         {
             var wolf = Spawn("Wolf", new Vector3(0f, 0f, 15f));
             Mantled(Power.Command);
-            Steady();
             Tap();
             Seconds(0.3f);
             Assert.Contains("Wolf kneels before the Allfather", LastMessages());
@@ -247,7 +242,6 @@ namespace Allfather.Tests
                 Plugin.LokiCreatures.Value = "Wolf,Deer";
                 var wolf = Spawn("Wolf", new Vector3(0f, 0f, 30f));
                 Mantled(Power.Loki);
-                Steady();
                 Tap();
                 Seconds(0.3f);
                 Assert.Contains("Wolf becomes Deer", LastMessages());

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -28,17 +27,12 @@ namespace Allfather.Tests
             Plugin.CraterRadius.Value = 40f;
             Plugin.MjolnirCrater.Value = 5f;
             Plugin.Current = Power.Lightning;
-            Steady();
         }
 
-        // The camera at rest: a cast's shake no longer lifts the aim.
-        private static void Steady() => AccessTools.Field(typeof(GameCamera), "m_shake").SetValue(GameCamera.instance, 0f);
-
         // Turns the player's look (the mouse) so the camera ray runs from his eyes through the
-        // point, with the camera at rest.
+        // point.
         private static void LookAt(Vector3 point)
         {
-            Steady();
             Vector3 want = (point - P.GetEyePoint()).normalized, now = P.GetLookDir();
             float Yaw(Vector3 d) => Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
             float Pitch(Vector3 d) => -Mathf.Asin(d.y) * Mathf.Rad2Deg;
