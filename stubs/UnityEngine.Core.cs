@@ -259,7 +259,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.Start(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() => Engine.StopAll(this);
     }
 
     public class YieldInstruction { }
@@ -290,7 +289,6 @@ namespace UnityEngine
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -327,7 +325,6 @@ namespace UnityEngine
             set => _localRotation = (_parent == null ? value : Quaternion.Inverse(_parent.rotation) * value).Normalized();
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
@@ -336,15 +333,12 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 local = Quaternion.Inverse(rotation) * (p - position);
             Vector3 s = lossyScale;
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void Rotate(Vector3 eulers) => localRotation = _localRotation * Quaternion.Euler(eulers);
         public void Rotate(Vector3 eulers, Space space)
@@ -388,9 +382,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void DetachChildren() { foreach (Transform c in Children.ToArray()) c.SetParent(null); }
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
-        public void SetAsLastSibling() { if (_parent == null) return; _parent.Children.Remove(this); _parent.Children.Add(this); }
     }
 
     public enum Space { World, Self }

@@ -10,12 +10,8 @@ namespace UnityEngine
     {
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => time;
 
         internal static void Advance(float dt)
         {
@@ -68,10 +64,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode k) => !_held.Contains(k) && _last.Contains(k);
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static bool anyKey => _held.Count > 0;
-        public static bool anyKeyDown => _held.Any(k => !_last.Contains(k));
-        public static Vector2 mouseScrollDelta => new Vector2(0f, _scroll);
 
         public static float GetAxis(string name)
         {
@@ -85,16 +77,12 @@ namespace UnityEngine
                 default: return 0f;
             }
         }
-        public static float GetAxisRaw(string name) => GetAxis(name);
     }
 
     public static class Debug
     {
         public static void Log(object message) => System.Console.WriteLine(message);
         public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => System.Console.WriteLine("Error: " + message);
         public static void LogException(Exception e) => System.Console.WriteLine("Exception: " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float t = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c, float t = 0f) { }
     }
 }

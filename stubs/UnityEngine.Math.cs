@@ -10,7 +10,6 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Infinity = float.PositiveInfinity;
         public const float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
@@ -35,7 +34,6 @@ namespace UnityEngine
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -47,7 +45,6 @@ namespace UnityEngine
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float v) => a == b ? 0f : Clamp01((v - a) / (b - a));
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
         public static float MoveTowards(float current, float target, float maxDelta)
             => Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
         public static float DeltaAngle(float current, float target)
@@ -55,9 +52,6 @@ namespace UnityEngine
             float d = Repeat(target - current, 360f);
             return d > 180f ? d - 360f : d;
         }
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-            => MoveTowards(current, current + DeltaAngle(current, target), maxDelta);
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
@@ -170,7 +164,6 @@ namespace UnityEngine
             float s = Dot(n, n);
             return s < 1e-15f ? zero : n * (Dot(v, n) / s);
         }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
         public static Vector3 Reflect(Vector3 dir, Vector3 n) => dir - 2f * Dot(dir, n) * n;
         public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
@@ -180,8 +173,6 @@ namespace UnityEngine
             float d = Mathf.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
             return d < 1e-15f ? 0f : Mathf.Acos(Mathf.Clamp(Dot(a, b) / d, -1f, 1f)) * Mathf.Rad2Deg;
         }
-        public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis)
-            => Angle(a, b) * Mathf.Sign(Dot(axis, Cross(a, b)));
         public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
         {
             Vector3 d = target - current;
@@ -404,8 +395,6 @@ namespace UnityEngine
         public static Color green => new Color(0f, 1f, 0f, 1f);
         public static Color blue => new Color(0f, 0f, 1f, 1f);
         public static Color yellow => new Color(1f, 0.92f, 0.016f, 1f);
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
         public static Color grey => gray;
 
@@ -431,17 +420,6 @@ namespace UnityEngine
             }
         }
 
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            float max = Mathf.Max(c.r, Mathf.Max(c.g, c.b)), min = Mathf.Min(c.r, Mathf.Min(c.g, c.b)), d = max - min;
-            v = max;
-            s = max <= 0f ? 0f : d / max;
-            if (d <= 0f) h = 0f;
-            else if (max == c.r) h = Mathf.Repeat((c.g - c.b) / d / 6f, 1f);
-            else if (max == c.g) h = ((c.b - c.r) / d + 2f) / 6f;
-            else h = ((c.r - c.g) / d + 4f) / 6f;
-        }
-
         public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
         public static Color operator *(float f, Color c) => c * f;
         public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -463,10 +441,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-        public float xMin { get => x; set { width += x - value; x = value; } }
-        public float yMin { get => y; set { height += y - value; y = value; } }
-        public float xMax { get => x + width; set => width = value - x; }
-        public float yMax { get => y + height; set => height = value - y; }
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
         public Vector2 position => new Vector2(x, y);
         public Vector2 size => new Vector2(width, height);
@@ -491,8 +465,6 @@ namespace UnityEngine
         public void Expand(Vector3 amount) { extents += amount * 0.5f; }
         public bool Contains(Vector3 p)
             => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-        public bool Intersects(Bounds b)
-            => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
     }
 
@@ -500,7 +472,6 @@ namespace UnityEngine
     {
         public Vector3 origin, direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
     }
 
     public struct Matrix4x4
@@ -534,11 +505,6 @@ namespace UnityEngine
             this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
             this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
             this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
-        public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyPoint(p);
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
-            this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
-            this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z);
     }
 
     public static class Random
