@@ -63,7 +63,9 @@ namespace Allfather.Example
 
         public static Player NewPlayer(Vector3 at)
         {
+            // Built inactive and then woken, as a prefab is: every part is there when Awake runs.
             var go = new GameObject("Player") { layer = LayerMask.NameToLayer("character") };
+            go.SetActive(false);
             go.transform.position = at;
             go.AddComponent<ZNetView>();
             var body = go.AddComponent<Rigidbody>();
@@ -78,6 +80,7 @@ namespace Allfather.Example
             go.AddComponent<PlayerController>();
             var p = go.AddComponent<Player>();
             p.m_name = "Viking";
+            go.SetActive(true);
             Player.m_localPlayer = p;
             return p;
         }

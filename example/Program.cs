@@ -46,7 +46,7 @@ namespace Allfather.Example
                     }
                     foreach (var c in health.Keys.Where(c => c == null || c.IsDead()).ToList())
                     {
-                        System.Console.WriteLine("  a creature is slain");
+                        System.Console.WriteLine($"  {c.m_name}: slain");
                         health.Remove(c);
                     }
                 }

@@ -1103,8 +1103,7 @@ public class PlayerController : MonoBehaviour
 {
     private Player m_character;
 
-    // Start, not Awake: the host adds the Player after this component.
-    private void Start() { m_character = GetComponent<Player>(); }
+    private void Awake() { m_character = GetComponent<Player>(); }
 
     private bool TakeInput() => m_character != null && m_character == Player.m_localPlayer && !m_character.IsDead();
 

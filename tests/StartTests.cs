@@ -71,6 +71,20 @@ namespace Allfather.Tests
         }
 
         [Fact]
+        public void KeysDoNotReachTheWorldWhileAGamePanelIsOpen()
+        {
+            InventoryGui.s_visible = true;
+            try
+            {
+                Press(KeyCode.F9);
+                Assert.False(Plugin.Mantle);
+            }
+            finally { InventoryGui.s_visible = false; }
+            Press(KeyCode.F9);
+            Assert.True(Plugin.Mantle);
+        }
+
+        [Fact]
         public void ANewPlayerStartsClean()
         {
             Press(KeyCode.F9);
