@@ -80,6 +80,7 @@ namespace Allfather.Tests
                 Assert.False(Plugin.Mantle);
             }
             finally { InventoryGui.s_visible = false; }
+            Frames(1);
             Press(KeyCode.F9);
             Assert.True(Plugin.Mantle);
         }
