@@ -9,8 +9,9 @@ namespace Allfather.Example
     /// <summary>
     /// The start: does the loader's and the engine's part. Each line of standard input is one frame
     /// and names what the player holds in it: KeyCode names (F9, G, Mouse0, Space, ...), "mouse dx dy",
-    /// "scroll s", or a number of idle frames. Prints the log, the game's messages and the health of
-    /// the characters when it changes.
+    /// "scroll s", "slide n value" (the frame's n-th slider), or a number of idle frames; or it is
+    /// "click LABEL", which presses the control with that text. Prints the log, the game's messages
+    /// and the health of the characters when it changes, and after each line what else changed.
     /// </summary>
     public static class Program
     {
@@ -18,16 +19,19 @@ namespace Allfather.Example
         {
             Host.Load(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "allfather-example", "config"));
             var health = new Dictionary<Character, float>();
+            var seen = new Dictionary<string, string>();
             string line;
             while ((line = System.Console.ReadLine()) != null)
             {
                 string[] words = line.Split(new[] { ' ', '\t', ',' }, StringSplitOptions.RemoveEmptyEntries);
                 int frames = 1;
                 var held = new List<KeyCode>();
+                if (words.Length > 1 && words[0] == "click") { GUI.Press(line.Trim().Substring(6).Trim()); words = new string[0]; }
                 for (int i = 0; i < words.Length; i++)
                 {
                     if (words[i] == "mouse" && i + 2 < words.Length) { Input.MoveMouse(float.Parse(words[i + 1]), float.Parse(words[i + 2])); i += 2; }
                     else if (words[i] == "scroll" && i + 1 < words.Length) { Input.Scroll(float.Parse(words[++i])); }
+                    else if (words[i] == "slide" && i + 2 < words.Length) { GUI.Slide(int.Parse(words[i + 1]), float.Parse(words[i + 2])); i += 2; }
                     else if (int.TryParse(words[i], out int n)) frames = n;
                     else if (Enum.TryParse(words[i], true, out KeyCode k)) held.Add(k);
                     else System.Console.WriteLine("? " + words[i]);
@@ -50,6 +54,36 @@ namespace Allfather.Example
                         health.Remove(c);
                     }
                 }
+                Changes(seen);
+            }
+        }
+
+        private static Vector3? _at;
+
+        // What changed since the line before: where the player is, what he carries and wears, the sky and the hour.
+        private static void Changes(Dictionary<string, string> seen)
+        {
+            Player p = Player.m_localPlayer;
+            if (p == null) return;
+            Vector3 at = p.transform.position;
+            if (_at == null || Vector3.Distance(_at.Value, at) > 0.5f)
+            {
+                System.Console.WriteLine($"  {p.m_name} at ({at.x:0.#}, {at.y:0.#}, {at.z:0.#})");
+                _at = at;
+            }
+            var items = p.GetInventory().GetAllItems();
+            var now = new Dictionary<string, string>
+            {
+                ["carries"] = string.Join(", ", items.Select(i => i.m_stack > 1 ? $"{i.m_shared.m_name} x{i.m_stack}" : i.m_shared.m_name)),
+                ["holds"] = string.Join(", ", items.Where(i => i.m_equipped).Select(i => i.m_shared.m_name)),
+                ["sky"] = EnvMan.instance.GetCurrentEnvironment()?.m_name ?? "none",
+                ["hour"] = $"{(int)(EnvMan.instance.m_dayFraction * 24f):00}:00",
+            };
+            foreach (var kv in now)
+            {
+                if (seen.TryGetValue(kv.Key, out string before) && before == kv.Value) continue;
+                System.Console.WriteLine($"  {kv.Key}: {(kv.Value == "" ? "nothing" : kv.Value)}");
+                seen[kv.Key] = kv.Value;
             }
         }
     }

@@ -1079,7 +1079,7 @@ public static class ZInput
         { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 }, { "Block", KeyCode.Mouse1 },
         { "Jump", KeyCode.Space }, { "Use", KeyCode.E }, { "Run", KeyCode.LeftShift }, { "Crouch", KeyCode.LeftControl },
         { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D },
-        { "Dodge", KeyCode.Q }, { "GP", KeyCode.F }
+        { "Dodge", KeyCode.Q }, { "GP", KeyCode.F }, { "Map", KeyCode.M }
     };
     private static int s_ignoreMouseUntil;
 

@@ -56,6 +56,12 @@ public class Minimap : MonoBehaviour
         m_textureSaved = true;
     }
 
+    // The map key opens and closes the large map.
+    private void Update()
+    {
+        if (ZInput.GetButtonDown("Map")) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+    }
+
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
 
     public void SetMapMode(MapMode mode)

@@ -165,14 +165,14 @@ namespace Allfather.Tests
             var there = new Vector3(20f * Minimap.instance.m_largeZoom, 0f, 10f * Minimap.instance.m_largeZoom);
             try
             {
-                Minimap.instance.SetMapMode(Minimap.MapMode.Large);
+                Press(KeyCode.M);                         // the map key opens the big map
                 Input.mousePosition = click;
                 Press(KeyCode.LeftAlt, KeyCode.Mouse0);
                 Assert.Equal(Vector3.zero, Pos);          // not mantled: nothing
 
-                Minimap.instance.SetMapMode(Minimap.MapMode.Small);
+                Press(KeyCode.M);
                 Mantle();
-                Minimap.instance.SetMapMode(Minimap.MapMode.Large);
+                Press(KeyCode.M);
                 Press(KeyCode.LeftAlt, KeyCode.Mouse0);
                 Assert.Equal(there, Pos);
                 Assert.Equal(Minimap.MapMode.Small, Minimap.instance.m_mode);
