@@ -8,59 +8,6 @@ namespace Allfather.Tests
     /// the One Above All with his Radiance (G) and Dominion (B) wheels.</summary>
     public class ArmoryAndFormsTests : ModTest
     {
-        // Prefabs of these tests live here, out of the scene, the way the host keeps its own.
-        private static Transform _root;
-        private static Transform Root
-        {
-            get
-            {
-                if (_root != null) return _root;
-                _root = new GameObject("ArmoryAndFormsPrefabs").transform;
-                _root.gameObject.SetActive(false);
-                return _root;
-            }
-        }
-
-        private static GameObject Item(string name, ItemDrop.ItemData.ItemType type)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(Root, false);
-            var s = go.AddComponent<ItemDrop>().m_itemData.m_shared;
-            s.m_name = name; s.m_itemType = type; s.m_damages.m_slash = 40f;
-            s.m_attack = new Attack { m_attackAnimation = "swing", m_attackRange = 3f };
-            ObjectDB.instance.m_items.Add(go);
-            return go;
-        }
-
-        // A creature whose animator has the given triggers (its attacks, for a shape taken of it).
-        private static GameObject Creature(string name, params string[] triggers)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(Root, false);
-            go.AddComponent<ZNetView>();
-            var capsule = go.AddComponent<CapsuleCollider>();
-            capsule.center = new Vector3(0f, 0.6f, 0f); capsule.height = 1.2f; capsule.radius = 0.5f;
-            var visual = new GameObject("Visual");
-            visual.transform.SetParent(go.transform, false);
-            visual.AddComponent<Animator>().parameters = triggers
-                .Select(t => new AnimatorControllerParameter { name = t, type = AnimatorControllerParameterType.Trigger }).ToArray();
-            var c = go.AddComponent<Humanoid>();
-            c.m_name = name; c.m_health = 60f; c.m_faction = Character.Faction.AnimalsVeg;
-            go.AddComponent<MonsterAI>();
-            ZNetScene.instance.m_prefabs.Add(go);
-            return go;
-        }
-
-        private static void Remove(params GameObject[] prefabs)
-        {
-            foreach (var g in prefabs)
-            {
-                ObjectDB.instance.m_items.Remove(g);
-                ZNetScene.instance.m_prefabs.Remove(g);
-                Object.Destroy(g);
-            }
-        }
-
         /// <summary>Holds a wheel's key until its wheel is open, scrolls to the page of the slot
         /// named, moves the mouse onto it and lets go.</summary>
         private static void Choose(KeyCode key, WheelKind kind, string name)
@@ -87,8 +34,6 @@ namespace Allfather.Tests
         [Fact]
         public void TheArmorySummonsADivineWeaponWithItsShieldKeepsThemWholeAndPutAwaySendsOnlyThemBack()
         {
-            var prefabs = new[] { Item("SwordGold_BloodLightning", ItemDrop.ItemData.ItemType.OneHandedWeapon),
-                Item("ShieldGold", ItemDrop.ItemData.ItemType.Shield) };
             try
             {
                 Mantle();
@@ -110,7 +55,7 @@ namespace Allfather.Tests
                 Assert.Equal(new[] { own }, P.GetInventory().GetAllItems());
                 Assert.Null(P.GetCurrentWeapon());
             }
-            finally { Remove(prefabs); Plugin.Current = Power.Lightning; }
+            finally { Plugin.Current = Power.Lightning; }
         }
 
         [Fact]
@@ -157,21 +102,19 @@ namespace Allfather.Tests
         [Fact]
         public void TheSkyWheelSetsOdinsStormWhichStrikesFoesAndKeepsItsMusicAndSetsTheHour()
         {
-            var track = new MusicMan.Track { m_name = "combat", m_clips = new[] { new AudioClip() } };
-            MusicMan.instance.m_music.Add(track);
             double was = ZNet.instance.GetTimeSeconds();
             try
             {
                 Mantle();
                 Choose(KeyCode.J, WheelKind.Weather, "Odin's Storm");
                 Assert.Equal("ThunderStorm", EnvMan.instance.m_forceEnv);
-                Assert.Equal("combat", MusicMan.instance.m_triggeredMusic);
+                Assert.Equal("boss_eikthyr", MusicMan.instance.m_triggeredMusic);
 
                 var boar = Spawn("Boar", new Vector3(15f, 0f, 15f));
                 MusicMan.instance.Reset();                               // the track ends
                 Seconds(10f);
                 Assert.True(boar == null);
-                Assert.Equal("combat", MusicMan.instance.m_triggeredMusic);
+                Assert.Equal("boss_eikthyr", MusicMan.instance.m_triggeredMusic);
 
                 Choose(KeyCode.J, WheelKind.Weather, "Noon");
                 Frames(1);
@@ -180,7 +123,6 @@ namespace Allfather.Tests
             finally
             {
                 Weather.Clear();
-                MusicMan.instance.m_music.Remove(track);
                 MusicMan.instance.Reset();
                 ZNet.instance.SetNetTime(was);
             }
@@ -189,27 +131,22 @@ namespace Allfather.Tests
         [Fact]
         public void AShapeAttacksLikeItsCreatureAFlyingShapeFliesAndOdinTakesHisOwnShapeBack()
         {
-            var prefabs = new[] { Creature("Bjorn", "attack_claw"), Creature("Bat") };
-            try
-            {
-                Mantle();
-                Choose(KeyCode.K, WheelKind.Shapeshift, "Bear");
-                Assert.True(Shapeshift.Active);
-                Assert.NotNull(P.transform.Find("Allfather_form_Bear"));
-                var boar = Spawn("Boar", new Vector3(0f, 0f, 2.5f));
-                Press(KeyCode.Mouse0);
-                Seconds(0.5f);
-                Assert.Equal(10f, boar.GetHealth());                    // the claw's 50
+            Mantle();
+            Choose(KeyCode.K, WheelKind.Shapeshift, "Bear");
+            Assert.True(Shapeshift.Active);
+            Assert.NotNull(P.transform.Find("Allfather_form_Bear"));
+            var boar = Spawn("Boar", new Vector3(0f, 0f, 2.5f));
+            Press(KeyCode.Mouse0);
+            Seconds(0.5f);
+            Assert.Equal(20f, boar.GetHealth());                    // the bear's attack: 40
 
-                Choose(KeyCode.K, WheelKind.Shapeshift, "Bat");
-                Assert.Equal("Bat", Shapeshift.Current.Name);
-                Assert.True(Plugin.Flying);
+            Choose(KeyCode.K, WheelKind.Shapeshift, "Bat");
+            Assert.Equal("Bat", Shapeshift.Current.Name);
+            Assert.True(Plugin.Flying);
 
-                Choose(KeyCode.K, WheelKind.Shapeshift, "Odin");
-                Assert.False(Shapeshift.Active);
-                Assert.Null(P.transform.Find("Allfather_form_Bat"));
-            }
-            finally { Remove(prefabs); }
+            Choose(KeyCode.K, WheelKind.Shapeshift, "Odin");
+            Assert.False(Shapeshift.Active);
+            Assert.Null(P.transform.Find("Allfather_form_Bat"));
         }
 
         [Fact]

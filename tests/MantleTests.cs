@@ -13,7 +13,6 @@ namespace Allfather.Tests
     public class MantleTests : ModTest
     {
         private static string CfgFile => Path.Combine(ConfigDir, Plugin.Guid + ".cfg");
-        private static readonly string[] Flametal = { "HelmetFlametal", "ArmorFlametalChest", "ArmorFlametalLegs", "CapeAsh" };
 
         // F9, then the ascension plays out (its closing strike hits every foe within 12 m).
         private static void TakeUpMantle() { Press(KeyCode.F9); Seconds(1f); Assert.True(Plugin.Mantle); }
@@ -67,7 +66,7 @@ namespace Allfather.Tests
         public void F9PutsOnTheMantleAndTakesItOff()
         {
             int index = Plugin.ArmorSetIndex.Value;
-            var armour = AddItems(Flametal);
+            Plugin.ArmorSetIndex.Value = 0;                    // the mantle steps on to the next set: Flametal
             try
             {
                 float run = P.m_runSpeed;
@@ -88,7 +87,7 @@ namespace Allfather.Tests
                 Assert.Equal(1f, P.GetVisual().transform.localScale.y, 3);
                 Assert.Equal(0, Chest());
             }
-            finally { Drop(armour); Plugin.ArmorSetIndex.Value = index; }
+            finally { Plugin.ArmorSetIndex.Value = index; }
         }
 
         [Fact]
@@ -325,8 +324,8 @@ namespace Allfather.Tests
             pieceGo.SetActive(false);
             var table = ScriptableObject.CreateInstance<PieceTable>();
             table.m_pieces.Add(pieceGo);
-            var hammer = AddItems("Hammer");
-            hammer[0].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+            var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared;
+            hammer.m_buildPieces = table;
             var recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.m_item = ObjectDB.instance.GetItemPrefab("SledgeIron").GetComponent<ItemDrop>();
             recipe.m_craftingStation = new GameObject("forge_station").AddComponent<CraftingStation>();
@@ -357,7 +356,7 @@ namespace Allfather.Tests
             {
                 Plugin.FreeBuild.Value = true;
                 ObjectDB.instance.m_recipes.Remove(recipe);
-                Drop(hammer);
+                hammer.m_buildPieces = null;
                 UnityEngine.Object.Destroy(pieceGo);
                 UnityEngine.Object.Destroy(recipe.m_craftingStation.gameObject);
             }
@@ -409,7 +408,7 @@ namespace Allfather.Tests
         public void TheEtherealArmourIsWornOverTheGearWhileItsSettingIsOn()
         {
             int index = Plugin.ArmorSetIndex.Value;
-            var armour = AddItems(Flametal);
+            Plugin.ArmorSetIndex.Value = 0;
             try
             {
                 TakeUpMantle();
@@ -419,7 +418,7 @@ namespace Allfather.Tests
                 Frames(1);
                 Assert.Equal(0, Chest());
             }
-            finally { Plugin.EtherealArmor.Value = true; Frames(1); Drop(armour); Plugin.ArmorSetIndex.Value = index; }
+            finally { Plugin.EtherealArmor.Value = true; Frames(1); Plugin.ArmorSetIndex.Value = index; }
         }
 
         [Fact]

@@ -161,9 +161,6 @@ namespace Allfather.Tests
         [Fact]
         public void TheLookTabPicksTheArmourSet()
         {
-            // The game's chest pieces of the first three sets.
-            var chests = Enumerable.Range(0, 3).Select(i => new GameObject(ArmorSets.All[i].Chest)).ToList();
-            ObjectDB.instance.m_items.AddRange(chests);
             int index = Plugin.ArmorSetIndex.Value;
             Plugin.ArmorSetIndex.Value = 0;
             try
@@ -174,8 +171,7 @@ namespace Allfather.Tests
                 Click("Next set");
                 Assert.Equal(ArmorSets.All[2], ArmorSets.Current);
                 Click("On", 3);
-                Click("Next set");
-                Click("Next set");
+                for (int i = 0; i < 9; i++) Click("Next set");        // round all ten sets
                 Assert.Equal(ArmorSets.All[1], ArmorSets.Current);
                 Key(KeyCode.F10);
                 Assert.Equal("1", Saved("Passive", "ArmorSetIndex"));
@@ -183,7 +179,6 @@ namespace Allfather.Tests
             finally
             {
                 Shut();
-                foreach (var c in chests) { ObjectDB.instance.m_items.Remove(c); Object.Destroy(c); }
                 Plugin.ArmorSetsOff.Value = "";
                 Plugin.ArmorSetIndex.Value = index;
             }

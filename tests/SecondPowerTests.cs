@@ -438,7 +438,7 @@ namespace Allfather.Tests
                 Mantled(Power.Challenge);
                 Tap();
                 Assert.Contains("You challenge the Allfather...", LastMessages());
-                Seconds(4f);
+                Seconds(6f);                                         // Odin rises, speaks, strikes
                 Assert.False(Plugin.Mantle);
                 Press(KeyCode.F9);
                 Assert.False(Plugin.Mantle);
