@@ -3,10 +3,10 @@
 // passes through it, the simplest real behaviour.
 // A small loop of its own runs in the engine's frame: PlayerController reads ZInput into
 // Player.SetControls (moving, jumping, dodging, attacking) and the mouse look, Character.FixedUpdate
-// moves or flies the character, Player.Update starts the guardian power (F) and uses the nearest
-// Interactable in front (E), BaseAI runs UpdateAI (a wild MonsterAI targets the local player it
-// senses), CharacterAnimEvent and GameCamera call their per-frame updates. The host sets
-// Player.m_localPlayer and fills ObjectDB's lists.
+// moves or flies the character (a hard landing is a fall hit), Player.Update starts the guardian
+// power (F) and uses the nearest Interactable in front (E), BaseAI runs UpdateAI (a wild MonsterAI
+// targets the local player it senses), CharacterAnimEvent and GameCamera call their per-frame
+// updates. The host sets Player.m_localPlayer and fills ObjectDB's lists.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -191,6 +191,21 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         else transform.position += v * dt;
         m_currentVel = m_body != null ? m_body.linearVelocity : v;
         m_lastGroundTouch = IsOnGround() ? 0f : m_lastGroundTouch + dt;
+        UpdateGroundContact();
+    }
+
+    // In the air the highest point is kept; landing more than 4 m below it is a fall, which hurts
+    // more the further it was (a 20 m fall takes 100 health).
+    private void UpdateGroundContact()
+    {
+        float y = transform.position.y;
+        if (!IsOnGround()) { m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, y); return; }
+        float fall = m_maxAirAltitude - y;
+        m_maxAirAltitude = y;
+        if (fall <= 4f) return;
+        var hit = new HitData { m_hitType = HitData.HitType.Fall, m_point = transform.position, m_dir = Vector3.down };
+        hit.m_damage.m_damage = Mathf.Clamp01((fall - 4f) / 16f) * 100f;
+        Damage(hit);
     }
 
     private void UpdateEyeRotation()
@@ -207,8 +222,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_body != null) m_body.linearVelocity = v;
     }
 
-    // On the flat ground at y = 0, or resting on something (no vertical speed).
-    public bool IsOnGround() => transform.position.y <= 0.05f || m_body != null && m_body.linearVelocity.y == 0f;
+    // On the ground (at its height here), or resting on something (no vertical speed).
+    public bool IsOnGround()
+        => transform.position.y <= Physics.GroundHeight(transform.position.x, transform.position.z) + 0.05f
+            || m_body != null && m_body.linearVelocity.y == 0f;
     public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0f;
 }
 
@@ -232,6 +249,9 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_leftItem;
     protected Attack m_currentAttack;
     protected bool m_currentAttackIsSecondary;
+    // The bare hands, what the attack uses while both hands are empty: a blunt blow of skill Unarmed.
+    private readonly ItemDrop.ItemData m_unarmed = new ItemDrop.ItemData
+        { m_shared = { m_skillType = Skills.SkillType.Unarmed, m_damages = { m_blunt = 2f }, m_attack = new Attack() } };
     protected bool m_blocking;
     private int m_attackFrame;
 
@@ -275,11 +295,12 @@ public class Humanoid : Character
         SetupVisEquipment(m_visEquipment, false);
     }
 
-    // An attack with the weapon in hand: the primary or the secondary attack of its shared data.
+    // An attack with the weapon in hand, or with the bare hands: the primary or the secondary attack
+    // of its shared data.
     protected bool StartAttack(Character target, bool secondaryAttack)
     {
-        ItemDrop.ItemData weapon = GetCurrentWeapon();
-        Attack attack = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
+        ItemDrop.ItemData weapon = GetCurrentWeapon() ?? m_unarmed;
+        Attack attack = secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
         if (attack == null) return false;
         m_currentAttack = attack.Clone();
         m_attackFrame = Time.frameCount;
@@ -886,18 +907,19 @@ public class Attack
         OnAttackTrigger();
     }
 
-    // The swing lands at once: every enemy (BaseAI.IsEnemy) within range and in front takes the weapon's damage.
+    // The swing lands at once: what is within range and in front takes the weapon's damage, every
+    // enemy (BaseAI.IsEnemy) and every other thing that takes hits (a tree, a rock, a building).
     public void OnAttackTrigger()
     {
         Transform t = m_character.transform;
-        var hits = new List<Character>();
-        Character.GetCharactersInRange(t.position, m_attackRange, hits);
-        foreach (Character c in hits)
+        foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
         {
-            if (!BaseAI.IsEnemy(m_character, c) || Vector3.Angle(t.forward, c.transform.position - t.position) > m_attackAngle * 0.5f) continue;
-            var hit = new HitData { m_damage = m_weapon.GetDamage(m_weapon.m_quality, 0f), m_skill = m_weapon.m_shared.m_skillType, m_point = c.transform.position, m_dir = t.forward };
+            Vector3 to = b.transform.position - t.position;
+            if (!(b is IDestructible d) || b is Character c && !BaseAI.IsEnemy(m_character, c)
+                || to.magnitude >= m_attackRange || Vector3.Angle(t.forward, to) > m_attackAngle * 0.5f) continue;
+            var hit = new HitData { m_damage = m_weapon.GetDamage(m_weapon.m_quality, 0f), m_skill = m_weapon.m_shared.m_skillType, m_point = b.transform.position, m_dir = t.forward };
             hit.SetAttacker(m_character);
-            c.Damage(hit);
+            d.Damage(hit);
         }
     }
 }

@@ -3,7 +3,8 @@
 // environment (EnvMan), plus its small helpers (Utils, DUtils, StringExtensionMethods). Global
 // namespace. Not the game: a plain stand-in with the members the mod uses and, where a job's
 // result passes through it, the simplest real behaviour. The world is flat: Meadows at height 0
-// within 10000 m of the centre, Ocean beyond; one player owns every object.
+// within 10000 m of the centre, Ocean beyond, as terrain operations leave it; one player owns
+// every object.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -256,8 +257,8 @@ public class ZPackage
 
 /// <summary>
 /// The world's shape: a flat disc of Meadows at height 0 within WorldRadius of the centre, and
-/// Ocean (height -40) beyond. The host sets instance; the physics ground then follows its heights
-/// and carries a Heightmap, as the game's terrain does.
+/// Ocean (height -40) beyond. The host sets instance; the physics ground then follows its heights,
+/// as the terrain operations changed them, and carries a Heightmap, as the game's terrain does.
 /// </summary>
 public class WorldGenerator
 {
@@ -266,7 +267,11 @@ public class WorldGenerator
 
     public static WorldGenerator instance;
 
-    public WorldGenerator() { Physics.GroundHeight = GetHeight; Physics.GroundComponent = typeof(Heightmap); }
+    public WorldGenerator()
+    {
+        Physics.GroundHeight = (x, z) => GetHeight(x, z) + Heightmap.Offset(x, z);
+        Physics.GroundComponent = typeof(Heightmap);
+    }
 
     private readonly Dictionary<Heightmap.Biome, BiomeSector> m_sectors = new Dictionary<Heightmap.Biome, BiomeSector>();
 
@@ -314,14 +319,37 @@ public class BiomeSector
     public string GetName() => m_biome.ToString();
 }
 
-/// <summary>The terrain: its colliders mark the ground.</summary>
+/// <summary>
+/// The terrain: its colliders mark the ground. What terrain operations changed is kept as height
+/// offsets on a 1 m grid, which the ground adds to the world generator's heights.
+/// </summary>
 public class Heightmap : MonoBehaviour
 {
     [Flags]
     public enum Biome { None = 0, Meadows = 1, Ocean = 256 }
+
+    private static readonly Dictionary<(int, int), float> s_offsets = new Dictionary<(int, int), float>();
+
+    internal static float Offset(float x, float z)
+        => s_offsets.GetValueOrDefault((Mathf.RoundToInt(x), Mathf.RoundToInt(z)));
+
+    /// <summary>Moves the ground at each grid point within r of c by by(x, z), all reckoned first.</summary>
+    internal static void Change(Vector3 c, float r, Func<int, int, float> by)
+    {
+        var moves = new List<((int, int) at, float by)>();
+        for (int x = Mathf.CeilToInt(c.x - r); x <= c.x + r; x++)
+            for (int z = Mathf.CeilToInt(c.z - r); z <= c.z + r; z++)
+                if ((x - c.x) * (x - c.x) + (z - c.z) * (z - c.z) <= r * r) moves.Add(((x, z), by(x, z)));
+        foreach (var m in moves) s_offsets[m.at] = s_offsets.GetValueOrDefault(m.at) + m.by;
+    }
 }
 
-/// <summary>A terrain operation: a GameObject that carries its settings where it is placed.</summary>
+/// <summary>
+/// A terrain operation: placed (made active) with its settings, it changes the ground that physics
+/// reads and is removed. It levels the ground to its own height within its level radius, raises it
+/// by its delta within its raise radius, then smooths it within its smooth radius (each point to the
+/// mean of the nine around it). Paint only colours the ground, which nothing here shows.
+/// </summary>
 public class TerrainOp : MonoBehaviour
 {
     public class Settings
@@ -347,6 +375,18 @@ public class TerrainOp : MonoBehaviour
 
     public Settings m_settings = new Settings();
     public EffectList m_onPlacedEffect = new EffectList();
+
+    private void Awake()
+    {
+        Vector3 at = transform.position;
+        Func<float, float, float> ground = Physics.GroundHeight;
+        if (m_settings.m_level) Heightmap.Change(at, m_settings.m_levelRadius, (x, z) => at.y - ground(x, z));
+        if (m_settings.m_raise) Heightmap.Change(at, m_settings.m_raiseRadius, (x, z) => m_settings.m_raiseDelta);
+        if (m_settings.m_smooth)
+            Heightmap.Change(at, m_settings.m_smoothRadius,
+                (x, z) => Enumerable.Range(0, 9).Average(i => ground(x + i % 3 - 1, z + i / 3 - 1)) - ground(x, z));
+        Destroy(gameObject);
+    }
 }
 
 public class TerrainModifier : MonoBehaviour
@@ -357,8 +397,8 @@ public class TerrainModifier : MonoBehaviour
 // ------------------------------------------------------------------ zones
 
 /// <summary>
-/// The zones: ground height (the world generator's), global keys, the world's places and the
-/// vegetation list that zones are planted from.
+/// The zones: ground height (the ground's, as physics has it), global keys, the world's places
+/// and the vegetation list that zones are planted from.
 /// </summary>
 public class ZoneSystem : MonoBehaviour
 {
@@ -414,9 +454,10 @@ public class ZoneSystem : MonoBehaviour
         return found != null;
     }
 
+    /// <summary>The ground's height, as physics has it.</summary>
     public bool GetGroundHeight(Vector3 p, out float height)
     {
-        height = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+        height = Physics.GroundHeight(p.x, p.z);
         return true;
     }
 

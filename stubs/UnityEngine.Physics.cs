@@ -54,6 +54,8 @@ namespace UnityEngine
 
         // The point of the collider's solid nearest to p (p itself when inside), in world space.
         internal virtual Vector3 Closest(Vector3 p) => transform.position;
+        // The outward normal of the face that the point on the collider lies on.
+        internal virtual Vector3 Normal(Vector3 p) => (p - transform.position).normalized;
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
 
         internal static float MaxScale(Transform t)
@@ -68,6 +70,17 @@ namespace UnityEngine
             Vector3 l = t.InverseTransformPoint(p) - center, h = size * 0.5f;
             l = new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z));
             return t.TransformPoint(center + l);
+        }
+
+        // The box's face nearest the point (in world metres): its local axis, turned into the world.
+        internal static Vector3 BoxNormal(Transform t, Vector3 center, Vector3 size, Vector3 p)
+        {
+            Vector3 l = t.InverseTransformPoint(p) - center, s = t.lossyScale, n = Vector3.zero;
+            float x = (size.x * 0.5f - Mathf.Abs(l.x)) * Mathf.Abs(s.x);
+            float y = (size.y * 0.5f - Mathf.Abs(l.y)) * Mathf.Abs(s.y);
+            float z = (size.z * 0.5f - Mathf.Abs(l.z)) * Mathf.Abs(s.z);
+            if (x <= y && x <= z) n.x = Mathf.Sign(l.x); else if (y <= z) n.y = Mathf.Sign(l.y); else n.z = Mathf.Sign(l.z);
+            return t.rotation * n;
         }
 
         internal static Bounds BoxBounds(Transform t, Vector3 center, Vector3 size)
@@ -116,6 +129,11 @@ namespace UnityEngine
             float m = d.magnitude;
             return m <= r ? p : q + d / m * r;
         }
+        internal override Vector3 Normal(Vector3 p)
+        {
+            Segment(out Vector3 a, out Vector3 b, out _);
+            return (p - Physics.OnSegment(a, b, p)).normalized;
+        }
         internal override Bounds WorldBounds()
         {
             Segment(out Vector3 a, out Vector3 b, out float r);
@@ -132,6 +150,7 @@ namespace UnityEngine
         internal Vector3 Size = Vector3.one;
 
         internal override Vector3 Closest(Vector3 p) => BoxClosest(transform, Center, Size, p);
+        internal override Vector3 Normal(Vector3 p) => BoxNormal(transform, Center, Size, p);
         internal override Bounds WorldBounds() => BoxBounds(transform, Center, Size);
     }
 
@@ -146,6 +165,7 @@ namespace UnityEngine
             return m != null ? m.bounds : new Bounds(Vector3.zero, Vector3.one);
         }
         internal override Vector3 Closest(Vector3 p) { Bounds b = Box(); return BoxClosest(transform, b.center, b.size, p); }
+        internal override Vector3 Normal(Vector3 p) { Bounds b = Box(); return BoxNormal(transform, b.center, b.size, p); }
         internal override Bounds WorldBounds() { Bounds b = Box(); return BoxBounds(transform, b.center, b.size); }
     }
 
@@ -156,6 +176,12 @@ namespace UnityEngine
         {
             float h = Physics.GroundHeight(p.x, p.z);
             return p.y <= h ? p : new Vector3(p.x, h, p.z);
+        }
+        // Across the slope of the heights half a metre to either side.
+        internal override Vector3 Normal(Vector3 p)
+        {
+            System.Func<float, float, float> h = Physics.GroundHeight;
+            return new Vector3(h(p.x - 0.5f, p.z) - h(p.x + 0.5f, p.z), 1f, h(p.x, p.z - 0.5f) - h(p.x, p.z + 0.5f)).normalized;
         }
         internal override Bounds WorldBounds() => new Bounds(new Vector3(0f, -50f, 0f), new Vector3(2e7f, 100f, 2e7f));
     }
@@ -229,6 +255,7 @@ namespace UnityEngine
         }
 
         // Every collider the swept sphere touches; with startInside false, those it starts in are left out.
+        // A ray's normal is that of the face hit; a sphere's points from the touch to its centre.
         private static List<RaycastHit> Cast(Vector3 o, float r, Vector3 direction, float max, int layerMask,
             QueryTriggerInteraction q, bool startInside)
         {
@@ -240,7 +267,7 @@ namespace UnityEngine
                 if (t < 0f || t > max || t == 0f && !startInside) continue;
                 Vector3 p = o + dir * t, point = c.Closest(p), n = p - point;
                 float m = n.magnitude;
-                hits.Add(new RaycastHit { point = point, normal = m > 1e-9f ? n / m : -dir, distance = t, collider = c });
+                hits.Add(new RaycastHit { point = point, normal = r == 0f ? c.Normal(point) : m > 1e-9f ? n / m : -dir, distance = t, collider = c });
             }
             return hits;
         }
@@ -292,7 +319,8 @@ namespace UnityEngine
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
 
         // One step of the bodies: each free body moves by its velocity, gaining speed downward
-        // under gravity, and comes to rest on the ground (GroundHeight) when it falls onto it.
+        // under gravity, and comes to rest on the ground (GroundHeight) when it falls onto it or
+        // the ground rises under it.
         internal static void Step(float dt)
         {
             foreach (GameObject g in Engine.Live.ToArray())
@@ -303,9 +331,9 @@ namespace UnityEngine
                     if (b.isKinematic) continue;
                     Vector3 v = b.linearVelocity;
                     if (b.useGravity) v.y += Gravity * dt;
-                    Vector3 from = b.position, to = from + v * dt;
+                    Vector3 to = b.position + v * dt;
                     float ground = GroundHeight(to.x, to.z);
-                    if (from.y >= GroundHeight(from.x, from.z) && to.y < ground) { to.y = ground; v.y = 0f; }
+                    if (to.y < ground) { to.y = ground; v.y = 0f; }
                     b.linearVelocity = v;
                     b.position = to;
                 }

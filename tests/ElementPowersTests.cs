@@ -32,6 +32,9 @@ namespace Allfather.Tests
 
         private static int Count(string name) => Engine.Objects.Count(g => g.activeInHierarchy && g.name.StartsWith(name));
 
+        // The ground's height 9 m ahead, where LookDown aims.
+        private static float Ahead() { ZoneSystem.instance.GetGroundHeight(new Vector3(0f, 0f, 9f), out float h); return h; }
+
         [Fact]
         public void FimbulwinterFreezesTheFoesAroundAndShattersThem()
         {
@@ -148,7 +151,6 @@ namespace Allfather.Tests
             rock.transform.localScale = Vector3.one * 2f;
             rock.AddComponent<SphereCollider>();
             rock.AddComponent<MineRock>();
-            int ops = Count("Allfather_opc_dig_");
             Plugin.BuildingDestruction.Value = false;
             try
             {
@@ -156,7 +158,7 @@ namespace Allfather.Tests
                 Plugin.Current = Power.Dig;
                 Hold(3, KeyCode.Mouse0);
                 Assert.True(rock == null);
-                Assert.True(Count("Allfather_opc_dig_") > ops);
+                Assert.True(Ahead() < 0f);
             }
             finally
             {
@@ -166,22 +168,16 @@ namespace Allfather.Tests
         }
 
         [Fact]
-        public void FlattenLevelsTheAimedGroundToYourFeet()
+        public void RaiseHeapsTheAimedGroundAndFlattenLevelsItToYourFeet()
         {
-            var mound = new GameObject("Mound");
-            mound.transform.position = new Vector3(0f, 0f, 9f);
-            mound.transform.localScale = Vector3.one * 4f;
-            mound.AddComponent<SphereCollider>();
-            try
-            {
-                LookDown();
-                Plugin.Current = Power.Flatten;
-                Hold(3, KeyCode.Mouse0);
-                GameObject op = Engine.Objects.Last(g => g.activeInHierarchy && g.name.StartsWith("Allfather_opc_levelflat_"));
-                Assert.Equal(0f, op.transform.position.y);         // the mound's face was hit above it
-                Assert.True(Vector3.Distance(op.transform.position, mound.transform.position) < 2.5f);
-            }
-            finally { Object.Destroy(mound); }
+            LookDown();
+            Plugin.Current = Power.Raise;
+            Hold(3, KeyCode.Mouse0);
+            Assert.True(Ahead() > 0f);
+            Seconds(0.2f);                                        // the shaping tools' beat
+            Plugin.Current = Power.Flatten;
+            Hold(3, KeyCode.Mouse0);
+            Assert.Equal(0f, Ahead(), 3);
         }
 
         [Fact]

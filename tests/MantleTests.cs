@@ -44,15 +44,6 @@ namespace Allfather.Tests
         private static T Field<T>(object o, string name) => Traverse.Create(o).Field(name).GetValue<T>();
         private static int Chest() => Field<int>(P.GetComponent<VisEquipment>(), "m_chestItem");
 
-        // A bare-handed blow of the player's, as the game's unarmed attack hands it on.
-        private static HitData Punch()
-        {
-            var hit = new HitData { m_skill = Skills.SkillType.Unarmed };
-            hit.m_damage.m_blunt = 2f;
-            hit.SetAttacker(P);
-            return hit;
-        }
-
         private static HitData Blow(float slash, float fire = 0f, HitData.HitType type = HitData.HitType.Undefined)
         {
             var hit = new HitData { m_hitType = type };
@@ -148,17 +139,31 @@ namespace Allfather.Tests
             Assert.Equal(50f, P.GetStamina());
         }
 
+        // Drops the player from so many metres up, to land on the ground.
+        private static void Fall(float height) { P.transform.position = Vector3.up * height; Seconds(2f); }
+
         [Fact]
         public void DamageTakenIsScaledWardedAndFallsDoNoHarm()
         {
             P.Damage(Blow(50f));
             Assert.Equal(50f, P.GetHealth());                  // mortal: the whole blow
+            Fall(8f);
+            Assert.Equal(25f, P.GetHealth(), 0);               // and 8 m of fall: 4 m past the safe 4 m
             TakeUpMantle();
-            float hp = P.GetHealth();
-            P.Damage(Blow(100f, fire: 100f));                  // 100 × 0.3 + 100 × 0.1 × 0.3
-            Assert.Equal(hp - 33f, P.GetHealth(), 3);
-            P.Damage(Blow(500f, type: HitData.HitType.Fall));
-            Assert.Equal(hp - 33f, P.GetHealth(), 3);
+            P.SetHealth(P.GetMaxHealth());
+            float regen = Plugin.GodRegen.Value, hp = P.GetHealth();
+            Plugin.GodRegen.Value = 0f;                        // health stays put while falling
+            try
+            {
+                P.Damage(Blow(100f, fire: 100f));              // 100 × 0.3 + 100 × 0.1 × 0.3
+                Assert.Equal(hp - 33f, P.GetHealth(), 3);
+                Fall(12f);
+                Assert.Equal(hp - 33f, P.GetHealth(), 3);
+                Plugin.NoFallDamage.Value = false;
+                Fall(12f);
+                Assert.Equal(hp - 33f - 15f, P.GetHealth(), 0);   // 50 × 0.3
+            }
+            finally { Plugin.GodRegen.Value = regen; Plugin.NoFallDamage.Value = true; }
         }
 
         [Fact]
@@ -251,28 +256,34 @@ namespace Allfather.Tests
         [Fact]
         public void GodFistsHitHarderAndWithDestructionFellTreesAndBreakRock()
         {
-            var tree = new GameObject("Beech").AddComponent<TreeBase>();
-            var rock = new GameObject("rock_big").AddComponent<MineRock5>();
+            Power was = Plugin.Current;
+            Plugin.Current = Power.Normal;                   // the click swings: bare-handed, a punch
+            TreeBase tree = null;
+            MineRock5 rock = null;
+            void Punch() { Press(KeyCode.Mouse0); Frames(1); }
             try
             {
                 TakeUpMantle();
-                var foe = Dummy(new Vector3(0f, 0f, 2f));
-                foe.Damage(Punch());
-                Assert.Equal(1000f - 150f, foe.GetHealth());     // 2 × 50 blunt, + 50 lightning
+                var foe = Dummy(new Vector3(0f, 0f, 1f));
+                tree = new GameObject("Beech").AddComponent<TreeBase>();
+                rock = new GameObject("rock_big").AddComponent<MineRock5>();
+                tree.transform.position = new Vector3(0.4f, 0f, 1f);
+                rock.transform.position = new Vector3(-0.4f, 0f, 1f);
                 Plugin.BuildingDestruction.Value = false;
-                tree.Damage(Punch());
+                Punch();
+                Assert.Equal(1000f - 150f, foe.GetHealth());     // 2 × 50 blunt, + 50 lightning
                 Assert.Equal(100f, tree.m_health);               // no destruction: no chopping
                 Plugin.BuildingDestruction.Value = true;
-                tree.Damage(Punch());
-                rock.Damage(Punch());
+                Punch();
                 Assert.True(tree == null && rock == null);
 
                 Press(KeyCode.F9);
-                foe.Damage(Punch());
-                Assert.Equal(848f, foe.GetHealth());
+                Punch();
+                Assert.Equal(700f - 2f, foe.GetHealth());
             }
             finally
             {
+                Plugin.Current = was;
                 Plugin.BuildingDestruction.Value = true;
                 if (tree != null) UnityEngine.Object.Destroy(tree.gameObject);
                 if (rock != null) UnityEngine.Object.Destroy(rock.gameObject);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Allfather.Example;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -12,7 +13,8 @@ namespace Allfather.Tests
     /// <summary>
     /// Every test runs on the one world the example loads, started once. Each test begins with a
     /// new local player at the origin (a change of player resets the mod's state, as in the game)
-    /// and a Boar and a Greyling in front of him, and resets any setting it changes.
+    /// on ground that no terrain operation has changed, and a Boar and a Greyling in front of him,
+    /// and resets any setting it changes.
     /// </summary>
     [Collection("mod")]
     public abstract class ModTest
@@ -29,6 +31,7 @@ namespace Allfather.Tests
             foreach (var c in Character.GetAllCharacters()) UnityEngine.Object.Destroy(c.gameObject);
             Player.m_localPlayer = null;
             Frames(1);   // with no player the mod lets go of the last one's state
+            ((System.Collections.IDictionary)AccessTools.Field(typeof(Heightmap), "s_offsets").GetValue(null)).Clear();
             Host.Player = Host.NewPlayer(Vector3.zero);
             Boar = Spawn("Boar", new Vector3(3f, 0f, 8f));
             Greyling = Spawn("Greyling", new Vector3(-4f, 0f, 10f));

@@ -84,13 +84,16 @@ namespace Allfather.Tests
             DoubleTap();
             Seconds(1);
             var boar = Spawn("Boar", new Vector3(3f, 0f, 3f));
-            Hold(30, KeyCode.LeftControl, KeyCode.LeftShift);   // straight down at full speed
+            Plugin.BuildingDestruction.Value = false;           // no ramming: the dive itself lands
+            try { Hold(30, KeyCode.LeftControl, KeyCode.LeftShift); }   // straight down at full speed
+            finally { Plugin.BuildingDestruction.Value = true; }
 
             Assert.False(Plugin.Flying);
-            Assert.Equal(0f, Pos.y, 2);
             Assert.True(boar == null || boar.GetHealth() < 60f);
-            Assert.Contains(Engine.Objects, g => g.activeInHierarchy && g.name.StartsWith("Allfather_opc_bowl")
-                && Vector3.Distance(g.transform.position, Pos) < 3f);
+            Seconds(1.5f);                                      // down into the crater
+            ZoneSystem.instance.GetGroundHeight(Pos, out float ground);
+            Assert.True(ground < -2f);
+            Assert.Equal(ground, Pos.y, 2);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using BepInEx;
+using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -17,9 +18,9 @@ namespace Allfather.Tests
         private static readonly string[] Foods = (string[])AccessTools.Field(typeof(VikingTalk), "Foods").GetValue(null);
 
         // What the game has that the hall, the feast and the realm need: the hall's building pieces
-        // (the throne and benches with their seats), the body people are made from, the foods the
-        // vikings share, rest, a cheerful tune, one of the world's places and the sea's tile over the
-        // realm. Set up once, as the host does.
+        // (the throne and benches with their seats, the table's top), the body people are made from,
+        // the foods the vikings share (and the feast lays out), rest, a cheerful tune, one of the
+        // world's places and the sea's tile over the realm. Set up once, as the host does.
         public ValhallaTests()
         {
             if (_world) return;
@@ -30,6 +31,9 @@ namespace Allfather.Tests
                 Piece(root, name, 0);
             Piece(root, "piece_throne01", 1);
             Piece(root, "piece_bench01", 2);
+            var table = root.Find("piece_table");
+            table.gameObject.AddComponent<BoxCollider>();                          // a 1.6 × 1 m top: two dishes
+            table.localScale = new Vector3(1.6f, 1f, 1f);
 
             var body = new GameObject("Player");
             body.transform.SetParent(root, false);
@@ -42,6 +46,7 @@ namespace Allfather.Tests
                 var food = new GameObject(name);
                 food.transform.SetParent(root, false);
                 food.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
+                food.AddComponent<MeshRenderer>();
                 ObjectDB.instance.m_items.Add(food);
             }
 
@@ -252,9 +257,16 @@ namespace Allfather.Tests
         [Fact]
         public void TheHallIsRaisedOnceFromItsPlanAndItsGroundPaved()
         {
-            ToValhalla();
-            ToValhalla();
-            ToValhalla();                                                          // a second visit raises nothing more
+            var log = new System.Collections.Generic.List<string>();
+            ZoneSystem.instance.m_globalKeys.Remove("allfather_valhalla_hall_paved_1");   // paved on this visit
+            ManualLogSource.Logged += log.Add;
+            try
+            {
+                ToValhalla();
+                ToValhalla();
+                ToValhalla();                                                      // a second visit raises nothing more
+            }
+            finally { ManualLogSource.Logged -= log.Add; }
             Assert.Equal(8, Named("Piece_grausten_floor_4x4").Length);
             Assert.Equal(15, Named(Wall).Length);
             foreach (string one in new[] { "piece_throne01", "hearth", "piece_maypole", "sign" }) Assert.Single(Named(one));
@@ -263,10 +275,9 @@ namespace Allfather.Tests
             Assert.Equal("Valhalla", Named("sign")[0].GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_text));
             Assert.Contains(Named(Wall), w => (w.transform.position - new Vector3(-10864f, 38.5f, 2f)).magnitude < 0.01f);
 
-            var paving = Named("Allfather_opc_valhalla_hall_floor");
-            Assert.Equal(20, paving.Length);
-            Assert.All(paving, g => Assert.Equal(36.5f, g.transform.position.y, 2));
-            Assert.Equal(TerrainModifier.PaintType.Paved, paving[0].GetComponent<TerrainOp>().m_settings.m_paintType);
+            Assert.Contains(log, l => l.EndsWith("Valhalla: paved the ground under the hall (20 patches)"));
+            ZoneSystem.instance.GetGroundHeight(new Vector3(-10864f, 0f, 2f), out float ground);
+            Assert.Equal(36.5f, ground, 2);                                        // painted, not moved
         }
 
         [Fact]
@@ -307,7 +318,8 @@ namespace Allfather.Tests
             Assert.True((odin.transform.position - Named("piece_throne01")[0].transform.position).magnitude < 2f);
             Assert.Equal(4, Folk(Reveler.Mode.Seated).Length);                     // every seat of both benches
             Assert.Equal(8, Folk(Reveler.Mode.Dancer).Length);                     // round the maypole
-            Assert.Equal(3, Folk(Reveler.Mode.Standing).Length);                   // at the hearth
+            Assert.InRange(Folk(Reveler.Mode.Standing).Length, 1, 3);              // at the hearth, but not in a table
+            Assert.Equal(4, Engine.Objects.Count(g => g.name.EndsWith("_look") && Foods.Contains(g.name[..^5])));  // two on each table
             Assert.Equal("haldor", MusicMan.instance.m_locationMusic);
         }
 
