@@ -95,7 +95,7 @@ namespace Allfather.Example
             // Valhalla: the hall plan's building pieces (the throne and benches with their seats), Odin's figure and rest.
             foreach (string name in new[] { "Piece_grausten_floor_4x4", "Piece_grausten_wall_4x2", "hearth", "piece_maypole", "sign" })
                 Piece(name);
-            Piece("piece_table", solid: true);
+            Piece("piece_table", solid: true).transform.localScale = new Vector3(1.6f, 1f, 1f);   // a 1.6 × 1 m top
             Piece("piece_throne01", seats: 1);
             Piece("piece_bench01", seats: 2);
             Prefab("odin");
@@ -208,7 +208,7 @@ namespace Allfather.Example
         }
 
         // A building piece, solid or not, with seats where people sit.
-        private static void Piece(string name, int seats = 0, bool solid = false)
+        private static GameObject Piece(string name, int seats = 0, bool solid = false)
         {
             var go = Prefab(name, solid ? "piece" : null);
             go.AddComponent<Piece>();
@@ -220,6 +220,7 @@ namespace Allfather.Example
                 seat.transform.localPosition = new Vector3(i * 1.2f - 0.6f * (seats - 1), 0.5f, 0f);
                 seat.AddComponent<Chair>().m_attachPoint = seat.transform;
             }
+            return go;
         }
     }
 }

@@ -34,25 +34,6 @@ namespace Allfather.Tests
         private static Character Target(Character c)
             => AccessTools.Field(typeof(MonsterAI), "m_targetCreature").GetValue(c.GetComponent<MonsterAI>()) as Character;
 
-        // An item registered by name, as the game's ObjectDB holds it (kept out of the scene).
-        private static GameObject Item(string name)
-        {
-            var shelf = new GameObject("Shelf");
-            shelf.SetActive(false);
-            var go = new GameObject(name);
-            go.transform.SetParent(shelf.transform, false);
-            var shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
-            shared.m_name = name;
-            shared.m_maxStackSize = 999;
-            ObjectDB.instance.m_items.Add(go);
-            return go;
-        }
-
-        private static void Unregister(params GameObject[] items)
-        {
-            foreach (var go in items) { ObjectDB.instance.m_items.Remove(go); Object.Destroy(go.transform.parent.gameObject); }
-        }
-
         private static int Count(string item)
             => P.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == item).Sum(i => i.m_stack);
 
@@ -330,16 +311,11 @@ namespace Allfather.Tests
         [Fact]
         public void DraupnirDripsTreasure()
         {
-            var items = new[] { Item("Ruby"), Item("AmberPearl"), Item("Amber"), Item("SilverNecklace") };
-            try
-            {
-                Mantled(Power.Draupnir);
-                Tap();
-                int worth = Count("Ruby") * 20 + Count("AmberPearl") * 10 + Count("Amber") * 5 + Count("SilverNecklace") * 30;
-                Assert.True(Count("Ruby") >= 20 && Count("SilverNecklace") >= 10);
-                Assert.Contains("Draupnir drips gold: treasure worth about " + worth + " coins", LastMessages());
-            }
-            finally { Unregister(items); }
+            Mantled(Power.Draupnir);
+            Tap();
+            int worth = Count("Ruby") * 20 + Count("AmberPearl") * 10 + Count("Amber") * 5 + Count("SilverNecklace") * 30;
+            Assert.True(Count("Ruby") >= 20 && Count("SilverNecklace") >= 10);
+            Assert.Contains("Draupnir drips gold: treasure worth about " + worth + " coins", LastMessages());
         }
 
         [Fact]
@@ -367,7 +343,6 @@ namespace Allfather.Tests
         [Fact]
         public void TheTrialsWavesEndInTheChampionAndOdinsReward()
         {
-            var coins = Item("Coins");
             try
             {
                 Plugin.TrialWaves.Value = 2;
@@ -402,8 +377,7 @@ namespace Allfather.Tests
                 Plugin.TrialWaves.Value = 5;
                 Plugin.TrialSpirits.Value = 3;
                 OdinCall.BlessedUntil = 0f;
-                foreach (var g in Engine.Objects.Where(g => g != null && g.name.StartsWith("Coins")).ToList()) Object.Destroy(g);
-                Unregister(coins);
+                foreach (var g in Engine.Objects.Where(g => g != null && g.name.StartsWith("Coins") && g.activeInHierarchy).ToList()) Object.Destroy(g);
             }
         }
 

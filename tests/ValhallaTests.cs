@@ -17,50 +17,11 @@ namespace Allfather.Tests
         private static WaterVolume _sea;
         private static readonly string[] Foods = (string[])AccessTools.Field(typeof(VikingTalk), "Foods").GetValue(null);
 
-        // What the game has that the hall, the feast and the realm need: the hall's building pieces
-        // (the throne and benches with their seats, the table's top), the body people are made from,
-        // the foods the vikings share (and the feast lays out), rest, a cheerful tune, one of the
-        // world's places and the sea's tile over the realm. Set up once, as the host does.
+        // The sea's tile over the realm, which the realm's look hides. Set up once.
         public ValhallaTests()
         {
             if (_world) return;
             _world = true;
-            var root = new GameObject("ValhallaPrefabs").transform;
-            root.gameObject.SetActive(false);
-            foreach (string name in new[] { "Piece_grausten_floor_4x4", "Piece_grausten_wall_4x2", "piece_table", "hearth", "piece_maypole", "sign" })
-                Piece(root, name, 0);
-            Piece(root, "piece_throne01", 1);
-            Piece(root, "piece_bench01", 2);
-            var table = root.Find("piece_table");
-            table.gameObject.AddComponent<BoxCollider>();                          // a 1.6 × 1 m top: two dishes
-            table.localScale = new Vector3(1.6f, 1f, 1f);
-
-            var body = new GameObject("Player");
-            body.transform.SetParent(root, false);
-            body.AddComponent<ZNetView>();
-            body.AddComponent<VisEquipment>();
-            ZNetScene.instance.m_prefabs.Add(body);
-
-            foreach (string name in Foods)
-            {
-                var food = new GameObject(name);
-                food.transform.SetParent(root, false);
-                food.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
-                food.AddComponent<MeshRenderer>();
-                ObjectDB.instance.m_items.Add(food);
-            }
-
-            var rested = ScriptableObject.CreateInstance<StatusEffect>();
-            rested.name = "Rested";
-            ObjectDB.instance.m_StatusEffects.Add(rested);
-
-            MusicMan.instance.m_music.Add(new MusicMan.Track { m_name = "haldor", m_clips = new AudioClip[1] });
-
-            var dolmen = new GameObject("Dolmen01");
-            dolmen.transform.SetParent(root, false);
-            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation
-                { m_prefabName = "Dolmen01", m_prefab = new AssetRef<GameObject>(dolmen), m_exteriorRadius = 12f });
-
             var sea = new GameObject("WaterVolume");
             sea.SetActive(false);
             sea.transform.position = new Vector3(-11500f, Island.PR, 0f);
@@ -68,23 +29,6 @@ namespace Allfather.Tests
             _sea.m_waterSurface = sea.AddComponent<MeshRenderer>();
             _sea.m_waterSurface.sharedMaterial = new Material((Shader)null);
             sea.SetActive(true);
-        }
-
-        private static void Piece(Transform root, string name, int seats)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(root, false);
-            go.AddComponent<ZNetView>();
-            go.AddComponent<Piece>();
-            go.AddComponent<WearNTear>();
-            for (int i = 0; i < seats; i++)
-            {
-                var seat = new GameObject("seat");
-                seat.transform.SetParent(go.transform, false);
-                seat.transform.localPosition = new Vector3(i * 1.2f - 0.6f * (seats - 1), 0.5f, 0f);
-                seat.AddComponent<Chair>().m_attachPoint = seat.transform;
-            }
-            ZNetScene.instance.m_prefabs.Add(go);
         }
 
         private static int Objects(string name) => Engine.Objects.Count(g => g != null && g.name == name);
@@ -319,7 +263,7 @@ namespace Allfather.Tests
             Assert.Equal(4, Folk(Reveler.Mode.Seated).Length);                     // every seat of both benches
             Assert.Equal(8, Folk(Reveler.Mode.Dancer).Length);                     // round the maypole
             Assert.InRange(Folk(Reveler.Mode.Standing).Length, 1, 3);              // at the hearth, but not in a table
-            Assert.Equal(4, Engine.Objects.Count(g => g.name.EndsWith("_look") && Foods.Contains(g.name[..^5])));  // two on each table
+            Assert.Equal(4, Engine.Objects.Count(g => g.name.EndsWith("_look") && Island.InRealm(g.transform.position) && ObjectDB.instance.GetItemPrefab(g.name[..^5]) != null));  // two on each table
             Assert.Equal("haldor", MusicMan.instance.m_locationMusic);
         }
 
