@@ -11,7 +11,8 @@ namespace Allfather.Example
     /// and names what the player holds in it: KeyCode names (F9, G, Mouse0, Space, ...), "mouse dx dy",
     /// "scroll s", "slide n value" (the frame's n-th slider), or a number of idle frames; or it is
     /// "click LABEL", which presses the control with that text. Prints the log, the game's messages
-    /// and the health of the characters when it changes, and after each line what else changed.
+    /// and the health of the characters when it changes, and after each line what else changed and
+    /// which of the world's objects were destroyed.
     /// </summary>
     public static class Program
     {
@@ -20,6 +21,7 @@ namespace Allfather.Example
             Host.Load(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "allfather-example", "config"));
             var health = new Dictionary<Character, float>();
             var seen = new Dictionary<string, string>();
+            var things = new HashSet<MonoBehaviour>();   // the world's objects that take hits
             string line;
             while ((line = System.Console.ReadLine()) != null)
             {
@@ -55,6 +57,12 @@ namespace Allfather.Example
                     }
                 }
                 Changes(seen);
+                foreach (var thing in things.Where(t => t == null).ToList())
+                {
+                    System.Console.WriteLine($"  {thing.name}: destroyed");
+                    things.Remove(thing);
+                }
+                things.UnionWith(UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(b => b is IDestructible && !(b is Character)));
             }
         }
 
