@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using BepInEx;
 using UnityEngine;
 
@@ -159,7 +158,7 @@ namespace Allfather.Example
             return p;
         }
 
-        // A creature as the game keeps it: a body that falls, an animator with its attack, and the attack it carries.
+        // A creature as the game keeps it: a body that falls, an animator that swings, and the attack it carries.
         private static Character Creature(string name)
         {
             var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
@@ -170,7 +169,7 @@ namespace Allfather.Example
             capsule.center = new Vector3(0f, 0.6f, 0f); capsule.height = 1.2f; capsule.radius = 0.5f;
             var visual = new GameObject("Visual");
             visual.transform.SetParent(go.transform, false);
-            visual.AddComponent<Animator>().parameters = new[] { new AnimatorControllerParameter { name = "attack", type = AnimatorControllerParameterType.Trigger } };
+            visual.AddComponent<Animator>().parameters = new[] { new AnimatorControllerParameter { name = "swing", type = AnimatorControllerParameterType.Trigger } };
             var c = go.AddComponent<Humanoid>();
             c.m_name = name; c.m_health = 60f; c.m_faction = Character.Faction.AnimalsVeg;
             c.m_defaultItems = new[] { _attack ??= Item("attack", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1) };
@@ -191,7 +190,7 @@ namespace Allfather.Example
             s.m_maxStackSize = stack;
             if (type == ItemDrop.ItemData.ItemType.None) return go;
             s.m_damages.m_slash = 40f;
-            s.m_attack = new Attack { m_attackAnimation = name == "attack" ? "attack" : "swing", m_attackRange = 3f };
+            s.m_attack = new Attack { m_attackAnimation = "swing", m_attackRange = 3f };
             s.m_secondaryAttack = new Attack { m_attackAnimation = "swing_secondary", m_attackRange = 3f };
             return go;
         }
