@@ -249,6 +249,8 @@ public class Meteor : MonoBehaviour
     {
         // Zero or negative sizes mean no crater.
         if (radius <= 0f || depth <= 0f) return;
+        // With destruction off, the ground is left as it is.
+        if (!Plugin.Destruction) return;
         // leave bases alone unless the player has opted in
         if (!Plugin.BuildingDestruction.Value)
         {

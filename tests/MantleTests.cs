@@ -327,6 +327,26 @@ namespace Allfather.Tests
         }
 
         [Fact]
+        public void WithDestructionOffThePowersLeaveTheGround()
+        {
+            float Ground() { ZoneSystem.instance.GetGroundHeight(P.transform.position, out float h); return h; }
+            try
+            {
+                TakeUpMantle();
+                Wield("SledgeIron");
+                P.transform.position = new Vector3(0f, 0f, -40f);    // away from the wall, which would hold any crater back
+                Plugin.BuildingDestruction.Value = false;
+                Press(KeyCode.Mouse2);                           // the Cataclysm
+                Assert.Equal(0f, Ground());
+                Seconds(0.5f);                                   // the blast's own rest
+                Plugin.BuildingDestruction.Value = true;
+                Press(KeyCode.Mouse2);
+                Assert.True(Ground() < -1f);
+            }
+            finally { Plugin.BuildingDestruction.Value = true; }
+        }
+
+        [Fact]
         public void TheMantleKnowsEveryPieceAndRecipeBuildsFreeAndNeedsNoStation()
         {
             var pieceGo = new GameObject("forge");

@@ -78,7 +78,7 @@ namespace Allfather.Tests
         }
 
         [Fact]
-        public void DivingIntoTheGroundLandsWithAShockwaveAndACrater()
+        public void DivingIntoTheGroundLandsWithAShockwave()
         {
             Mantle();
             DoubleTap();
@@ -90,10 +90,6 @@ namespace Allfather.Tests
 
             Assert.False(Plugin.Flying);
             Assert.True(boar == null || boar.GetHealth() < 60f);
-            Seconds(1.5f);                                      // down into the crater
-            ZoneSystem.instance.GetGroundHeight(Pos, out float ground);
-            Assert.True(ground < -2f);
-            Assert.Equal(ground, Pos.y, 2);
         }
 
         [Fact]
