@@ -23,6 +23,7 @@ namespace Allfather.Example
             Paths.ConfigPath = configPath;
             var game = new GameObject("Game");
             game.AddComponent<ZNet>();
+            game.AddComponent<Game>();
             game.AddComponent<ZNetScene>();
             game.AddComponent<ObjectDB>();
             game.AddComponent<ZoneSystem>();
@@ -89,7 +90,7 @@ namespace Allfather.Example
                 foreach (string name in names)
                     ObjectDB.instance.m_items.Add(Item(name, type, stack));
             // The staffs' projectiles, which the fire and ice powers launch.
-            foreach (string name in new[] { "staff_fireball_projectile", "staff_iceshard_projectile" })
+            foreach (string name in new[] { "staff_fireball_projectile", "staff_iceshard_projectile", "staff_thunderblood_projectile" })
                 Prefab(name).AddComponent<Projectile>();
             // Valhalla: the hall plan's building pieces (the throne and benches with their seats), Odin's figure and rest.
             foreach (string name in new[] { "Piece_grausten_floor_4x4", "Piece_grausten_wall_4x2", "hearth", "piece_maypole", "sign" })
@@ -98,11 +99,16 @@ namespace Allfather.Example
             Piece("piece_throne01", seats: 1);
             Piece("piece_bench01", seats: 2);
             Prefab("odin");
+            // Valhalla's ring of stones, and the bushes and mushrooms planted on the island.
+            foreach (string name in new[] { "highstone", "highstone_2", "RaspberryBush", "BlueberryBush", "CloudberryBush",
+                "LingonberryBush", "Pickable_Mushroom", "Pickable_Mushroom_yellow", "Pickable_Mushroom_blue", "Pickable_Thistle",
+                "Pickable_Dandelion" })
+                Prefab(name);
             var rested = ScriptableObject.CreateInstance<StatusEffect>();
             rested.name = "Rested";
             ObjectDB.instance.m_StatusEffects.Add(rested);
-            // The skies the weather wheel names, and the tunes of the storm, the feast and the Trial.
-            foreach (string sky in new[] { "Clear", "ThunderStorm", "Rain", "SnowStorm", "Misty", "Ashrain", "Eikthyr", "Bonemass", "Moder",
+            // The skies the weather wheel names (Midgard's own is the first), and the tunes of the storm, the feast and the Trial.
+            foreach (string sky in new[] { "Misty", "Clear", "ThunderStorm", "Rain", "SnowStorm", "Ashrain", "Eikthyr", "Bonemass", "Moder",
                 "GoblinKing", "Queen", "Fader" })
                 EnvMan.instance.m_environments.Add(new EnvSetup { m_name = sky });
             foreach (string track in new[] { "boss_eikthyr", "haldor", "CombatEventL4" })
@@ -124,7 +130,7 @@ namespace Allfather.Example
             ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation
                 { m_prefabName = "Dolmen01", m_prefab = new AssetRef<GameObject>(Prefab("Dolmen01")), m_exteriorRadius = 12f });
 
-            Player = NewPlayer(new Vector3(0f, 0f, 0f));
+            Player = Game.instance.SpawnPlayer(new Vector3(0f, 0f, 0f));
             Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(3f, 0f, 22f), Quaternion.identity);
             Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), new Vector3(-4f, 0f, 25f), Quaternion.identity);
 
@@ -145,17 +151,29 @@ namespace Allfather.Example
             visual.transform.SetParent(go.transform, false);
             visual.AddComponent<Animator>();
             visual.AddComponent<CharacterAnimEvent>();
+            // The bones the flight pose finds by name: each limb a chain, each bone 0.3 m on from the one before.
+            foreach (var (at, step, bones) in new[]
+            {
+                (new Vector3(-0.2f, 1.5f, 0f), Vector3.down, new[] { "LeftArm", "LeftForeArm", "LeftHand" }),
+                (new Vector3(0.2f, 1.5f, 0f), Vector3.down, new[] { "RightArm", "RightForeArm", "RightHand" }),
+                (new Vector3(-0.1f, 0.9f, 0f), Vector3.down, new[] { "LeftUpLeg", "LeftLeg", "LeftFoot" }),
+                (new Vector3(0.1f, 0.9f, 0f), Vector3.down, new[] { "RightUpLeg", "RightLeg", "RightFoot" }),
+                (new Vector3(0f, 1.6f, 0f), Vector3.up, new[] { "Neck", "Head" }),
+            })
+            {
+                Transform bone = visual.transform;
+                for (int i = 0; i < bones.Length; i++)
+                {
+                    var next = new GameObject(bones[i]).transform;
+                    next.SetParent(bone, false);
+                    next.localPosition = i == 0 ? at : step * 0.3f;
+                    bone = next;
+                }
+            }
             go.AddComponent<VisEquipment>();
             go.AddComponent<PlayerController>();
             go.AddComponent<Player>().m_name = "Viking";
             return go;
-        }
-
-        public static Player NewPlayer(Vector3 at)
-        {
-            var p = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity).GetComponent<Player>();
-            Player.m_localPlayer = p;
-            return p;
         }
 
         // A creature as the game keeps it: a body that falls, an animator that swings, and the attack it carries.

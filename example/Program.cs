@@ -10,7 +10,7 @@ namespace Allfather.Example
     /// The start: does the loader's and the engine's part. Each line of standard input is one frame
     /// and names what the player holds in it: KeyCode names (F9, G, Mouse0, Space, ...), "mouse dx dy",
     /// "scroll s", "slide n value" (the frame's n-th slider), or a number of idle frames; or it is
-    /// "click LABEL", which presses the control with that text. Prints the log, the game's messages
+    /// "click LABEL [N]", which presses the control with that text (the N-th, counting from 0). Prints the log, the game's messages
     /// and the health of the characters when it changes, and after each line what else changed and
     /// which of the world's objects were destroyed.
     /// </summary>
@@ -28,7 +28,15 @@ namespace Allfather.Example
                 string[] words = line.Split(new[] { ' ', '\t', ',' }, StringSplitOptions.RemoveEmptyEntries);
                 int frames = 1;
                 var held = new List<KeyCode>();
-                if (words.Length > 1 && words[0] == "click") { GUI.Press(line.Trim().Substring(6).Trim()); words = new string[0]; }
+                if (words.Length > 1 && words[0] == "click")
+                {
+                    // A last word that is a number N presses the N-th control with that text, counting from 0.
+                    string label = line.Trim().Substring(6).Trim();
+                    if (words.Length > 2 && int.TryParse(words[^1], out int nth)) label = label.Substring(0, label.LastIndexOf(words[^1])).Trim();
+                    else nth = 0;
+                    GUI.Press(label, nth);
+                    words = new string[0];
+                }
                 for (int i = 0; i < words.Length; i++)
                 {
                     if (words[i] == "mouse" && i + 2 < words.Length) { Input.MoveMouse(float.Parse(words[i + 1]), float.Parse(words[i + 2])); i += 2; }

@@ -4,7 +4,7 @@
 // A small loop of its own runs in the engine's frame: PlayerController reads ZInput into
 // Player.SetControls (moving, jumping, dodging, attacking) and the mouse look, Character.FixedUpdate
 // moves or flies the character (a hard landing is a fall hit), Player.Update starts the guardian
-// power (F) and uses the nearest Interactable in front (E), BaseAI runs UpdateAI (a wild MonsterAI
+// power (F), uses the nearest Interactable in front (E) and picks up items within 2 m, BaseAI runs UpdateAI (a wild MonsterAI
 // targets the local player it senses), CharacterAnimEvent and GameCamera call their per-frame
 // updates. The host sets Player.m_localPlayer and fills ObjectDB's lists.
 using System;
@@ -357,6 +357,21 @@ public class Player : Humanoid
         if (ZInput.GetButtonDown("GP")) StartGuardianPower();
         if (ZInput.GetButtonDown("Use")) Interact(FindHoverObject(), false, false);
         if (m_moveDir.sqrMagnitude > 0f) StopEmote();
+        AutoPickup();
+    }
+
+    // What lies on the ground within 2 m goes into the inventory, and the dropped copy is removed.
+    private void AutoPickup()
+    {
+        foreach (ItemDrop drop in FindObjectsOfType<ItemDrop>())
+            if (Vector3.Distance(drop.transform.position, transform.position) < 2f && m_inventory.AddItem(drop.m_itemData)) Destroy(drop.gameObject);
+    }
+
+    // The game brings the local player back, as a new one at the start.
+    protected override void OnDeath()
+    {
+        base.OnDeath();
+        if (this == m_localPlayer && Game.instance != null) Game.instance.RequestRespawn(5f);
     }
 
     protected override void FixedUpdate()
@@ -810,6 +825,13 @@ public class Inventory
         item.m_quality = quality;
         m_inventory.Add(item);
         return item;
+    }
+
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        if (m_inventory.Count >= m_width * m_height) return false;
+        m_inventory.Add(item);
+        return true;
     }
 
     public bool AddItem(GameObject prefab, int amount)

@@ -1,6 +1,6 @@
 // Stands in for the game: its network objects (ZNet, ZNetScene, ZNetView, ZDO, ZDOMan),
 // world generation (WorldGenerator, BiomeSector, Heightmap), zones, terrain operations and
-// environment (EnvMan), plus its small helpers (Utils, DUtils, StringExtensionMethods). Global
+// environment (EnvMan), the play session that spawns the player (Game), plus its small helpers (Utils, DUtils, StringExtensionMethods). Global
 // namespace. Not the game: a plain stand-in with the members the mod uses and, where a job's
 // result passes through it, the simplest real behaviour. The world is flat: Meadows at height 0
 // within 10000 m of the centre, Ocean beyond, as terrain operations leave it; one player owns
@@ -28,6 +28,36 @@ public class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) { m_netTime = time; }
+}
+
+/// <summary>
+/// The game's play session: makes the local player from the registered "Player" prefab at the
+/// start point, and makes a new one there a few seconds after the local player dies.
+/// </summary>
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+
+    private Vector3 m_spawnPoint;
+    private float m_respawnAt = -1f;
+
+    private void Awake() { instance = this; }
+
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        m_spawnPoint = spawnPoint;
+        m_respawnAt = -1f;
+        Player p = Instantiate(ZNetScene.instance.GetPrefab("Player"), spawnPoint, Quaternion.identity).GetComponent<Player>();
+        Player.m_localPlayer = p;
+        return p;
+    }
+
+    public void RequestRespawn(float delay) { m_respawnAt = Time.time + delay; }
+
+    private void Update()
+    {
+        if (m_respawnAt >= 0f && Time.time >= m_respawnAt) SpawnPlayer(m_spawnPoint);
+    }
 }
 
 /// <summary>A saved world: its name and seed.</summary>

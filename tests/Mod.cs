@@ -32,7 +32,7 @@ namespace Allfather.Tests
             Player.m_localPlayer = null;
             Frames(1);   // with no player the mod lets go of the last one's state
             ((System.Collections.IDictionary)AccessTools.Field(typeof(Heightmap), "s_offsets").GetValue(null)).Clear();
-            Host.Player = Host.NewPlayer(Vector3.zero);
+            Host.Player = Game.instance.SpawnPlayer(Vector3.zero);
             Boar = Spawn("Boar", new Vector3(3f, 0f, 8f));
             Greyling = Spawn("Greyling", new Vector3(-4f, 0f, 10f));
             Frames(1);

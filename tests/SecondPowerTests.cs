@@ -369,8 +369,8 @@ namespace Allfather.Tests
                 Assert.False(Trial.Active);
                 Assert.Contains("You are worthy.\nOdin is pleased and blesses you.", LastMessages());
                 Assert.True(OdinCall.Blessed);
-                var reward = Engine.Objects.Single(g => g != null && g.name.StartsWith("Coins") && g.activeInHierarchy);
-                Assert.Equal(300, reward.GetComponent<ItemDrop>().m_itemData.m_stack);
+                Hold(30, KeyCode.W);                                        // a step forward picks the reward up
+                Assert.Contains(P.GetInventory().GetAllItems(), i => i.m_shared.m_name == "Coins" && i.m_stack == 300);
             }
             finally
             {

@@ -90,7 +90,7 @@ namespace Allfather.Tests
         {
             Press(KeyCode.F9);
             Flight.Start(P);
-            Host.Player = Host.NewPlayer(Vector3.zero);              // another character takes over
+            Host.Player = Game.instance.SpawnPlayer(Vector3.zero);              // another character takes over
             Frames(1);
             Assert.False(Plugin.Mantle);
             Assert.False(Plugin.Flying);
@@ -100,7 +100,7 @@ namespace Allfather.Tests
             Object.Destroy(P.gameObject);                             // logging out: the player is gone
             Player.m_localPlayer = null;
             Frames(1);
-            Host.Player = Host.NewPlayer(Vector3.zero);
+            Host.Player = Game.instance.SpawnPlayer(Vector3.zero);
             Frames(1);
             Assert.False(Plugin.Disguised);
             Press(KeyCode.F9);

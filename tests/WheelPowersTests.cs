@@ -154,6 +154,7 @@ namespace Allfather.Tests
             Plugin.Current = Power.Thunderblood;
             LookAt(Boar.GetCenterPoint());
             Press(KeyCode.Mouse0);
+            Seconds(0.5f);                                      // the staff's bolt flies
             Assert.Equal(1000f - 220f * 1.3f, Boar.GetHealth());
             Assert.Equal(60f, Greyling.GetHealth());
         }
