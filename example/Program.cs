@@ -10,9 +10,9 @@ namespace Allfather.Example
     /// The start: does the loader's and the engine's part. Each line of standard input is one frame
     /// and names what the player holds in it: KeyCode names (F9, G, Mouse0, Space, ...), "mouse dx dy",
     /// "scroll s", "slide n value" (the frame's n-th slider), or a number of idle frames; or it is
-    /// "click LABEL [N]", which presses the control with that text (the N-th, counting from 0). Prints the log, the game's messages
-    /// and the health of the characters when it changes, and after each line what else changed and
-    /// which of the world's objects were destroyed.
+    /// "click LABEL [N]", which presses the control with that text (the N-th, counting from 0).
+    /// Prints the log, the game's messages and the health of the characters when it changes, and
+    /// after each line what else changed and which of the world's objects were destroyed.
     /// </summary>
     public static class Program
     {
@@ -32,7 +32,7 @@ namespace Allfather.Example
                 {
                     // A last word that is a number N presses the N-th control with that text, counting from 0.
                     string label = line.Trim().Substring(6).Trim();
-                    if (words.Length > 2 && int.TryParse(words[^1], out int nth)) label = label.Substring(0, label.LastIndexOf(words[^1])).Trim();
+                    if (words.Length > 2 && int.TryParse(words[^1], out int nth)) label = label.Substring(0, label.Length - words[^1].Length).Trim();
                     else nth = 0;
                     GUI.Press(label, nth);
                     words = new string[0];

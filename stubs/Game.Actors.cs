@@ -1,12 +1,12 @@
-// Stands in for the game: its creatures, player, combat, items and input (global namespace).
-// Not the game: a plain stand-in with the members the mod uses and, where a job's result
-// passes through it, the simplest real behaviour.
-// A small loop of its own runs in the engine's frame: PlayerController reads ZInput into
-// Player.SetControls (moving, jumping, dodging, attacking) and the mouse look, Character.FixedUpdate
-// moves or flies the character (a hard landing is a fall hit), Player.Update starts the guardian
-// power (F), uses the nearest Interactable in front (E) and picks up items within 2 m, BaseAI runs UpdateAI (a wild MonsterAI
-// targets the local player it senses), CharacterAnimEvent and GameCamera call their per-frame
-// updates. The host sets Player.m_localPlayer and fills ObjectDB's lists.
+// Stands in for the game: its creatures, player, combat, items and input (global namespace). Not
+// the game: a plain stand-in with the members the mod uses and, where a job's result passes through
+// it, the simplest real behaviour. A small loop of its own runs in the engine's frame:
+// PlayerController reads ZInput into Player.SetControls (moving, jumping, dodging, attacking) and
+// the mouse look, Character.FixedUpdate moves or flies the character (a hard landing is a fall
+// hit), Player.Update starts the guardian power (F), uses the nearest Interactable in front (E) and
+// picks up items within 2 m, BaseAI runs UpdateAI (a wild MonsterAI targets the local player it
+// senses), CharacterAnimEvent and GameCamera call their per-frame updates. The host sets
+// Player.m_localPlayer and fills ObjectDB's lists.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -818,13 +818,12 @@ public class Inventory
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null || m_inventory.Count >= m_width * m_height) return null;
+        if (drop == null) return null;
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = stack;
         item.m_quality = quality;
-        m_inventory.Add(item);
-        return item;
+        return AddItem(item) ? item : null;
     }
 
     public bool AddItem(ItemDrop.ItemData item)

@@ -1,10 +1,10 @@
-// Stands in for the game: its network objects (ZNet, ZNetScene, ZNetView, ZDO, ZDOMan),
-// world generation (WorldGenerator, BiomeSector, Heightmap), zones, terrain operations and
-// environment (EnvMan), the play session that spawns the player (Game), plus its small helpers (Utils, DUtils, StringExtensionMethods). Global
-// namespace. Not the game: a plain stand-in with the members the mod uses and, where a job's
-// result passes through it, the simplest real behaviour. The world is flat: Meadows at height 0
-// within 10000 m of the centre, Ocean beyond, as terrain operations leave it; one player owns
-// every object.
+// Stands in for the game: its network objects (ZNet, ZNetScene, ZNetView, ZDO, ZDOMan), world
+// generation (WorldGenerator, BiomeSector, Heightmap), zones, terrain operations and environment
+// (EnvMan), the play session that spawns the player (Game), plus its small helpers (Utils, DUtils,
+// StringExtensionMethods). Global namespace. Not the game: a plain stand-in with the members the
+// mod uses and, where a job's result passes through it, the simplest real behaviour. The world is
+// flat: Meadows at height 0 within 10000 m of the centre, Ocean beyond, as terrain operations leave
+// it; one player owns every object.
 using System;
 using System.Collections.Generic;
 using System.Linq;
