@@ -170,6 +170,10 @@ namespace Allfather.Example
                     bone = next;
                 }
             }
+            // The body that is drawn.
+            var skin = new GameObject("body");
+            skin.transform.SetParent(visual.transform, false);
+            skin.AddComponent<SkinnedMeshRenderer>();
             go.AddComponent<VisEquipment>();
             go.AddComponent<PlayerController>();
             go.AddComponent<Player>().m_name = "Viking";

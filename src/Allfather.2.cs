@@ -426,7 +426,7 @@ namespace Allfather
                     foreach (Renderer r in vis.GetComponentsInChildren<Renderer>())
                         if (r.enabled) { r.enabled = false; _vis.Add(r); }
             }
-            else if (_vis.Count > 0 && !Ascension.Hidden)
+            else if (_vis.Count > 0 && !Ascension.Hidden && !Invisible)
             {
                 foreach (Renderer r in _vis) if (r != null && !Invisible) r.enabled = true;
                 _vis.Clear();

@@ -150,6 +150,32 @@ namespace Allfather.Tests
         }
 
         [Fact]
+        public void AShapeLeftUnderTheCloakGivesTheBodyBackWhenTheCloakIsLifted()
+        {
+            try
+            {
+                Mantle();
+                var body = P.GetVisual().GetComponentInChildren<SkinnedMeshRenderer>();
+                Choose(KeyCode.K, WheelKind.Shapeshift, "Bear");
+                Frames(2);
+                Assert.False(body.enabled);
+                Plugin.CurrentRight = Power.Invisibility;
+                Press(KeyCode.B); Engine.Frame();
+                Assert.True(Hide.Invisible);
+                Choose(KeyCode.K, WheelKind.Shapeshift, "Odin");
+                Frames(2);
+                Assert.False(body.enabled);
+
+                Seconds(0.5f);
+                Press(KeyCode.B); Engine.Frame();
+                Assert.False(Hide.Invisible);
+                Frames(2);
+                Assert.True(body.enabled);
+            }
+            finally { Hide.Invisible = false; Plugin.CurrentRight = Power.Bifrost; }
+        }
+
+        [Fact]
         public void TheOneAboveAllCastsFromRadianceAndDominion()
         {
             try
