@@ -119,7 +119,9 @@ namespace Allfather
                 src.volume = Mathf.Min(1f, src.volume * vol);
                 src.priority = 16;
             }
-            inst.transform.SetParent(null, true);
+            ZNetView.m_forceDisableInit = true;
+            try { inst.transform.SetParent(null, true); }
+            finally { ZNetView.m_forceDisableInit = false; }
             Object.Destroy(holder);
             // Removed after 8 s whatever the clip length.
             Object.Destroy(inst, 8f);
