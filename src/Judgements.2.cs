@@ -142,7 +142,7 @@ public static class Judgements
         // The strikes start 0.6 s after the blaze.
         yield return new WaitForSeconds(0.6f);
         int n = 0;
-        foreach (Character c in foes.OrderBy(x => Vector3.Distance(x.transform.position, home)))
+        foreach (Character c in foes.Where(x => x != null).OrderBy(x => Vector3.Distance(x.transform.position, home)))
         {
             // Skipped entries do not advance n, so the dozen Valknuts go to the nearest foes still
             // alive.
