@@ -208,7 +208,7 @@ public static class Judgements
         // fell, a few a frame.
         int v = 0;
         // The nearest foes are struck first.
-        foreach (var c in foes.OrderBy(x => Vector3.Distance(x.transform.position, home)))
+        foreach (var c in foes.Where(x => x != null).OrderBy(x => Vector3.Distance(x.transform.position, home)))
         {
             // Skips foes killed or destroyed during the 0.6 s wait. If the player is gone, every
             // remaining entry is skipped.

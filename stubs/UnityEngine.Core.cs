@@ -204,13 +204,19 @@ namespace UnityEngine
         }
     }
 
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
     public class Component : Object
     {
         private GameObject _gameObject;
         internal void Attach(GameObject go) { _gameObject = go; }
 
         public GameObject gameObject => _gameObject;
-        public Transform transform => _gameObject?.transform;
+        // As in the engine, a destroyed component's transform can no longer be read.
+        public Transform transform => Destroyed && !(this is Transform) ? throw new MissingReferenceException(GetType().Name + " has been destroyed") : _gameObject?.transform;
         public override string name { get => _gameObject?.name; set { if (_gameObject != null) _gameObject.name = value; } }
         public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public bool CompareTag(string t) => _gameObject.CompareTag(t);

@@ -87,6 +87,21 @@ namespace Allfather.Tests
         }
 
         [Fact]
+        public void ValknutBlastStillStrikesTheRestWhenAFoeIsGoneBeforeTheStrikes()
+        {
+            try
+            {
+                Plugin.AscensionEffect.Value = false;
+                Mantled(Power.ValknutBlast);
+                Tap();
+                Object.Destroy(Boar.gameObject);
+                Seconds(1f);
+                Assert.True(Greyling == null);
+            }
+            finally { Plugin.AscensionEffect.Value = true; }
+        }
+
+        [Fact]
         public void OdinsDecreeHoldsEveryFoeNearUntilLifted()
         {
             Mantled(Power.Decree);
