@@ -336,8 +336,8 @@ public class Mjolnir : MonoBehaviour
         // The arrival radius grows with the step so a fast hammer cannot skip past its goal
         // between frames; at 1.5 m per frame it counts as reached within 2.25 m.
         bool reached = to.magnitude < Mathf.Max(1.5f, step.magnitude * 1.5f);
-        // Range is measured from the throw point, not the path length, so bouncing does not use it
-        // up.
+        // Range is measured from the throw point or the last bounce, not the path length, so
+        // bouncing does not use it up.
         bool spent = Vector3.Distance(transform.position, _from) > Plugin.MjolnirRange.Value;
         if (reached || spent)
         {
@@ -449,6 +449,7 @@ public class Mjolnir : MonoBehaviour
             if (next != null)
             {
                 _bounces--;
+                _from = here;
                 Fx.Bolt(here, next.GetCenterPoint(), 0.3f, Fx.BoltColor, 0.2f);
                 _target = next;
                 _vel = (next.GetCenterPoint() - here).normalized * Plugin.MjolnirSpeed.Value;

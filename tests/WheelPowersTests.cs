@@ -186,6 +186,23 @@ namespace Allfather.Tests
         }
 
         [Fact]
+        public void MjolnirsRangeCountsFromItsLastBounce()
+        {
+            try
+            {
+                Plugin.MjolnirRange.Value = 12f;
+                var far = Spawn("Boar", new Vector3(-4f, 0f, 20f));     // 10 m on from the Greyling, 20 m from the throw
+                Plugin.Current = Power.Mjolnir;
+                LookAt(Boar.GetCenterPoint());
+                Press(KeyCode.Mouse0);
+                Seconds(2f);
+                Assert.True(Greyling == null);
+                Assert.True(far == null);
+            }
+            finally { Plugin.MjolnirRange.Value = 80f; }
+        }
+
+        [Fact]
         public void MjolnirChargedSlamsTheGroundAround()
         {
             Plugin.Current = Power.Mjolnir;
