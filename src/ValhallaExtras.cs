@@ -13,9 +13,10 @@ public static class ValhallaExtras
     private const string PlacesKey = "allfather_valhalla_places_cr3";
     private const string BerriesKey = "allfather_valhalla_berries_cr";
     /// <summary>
-    /// _found lets Find run only once per session, even when it finds nothing.
+    /// _found lets Find run only once per world, even when it finds nothing.
     /// </summary>
     private static bool _busy, _found, _pinned;
+    private static ZoneSystem _foundFor;
 
     // The places of this world, worst of them left out.
     private static readonly string[] Wanted = new[]
@@ -190,9 +191,11 @@ public static class ValhallaExtras
         {
             return;
         }
-        if (!_found)
+        if (!_found || _foundFor != zs)
         {
             _found = true;
+            _foundFor = zs;
+            _pinned = false;
             Find(zs);
         }
         if (!zs.GetGlobalKey(PlacesKey))
