@@ -622,14 +622,14 @@ namespace Allfather
             return f < 1000f * 1000f || g < 1000f * 1000f;
         }
 
-        static bool _shown;
+        static Minimap _shownOn;
 
         public static void Reveal()
         {
-            if (_shown || Minimap.instance == null) return;
-            // Set before the attempt, so this runs once per session even if the reflection below
-            // fails.
-            _shown = true;
+            if (_shownOn == Minimap.instance || Minimap.instance == null) return;
+            // Set before the attempt, so this runs once per world's map even if the reflection
+            // below fails.
+            _shownOn = Minimap.instance;
             try
             {
                 var explore = AccessTools.Method(typeof(Minimap), "Explore", new[] { typeof(Vector3), typeof(float) });

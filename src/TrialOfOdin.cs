@@ -355,7 +355,7 @@ namespace Allfather
     {
         private const string ReturnKey = "allfather_valhalla_return";
         private static bool _going;
-        private static bool _cleaned;
+        private static ZoneSystem _cleanedIn;
 
         public static bool Active
         {
@@ -468,10 +468,10 @@ namespace Allfather
             try { ValhallaExtras.Tick(p); } catch (System.Exception x) { Plugin.Log.LogWarning("Valhalla extras: " + x.Message); }
             try { OdinVoice.Tick(p); } catch (System.Exception x) { Plugin.Log.LogWarning("Odin's voice: " + x.Message); }
             Vector3 pos = p.transform.position;
-            // Runs at most once, since Reset does not clear _cleaned.
-            if (!_cleaned && Island.Contains(pos) && !p.IsTeleporting())
+            // Runs at most once per world, since Reset does not clear _cleanedIn.
+            if (_cleanedIn != ZoneSystem.instance && Island.Contains(pos) && !p.IsTeleporting())
             {
-                _cleaned = true;
+                _cleanedIn = ZoneSystem.instance;
                 OldSky.Clean();
             }
             if (_going || p.IsTeleporting()) return;
