@@ -99,7 +99,7 @@ namespace Allfather
             // An unknown prefab gives null, and the empty prefab matches "Odin". Both fall through
             // to the return to the own shape. Lookup takes the first match, so each Prefab in
             // Forms must be unique.
-            FormDef F = Forms.FirstOrDefault(delegate(FormDef f) { return f.Prefab == prefab; });
+            FormDef form = Forms.FirstOrDefault(delegate(FormDef f) { return f.Prefab == prefab; });
             Vector3 c = p.GetCenterPoint();
             Fx.Flash(c, Color.white, 8f, 15f, 0.5f);
             Fx.SpawnNamed(Fx.OdinFx, c);
@@ -109,7 +109,7 @@ namespace Allfather
 
             // The guise returns before the disguise is cleared and before any body is built, so
             // Current stays null.
-            if (F != null && F.Prefab == "guise")
+            if (form != null && form.Prefab == "guise")
             {
                 Plugin.SetDisguise(p, true);
                 p.Message(MessageHud.MessageType.Center, "You walk as an ordinary viking");
@@ -119,7 +119,7 @@ namespace Allfather
             // Any choice other than the guise drops the disguise.
             if (Plugin.Disguised) Plugin.SetDisguise(p, false);
 
-            if (F == null || string.IsNullOrEmpty(F.Prefab))
+            if (form == null || string.IsNullOrEmpty(form.Prefab))
             {
                 ArmorSets.Set set = ArmorSets.Advance();
                 Ascension.Refresh(p);
@@ -127,20 +127,20 @@ namespace Allfather
                 p.Message(MessageHud.MessageType.Center, Plugin.RotateArmor.Value ? "You return to the Allfather's shape, clad in " + set.Name : "You return to the Allfather's shape");
                 return;
             }
-            GameObject pf = ZNetScene.instance.GetPrefab(F.Prefab);
+            GameObject pf = ZNetScene.instance.GetPrefab(form.Prefab);
             // End has already run, so a missing prefab leaves the player in the own shape.
-            if (pf == null) { p.Message(MessageHud.MessageType.Center, F.Prefab + " not found"); return; }
+            if (pf == null) { p.Message(MessageHud.MessageType.Center, form.Prefab + " not found"); return; }
 
             _body = Fx.VisualCopy(pf, true);
-            _body.name = "Allfather_form_" + F.Name;
+            _body.name = "Allfather_form_" + form.Name;
             _body.transform.SetParent(p.transform, false);
             _body.transform.localPosition = Vector3.zero;
             _body.transform.localRotation = Quaternion.identity;
-            _body.transform.localScale = Vector3.one * F.Scale;
+            _body.transform.localScale = Vector3.one * form.Scale;
             _body.SetActive(true);
-            if (F.Black) Steed.Blacken(_body);
+            if (form.Black) Steed.Blacken(_body);
             List<GameObject> loadout = Loadout(pf);
-            Arm(pf, _body, loadout, F.Scale);
+            Arm(pf, _body, loadout, form.Scale);
 
             _anim = _body.GetComponentInChildren<Animator>(true);
             // Cleared per form, so Tick sets only parameters the current controller has.
@@ -160,11 +160,11 @@ namespace Allfather
                 }
             }
             Beast.Learn(pf, _anim, _params, triggers, loadout);
-            Camera(pf, F.Scale);
+            Camera(pf, form.Scale);
 
             // Current is set only after the body exists, so Active turns true only for a fully
             // built form.
-            Current = F;
+            Current = form;
 
             // End has just reset these to -1, so this always stores the player's own speeds, and
             // End puts them back from here.
@@ -187,14 +187,14 @@ namespace Allfather
             }
             else
             {
-                p.m_runSpeed = _baseRun * F.Speed;
-                p.m_walkSpeed = _baseWalk * F.Speed;
-                p.m_speed = _baseSpeed * F.Speed;
+                p.m_runSpeed = _baseRun * form.Speed;
+                p.m_walkSpeed = _baseWalk * form.Speed;
+                p.m_speed = _baseSpeed * form.Speed;
             }
             Beast.Roar(p);
             // Flight is started only when not already flying.
-            if (F.Flies && !Plugin.Flying) Flight.Start(p);
-            p.Message(MessageHud.MessageType.Center, "You take the shape of " + F.Name + (F.Flies ? "  (you fly)" : ""));
+            if (form.Flies && !Plugin.Flying) Flight.Start(p);
+            p.Message(MessageHud.MessageType.Center, "You take the shape of " + form.Name + (form.Flies ? "  (you fly)" : ""));
             p.Message(MessageHud.MessageType.TopLeft, "Left click: attack.  Middle mouse: special.");
         }
 
@@ -269,12 +269,12 @@ namespace Allfather
                 // hand world scale of 0.01 give a local scale of 160. Abs and the 0.0001 floor
                 // keep a zero hand scale from dividing by zero.
                 Vector3 desired = att.lossyScale * scale;
-                Vector3 ancestor = hand.lossyScale;
+                Vector3 handScale = hand.lossyScale;
                 copy.transform.localScale = new Vector3(
-                    desired.x / Mathf.Max(0.0001f, Mathf.Abs(ancestor.x)),
-                    desired.y / Mathf.Max(0.0001f, Mathf.Abs(ancestor.y)),
-                    desired.z / Mathf.Max(0.0001f, Mathf.Abs(ancestor.z)));
-                Plugin.Log.LogDebug("Shapeshift: " + it.name + " in " + hand.name + " (hand scale " + ancestor.ToString("0.###") + ", item " + att.lossyScale.ToString("0.###") + ")");
+                    desired.x / Mathf.Max(0.0001f, Mathf.Abs(handScale.x)),
+                    desired.y / Mathf.Max(0.0001f, Mathf.Abs(handScale.y)),
+                    desired.z / Mathf.Max(0.0001f, Mathf.Abs(handScale.z)));
+                Plugin.Log.LogDebug("Shapeshift: " + it.name + " in " + hand.name + " (hand scale " + handScale.ToString("0.###") + ", item " + att.lossyScale.ToString("0.###") + ")");
                 copy.SetActive(true);
             }
         }

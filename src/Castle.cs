@@ -46,7 +46,7 @@ namespace Allfather
                 using (var r = new StreamReader(s))
                 {
                     var inv = CultureInfo.InvariantCulture;
-                    string line; var first = false;
+                    string line; var seeded = false;
                     while ((line = r.ReadLine()) != null)
                     {
                         if (line.StartsWith("#") || line.Trim().Length == 0) continue;
@@ -63,7 +63,7 @@ namespace Allfather
                         _bits.Add(b);
                         // The first piece seeds the bounds at zero size. Otherwise the default
                         // bounds at the origin would be stretched to include it.
-                        if (!first) { _box = new Bounds(b.Pos, Vector3.zero); first = true; }
+                        if (!seeded) { _box = new Bounds(b.Pos, Vector3.zero); seeded = true; }
                         else _box.Encapsulate(b.Pos);
                     }
                 }

@@ -51,20 +51,20 @@ namespace Allfather
         {
             Vector3 at = p.transform.position;
             bool bear = Shapeshift.Active;
-            bool dawn = !bear && FlightLook.Dark;
+            bool dark = !bear && FlightLook.Dark;
             // In the dark the mist takes the slot, so the glow particles and light below are
             // skipped.
-            if (_ps == null && dawn) _ps = FlightLook.Mist(Vector3.up * 0.3f, p.transform, 20f, 1.4f, -0.6f, 1.2f, 1.2f, -0.1f);
+            if (_ps == null && dark) _ps = FlightLook.Mist(Vector3.up * 0.3f, p.transform, 20f, 1.4f, -0.6f, 1.2f, 1.2f, -0.1f);
             if (_ps == null)
             {
                 _ps = Ascension.Particles(Vector3.up * 0.3f, p.transform, 140f, 1.6f, 4f, -2.5f, 0.6f, TapTime, bear ? new Color(0.5f, 0.42f, 0.32f) : FlightLook.Soft, bear ? new Color(0.7f, 0.62f, 0.5f) : Color.white, -0.6f);
                 if (!bear) { _light = _ps.gameObject.AddComponent<Light>(); _light.color = FlightLook.Main; _light.range = 6f; _light.shadows = LightShadows.None; }
             }
-            var em = _ps.emission; em.rateOverTime = dawn ? (15f + 45f * k) : (60f + 300f * k); // dawn: sombre and sparse — no neon aura
+            var em = _ps.emission; em.rateOverTime = dark ? (15f + 45f * k) : (60f + 300f * k); // dark: sombre and sparse — no neon aura
             if (_light != null) _light.intensity = 1f + 6f * k;
             _crackle -= Time.deltaTime;
             // The crackle interval shortens from 0.25 s to 0.05 s as charge grows.
-            if (!bear && !dawn && _crackle <= 0f) { _crackle = Mathf.Lerp(0.25f, 0.05f, k); Fx.Bolt(at + Vector3.up * 0.1f, at + new Vector3(UnityEngine.Random.Range(-1f, 1f), 0.05f, UnityEngine.Random.Range(-1f, 1f)).normalized * (1f + (2f * k)), 0.08f + (0.1f * k), FlightLook.Main, 0.12f); }
+            if (!bear && !dark && _crackle <= 0f) { _crackle = Mathf.Lerp(0.25f, 0.05f, k); Fx.Bolt(at + Vector3.up * 0.1f, at + new Vector3(UnityEngine.Random.Range(-1f, 1f), 0.05f, UnityEngine.Random.Range(-1f, 1f)).normalized * (1f + (2f * k)), 0.08f + (0.1f * k), FlightLook.Main, 0.12f); }
             // At full charge this overrides the ramp with a flicker between 5 and 9.
             if (k >= 1f && _light != null) _light.intensity = 7f + (Mathf.Sin(Time.time * 30f) * 2f);
         }

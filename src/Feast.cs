@@ -378,7 +378,7 @@ namespace Allfather
             // gives 2.4 / 0.8 = 3 dishes.
             int want = Mathf.Clamp(Mathf.RoundToInt(b.size.x * b.size.z / 0.8f), 2, 9);
             int placedCount = 0;
-            var placed2 = new List<Vector3>();
+            var spots = new List<Vector3>();
             // Attempts are capped at eight per wanted dish, so a cluttered table may end up with
             // fewer.
             for (int tries = 0; tries < want * 8 && placedCount < want; tries++)
@@ -395,9 +395,9 @@ namespace Allfather
 
                 // A plate is about a foot across, so spread the food out rather than
                 // choosing two spots half a foot apart and calling them a table.
-                if (placed2.Any(s => (s - hit.point).sqrMagnitude < 0.45f * 0.45f)) continue;
+                if (spots.Any(s => (s - hit.point).sqrMagnitude < 0.45f * 0.45f)) continue;
                 // A spot is reserved even if the dish then fails, so it is not tried again.
-                placed2.Add(hit.point);
+                spots.Add(hit.point);
 
                 if (Dish(_dishes[UnityEngine.Random.Range(0, _dishes.Count)], hit.point)) placedCount++;
             }
@@ -559,10 +559,10 @@ namespace Allfather
             {
                 string[] kit = Kits[UnityEngine.Random.Range(0, Kits.Length)];
 
-                bool male = UnityEngine.Random.value < 0.4f;
-                ve.SetModel(male ? 1 : 0);
+                bool female = UnityEngine.Random.value < 0.4f;
+                ve.SetModel(female ? 1 : 0);
                 if (_hair.Count > 0) ve.SetHairItem(_hair[UnityEngine.Random.Range(0, _hair.Count)]);
-                if (!male && _beards.Count > 0) ve.SetBeardItem(_beards[UnityEngine.Random.Range(0, _beards.Count)]);
+                if (!female && _beards.Count > 0) ve.SetBeardItem(_beards[UnityEngine.Random.Range(0, _beards.Count)]);
                 float skin = UnityEngine.Random.Range(0.55f, 1.0f);
                 // Green and blue are scaled below red for a warm tone. Example: skin 0.8 gives
                 // roughly (0.8, 0.72, 0.66).

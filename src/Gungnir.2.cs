@@ -278,8 +278,8 @@ namespace Allfather
             g._noReturn = !returns;
             // The first velocity points straight at the target's centre, or at the aim point with
             // no target.
-            Vector3 dir = target != null ? target.GetCenterPoint() : aim;
-            g._vel = (dir - from).normalized * Plugin.GungnirSpeed.Value;
+            Vector3 goal = target != null ? target.GetCenterPoint() : aim;
+            g._vel = (goal - from).normalized * Plugin.GungnirSpeed.Value;
             go.transform.rotation = Quaternion.LookRotation(g._vel);
 
             Fx.Flash(from, Fx.SpectralColor, 5f, 10f, 0.3f);

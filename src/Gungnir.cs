@@ -276,8 +276,8 @@ namespace Allfather
             gg._target = target;
             gg._aimPoint = aim;
             gg._noReturn = !returns;
-            Vector3 dir = target != null ? target.GetCenterPoint() : aim;
-            gg._vel = (dir - from).normalized * Plugin.GungnirSpeed.Value;
+            Vector3 goal = target != null ? target.GetCenterPoint() : aim;
+            gg._vel = (goal - from).normalized * Plugin.GungnirSpeed.Value;
             g.transform.rotation = Quaternion.LookRotation(gg._vel);
             Fx.Flash(from, Fx.SpectralColor, 5f, 10f, 0.3f);
         }

@@ -35,33 +35,33 @@ namespace Allfather
             // The cooldown is static, so it is one timer shared by every strike from every weapon.
             _nextStrike = Time.time + 0.25f;
             Vector3 aim = AimFlat(p);
-            Vector3 hand = p.transform.position + Vector3.up * 0.2f;
+            Vector3 origin = p.transform.position + Vector3.up * 0.2f;
             // A power swing scales range, width and damage by 1.5. For cleave at reach 1 that is
             // 55 m normally and 82.5 m on a power swing.
             float k = power ? 1.5f : 1f;
-            Fx.Shake(hand, power ? 3f : 1.5f);
+            Fx.Shake(origin, power ? 3f : 1.5f);
             switch (kind)
             {
                 case "cleave":
                     // Arguments are range, width, speed in units per second, then damage.
-                    Wave.Line(p, hand, aim, 55f * Reach * k, 6f * k, 60f, Dmg * k, Blood, Storm, false);
+                    Wave.Line(p, origin, aim, 55f * Reach * k, 6f * k, 60f, Dmg * k, Blood, Storm, false);
                     break;
                 case "fire":
-                    Wave.Line(p, hand, aim, 50f * Reach * k, 5f * k, 50f, Dmg * k, Flame, new Color(1f, 0.9f, 0.4f), true);
+                    Wave.Line(p, origin, aim, 50f * Reach * k, 5f * k, 50f, Dmg * k, Flame, new Color(1f, 0.9f, 0.4f), true);
                     break;
                 case "quake":
-                    Wave.Ring(p, Combat.Ground(hand + aim * 2.5f), 25f * Reach * k, 360f, aim, 35f, Dmg * k, Gold, new Color(0.55f, 0.45f, 0.3f), false);
-                    Meteor.Crater(Combat.Ground(hand + aim * 2.5f), 5f * k, 2f * k);
-                    Fx.SpawnNamed(Fx.MeteorHitFx2, hand + aim * 2.5f);
+                    Wave.Ring(p, Combat.Ground(origin + aim * 2.5f), 25f * Reach * k, 360f, aim, 35f, Dmg * k, Gold, new Color(0.55f, 0.45f, 0.3f), false);
+                    Meteor.Crater(Combat.Ground(origin + aim * 2.5f), 5f * k, 2f * k);
+                    Fx.SpawnNamed(Fx.MeteorHitFx2, origin + aim * 2.5f);
                     break;
                 case "ring":
-                    Wave.Ring(p, hand, 20f * Reach * k, 360f, aim, 40f, Dmg * k, Storm, Color.white, false);
+                    Wave.Ring(p, origin, 20f * Reach * k, 360f, aim, 40f, Dmg * k, Storm, Color.white, false);
                     break;
                 case "arc":
-                    Wave.Ring(p, hand, 35f * Reach * k, power ? 360f : 200f, aim, 45f, Dmg * k, Gold, Storm, false);
+                    Wave.Ring(p, origin, 35f * Reach * k, power ? 360f : 200f, aim, 45f, Dmg * k, Gold, Storm, false);
                     break;
                 case "maw":
-                    Wave.Ring(p, hand, 25f * Reach * k, 70f, aim, 50f, Dmg * k, Void, Blood, false);
+                    Wave.Ring(p, origin, 25f * Reach * k, 70f, aim, 50f, Dmg * k, Void, Blood, false);
                     break;
                 case "beam":
                 {
@@ -74,12 +74,12 @@ namespace Allfather
                     else
                     {
                         Vector3 dir = AimDir(p);
-                        Vector3 hand2 = Combat.Hand(p);
-                        Fx.Bolt(hand2, hand2 + dir * 100f * Reach, 1.2f, Void, 0.6f);
-                        Fx.Bolt(hand2, hand2 + dir * 100f * Reach, 0.5f, Color.white, 0.4f);
+                        Vector3 hand = Combat.Hand(p);
+                        Fx.Bolt(hand, hand + dir * 100f * Reach, 1.2f, Void, 0.6f);
+                        Fx.Bolt(hand, hand + dir * 100f * Reach, 0.5f, Color.white, 0.4f);
                         // A speed of 400 over a range of 100 × Reach reaches the end in about a
                         // quarter second at reach 1.
-                        Wave.Line(p, hand2, dir, 100f * Reach, 3f, 400f, Dmg, Void, Color.white, false);
+                        Wave.Line(p, hand, dir, 100f * Reach, 3f, 400f, Dmg, Void, Color.white, false);
                     }
                     break;
                 }
@@ -92,8 +92,8 @@ namespace Allfather
         private static Vector3 AimDir(Player p)
         {
             Vector3 at;
-            Collider soft;
-            if (Combat.Aim(p, 400f, out at, out soft))
+            Collider col;
+            if (Combat.Aim(p, 400f, out at, out col))
             {
                 return (at - Combat.Hand(p)).normalized;
             }
@@ -312,11 +312,11 @@ namespace Allfather
             if (_d >= 6f || _range <= 8f) Draw(fade);
             else { _lr.positionCount = 0; if (_light != null) _light.intensity = 0f; }
 
-            int stamp = 0;
+            int struck = 0;
             // At most six destructibles are struck per frame, and shatters don't count towards
             // that. Anything left waits for later frames, which is why the finish check also waits
             // for _next to reach the end of the list.
-            while (_next < _targets.Count && _targets[_next].Key <= _d && stamp < 6)
+            while (_next < _targets.Count && _targets[_next].Key <= _d && struck < 6)
             {
                 Target t = _targets[_next++];
                 if (t.Col == null) continue;
@@ -329,7 +329,7 @@ namespace Allfather
                 {
                     // Destructibles take twice the wave's damage.
                     Combat.Hit1(_p, t.D, t.Col, t.Col.bounds.center, _dmg * 2f, 6f);
-                    stamp++;
+                    struck++;
                 }
             }
 

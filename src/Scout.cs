@@ -59,13 +59,13 @@ namespace Allfather
             // Removes the previous scan's beams and pins so they do not pile up.
             Clear();
             Vector3 home = p.transform.position;
-            // A distance in metres, not a square, with a floor of 30 m.
-            float max2 = Mathf.Max(30f, Plugin.RavenScoutRange.Value);
+            // With a floor of 30 m.
+            float range = Mathf.Max(30f, Plugin.RavenScoutRange.Value);
             var foes = new List<Character>();
             var vikings = new List<Character>();
             foreach (Character c in Character.GetAllCharacters())
             {
-                if (c == null || c == p || c.IsDead() || Vector3.Distance(c.transform.position, home) > max2) continue;
+                if (c == null || c == p || c.IsDead() || Vector3.Distance(c.transform.position, home) > range) continue;
                 if (c.IsPlayer()) vikings.Add(c);
                 else if (Combat.IsFoe(c, p) && c != Steed.Current) foes.Add(c);
             }
@@ -80,7 +80,7 @@ namespace Allfather
             int bosses = foes.Count(c => c.IsBoss());
             string num = foes.Count + (foes.Count == 1 ? " enemy" : " enemies")
                        + (vikings.Count > 0 ? ", " + vikings.Count + (vikings.Count == 1 ? " viking" : " vikings") : string.Empty);
-            string msg = "Huginn and Muninn return: " + num + " within " + Mathf.RoundToInt(max2) + " m";
+            string msg = "Huginn and Muninn return: " + num + " within " + Mathf.RoundToInt(range) + " m";
             if (bosses > 0) msg += ", and something mighty";
             p.Message(MessageHud.MessageType.Center, msg, 0, null);
 
@@ -97,7 +97,7 @@ namespace Allfather
                 p.Message(MessageHud.MessageType.TopLeft, "Vikings: " + string.Join(", ",
                     vikings.Select(v => ((Player)v).GetPlayerName()).ToArray()), 0, null);
 
-            Riches(p, home, max2);
+            Riches(p, home, range);
 
             if (_marks.Count > 0)
                 p.Message(MessageHud.MessageType.TopLeft, "They are marked for " + Mathf.RoundToInt(Plugin.RavenScoutTime.Value)
@@ -281,7 +281,7 @@ namespace Allfather
                 p.Message(MessageHud.MessageType.TopLeft, "The ravens could not see the world's dungeons from here (only the host's ravens can).", 0, null);
                 return;
             }
-            float max2 = Mathf.Max(200f, Plugin.RavenStructureRange.Value);
+            float range = Mathf.Max(200f, Plugin.RavenStructureRange.Value);
             // Pillars rise over places within this radius, which is at least 300 m and at least
             // the scout range.
             float shown = Mathf.Max(Plugin.RavenScoutRange.Value, 300f);
@@ -296,11 +296,11 @@ namespace Allfather
                 bossLines.Add(kv.Key + " " + Dist(Vector3.Distance(home, kv.Value)) + " " + Compass(home, kv.Value));
             }
             // Dungeons within range, at most the 40 nearest.
-            var near = dungeon.Where(k => (k.Value - home).sqrMagnitude < max2 * max2)
+            var near = dungeon.Where(k => (k.Value - home).sqrMagnitude < range * range)
                               .OrderBy(k => (k.Value - home).sqrMagnitude).Take(40).ToList();
             foreach (var kv in near)
                 Pin(kv.Value, Minimap.PinType.Icon4, kv.Key, shown, home, Dungeon);
-            var traders = trader.Where(k => (k.Value - home).sqrMagnitude < max2 * max2).OrderBy(k => (k.Value - home).sqrMagnitude).ToList();
+            var traders = trader.Where(k => (k.Value - home).sqrMagnitude < range * range).OrderBy(k => (k.Value - home).sqrMagnitude).ToList();
             foreach (var kv in traders)
                 Pin(kv.Value, Minimap.PinType.Icon1, kv.Key, shown, home, Trader);
 
@@ -310,11 +310,11 @@ namespace Allfather
             {
                 // The list is already nearest first, so this is the closest.
                 var kv0 = near.OrderBy(k => (k.Value - home).sqrMagnitude).First();
-                p.Message(MessageHud.MessageType.TopLeft, "Dungeons within " + Dist(max2) + ": " + string.Join(", ",
+                p.Message(MessageHud.MessageType.TopLeft, "Dungeons within " + Dist(range) + ": " + string.Join(", ",
                     near.GroupBy(k => k.Key).Select(g => g.Count() + " " + g.Key).ToArray())
                     + "; nearest: " + kv0.Key + " " + Dist(Vector3.Distance(home, kv0.Value)) + " " + Compass(home, kv0.Value), 0, null);
             }
-            else p.Message(MessageHud.MessageType.TopLeft, "No dungeons within " + Dist(max2), 0, null);
+            else p.Message(MessageHud.MessageType.TopLeft, "No dungeons within " + Dist(range), 0, null);
             if (traders.Count > 0)
                 p.Message(MessageHud.MessageType.TopLeft, "Traders: " + string.Join(", ", traders.Select(t =>
                     t.Key + " " + Dist(Vector3.Distance(home, t.Value)) + " " + Compass(home, t.Value)).ToArray()), 0, null);

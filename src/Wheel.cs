@@ -568,21 +568,21 @@ public static class Wheel
             small.wordWrap = false;
             small.clipping = TextClipping.Overflow;
 
-            string mounted = Steed.Mounted ? "Riding Fenrir" : Plugin.Flying ? "Flying" : string.Empty;
+            string status = Steed.Mounted ? "Riding Fenrir" : Plugin.Flying ? "Flying" : string.Empty;
             // Each later state is prepended, so the line reads Destruction · One Above All ·
             // Decree · Invisible · shape or guise · riding or flying. This branch uses
             // Shapeshift.Current and expects it to be set whenever Shapeshift.Active is true.
-            if (Shapeshift.Active) mounted = Shapeshift.Current.Name + (mounted != string.Empty ? " · " + mounted : string.Empty);
-            else if (Plugin.Disguised) mounted = "Mortal Guise" + (mounted != string.Empty ? " · " + mounted : string.Empty);
-            if (Hide.Invisible) mounted = "Invisible" + (mounted != string.Empty ? " · " + mounted : string.Empty);
-            if (Judgements.DecreeOn) mounted = "Decree" + (mounted != string.Empty ? " · " + mounted : string.Empty);
-            if (Supreme.Active) mounted = "The One Above All" + (Usurp.Done ? " (Usurper)" : string.Empty) + (mounted != string.Empty ? " · " + mounted : string.Empty);
+            if (Shapeshift.Active) status = Shapeshift.Current.Name + (status != string.Empty ? " · " + status : string.Empty);
+            else if (Plugin.Disguised) status = "Mortal Guise" + (status != string.Empty ? " · " + status : string.Empty);
+            if (Hide.Invisible) status = "Invisible" + (status != string.Empty ? " · " + status : string.Empty);
+            if (Judgements.DecreeOn) status = "Decree" + (status != string.Empty ? " · " + status : string.Empty);
+            if (Supreme.Active) status = "The One Above All" + (Usurp.Done ? " (Usurper)" : string.Empty) + (status != string.Empty ? " · " + status : string.Empty);
             // The destruction state is always added, so the bracketed status in line1 always
             // appears.
-            mounted = (Plugin.Destruction ? "Destruction ON" : "Destruction off") + (mounted != string.Empty ? " · " + mounted : string.Empty);
+            status = (Plugin.Destruction ? "Destruction ON" : "Destruction off") + (status != string.Empty ? " · " + status : string.Empty);
 
             // Only SecondKey goes through KeyName. The other keys print as their values' ToString.
-            string line1 = "Left click: " + Info(Plugin.Current).Name + "      " + KeyName(Plugin.SecondKey.Value) + ": " + Info(Plugin.CurrentRight).Name + (mounted != string.Empty ? "      [" + mounted + "]" : string.Empty);
+            string line1 = "Left click: " + Info(Plugin.Current).Name + "      " + KeyName(Plugin.SecondKey.Value) + ": " + Info(Plugin.CurrentRight).Name + (status != string.Empty ? "      [" + status + "]" : string.Empty);
             string line2 = "Wheels:  " + Plugin.WheelKey.Value + " powers  ·  " + KeyName(Plugin.SecondKey.Value) + " second  ·  " + Plugin.ArmoryKey.Value + " armory  ·  " + Plugin.RagnarokKey.Value + " Ragnarök  ·  " + Plugin.WeatherKey.Value + " sky  ·  " + Plugin.ShapeKey.Value + " shapes  ·  " + Plugin.DestructionKey.Value + " destruction  ·  F Odin";
             float w = Screen.width * 0.9f;
             Shadowed(new Rect((Screen.width - w) / 2f, Screen.height - 168 * scale, w, 26 * scale), line1, _hud, Gold);
