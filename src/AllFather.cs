@@ -145,12 +145,12 @@ namespace Allfather
         }
 
         // Places destroyed over a few frames, so an enormous radius cannot hang the game.
-        static IEnumerator Level(Player p, Vector3 at, float R)
+        static IEnumerator Level(Player p, Vector3 at, float radius)
         {
             var seen = new HashSet<IDestructible>();
             var targets = new List<KeyValuePair<IDestructible, Collider>>();
             bool buildings = Plugin.Destruction;
-            foreach (var c in Physics.OverlapSphere(at, R, Combat.SolidMask, QueryTriggerInteraction.Ignore))
+            foreach (var c in Physics.OverlapSphere(at, radius, Combat.SolidMask, QueryTriggerInteraction.Ignore))
             {
                 var d = c.GetComponentInParent<IDestructible>();
                 // One object can own several colliders; the seen set makes sure each is struck

@@ -365,22 +365,22 @@ namespace Allfather
             // At most two glowing eyes, pushed slightly forward from each eye bone.
             foreach (Transform eye in eyes.Take(2))
             {
-                GameObject go2 = new GameObject("Allfather_eye");
-                go2.transform.SetParent(eye, false);
-                go2.transform.position = eye.position + p.transform.forward * 0.035f;
+                GameObject eyeObject = new GameObject("Allfather_eye");
+                eyeObject.transform.SetParent(eye, false);
+                eyeObject.transform.position = eye.position + p.transform.forward * 0.035f;
                 // Divides by the eye's world scale so each glow is about 0.028 units in the world;
                 // the 0.01 floor prevents dividing by zero.
-                go2.transform.localScale = Vector3.one * (0.028f / Mathf.Max(0.01f, eye.lossyScale.x));
-                go2.AddComponent<MeshFilter>().sharedMesh = _ball;
-                MeshRenderer render = go2.AddComponent<MeshRenderer>();
+                eyeObject.transform.localScale = Vector3.one * (0.028f / Mathf.Max(0.01f, eye.lossyScale.x));
+                eyeObject.AddComponent<MeshFilter>().sharedMesh = _ball;
+                MeshRenderer render = eyeObject.AddComponent<MeshRenderer>();
                 render.sharedMaterial = mat;
                 render.shadowCastingMode = ShadowCastingMode.Off;
-                ParticleSystem glow = Particles(Vector3.zero, go2.transform, 6f, 0.01f, 0f, 0f, 0.4f, 0.08f, Color.white, new Color(0.8f, 0.9f, 1f), 0f);
+                ParticleSystem glow = Particles(Vector3.zero, eyeObject.transform, 6f, 0.01f, 0f, 0f, 0.4f, 0.08f, Color.white, new Color(0.8f, 0.9f, 1f), 0f);
                 ParticleSystem.MainModule m = glow.main;
                 // The eye glow simulates locally and does not move, so it stays on the eye.
                 m.simulationSpace = ParticleSystemSimulationSpace.Local;
                 m.startSpeed = 0f;
-                _eyes.Add(go2);
+                _eyes.Add(eyeObject);
             }
             if (eyes.Count > 0)
             {

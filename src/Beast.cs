@@ -333,11 +333,11 @@ public static class Beast
         float reach = k.Range * sc + 1.2f;
         // Area and special attacks hit all around; others use at least a 70° cone.
         float arc = k.Area || special ? 360f : Mathf.Max(70f, k.Angle);
-        Vector3 origin2 = p.transform.position + Vector3.up * Mathf.Min(1.2f, 0.6f * sc + 0.4f);
+        Vector3 sweepFrom = p.transform.position + Vector3.up * Mathf.Min(1.2f, 0.6f * sc + 0.4f);
         List<Character> near = new();
         // Search radius is padded by 4 so large creatures whose centre lies beyond reach are still
         // found; the edge test below uses their radius.
-        Character.GetCharactersInRange(origin2, reach + 4f, near);
+        Character.GetCharactersInRange(sweepFrom, reach + 4f, near);
         bool landed = false;
 
         foreach (Character c in near)

@@ -66,8 +66,8 @@ namespace Allfather
             foreach (RaycastHit h in hits)
             {
                 if (h.collider.GetComponentInParent<Player>() == p) continue;
-                Character octor = h.collider.GetComponentInParent<Character>();
-                if (octor != null && (octor.IsTamed() || octor == Steed.Current)) continue;
+                Character other = h.collider.GetComponentInParent<Character>();
+                if (other != null && (other.IsTamed() || other == Steed.Current)) continue;
                 // Hits are sorted, so once one lies beyond `range` from the player, every later
                 // one is farther along the ray.
                 if (Vector3.Distance(h.point, p.transform.position) > range) break;

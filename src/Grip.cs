@@ -31,8 +31,8 @@ namespace Allfather
             public EffectList Fx;
         }
 
-        private Character _c;
-        private Rigidbody _b;
+        private Character _creature;
+        private Rigidbody _body;
         private Player _owner;
         private ZNetView _nv;
         private Vector3 _localCenter;
@@ -170,10 +170,10 @@ namespace Allfather
                 _vel = Vector3.zero; _spin = Vector3.zero;
                 return;
             }
-            if (_b != null)
+            if (_body != null)
             {
-                if (!_b.isKinematic) { _b.linearVelocity = Vector3.zero; _b.angularVelocity = Vector3.zero; }
-                _safe[_b.gameObject.GetInstanceID()] = Time.time + 6f;
+                if (!_body.isKinematic) { _body.linearVelocity = Vector3.zero; _body.angularVelocity = Vector3.zero; }
+                _safe[_body.gameObject.GetInstanceID()] = Time.time + 6f;
             }
             _safe[gameObject.GetInstanceID()] = Time.time + 6f;
             Finish();
@@ -184,21 +184,21 @@ namespace Allfather
         private float GroundBelow(Vector3 c)
         {
             // Used when there is no terrain height here.
-            float first = c.y - 100f;
+            float ground = c.y - 100f;
             float g;
-            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(c, out g)) first = g;
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(c, out g)) ground = g;
             // The ray starts 0.5 m up so a surface level with the point is still hit. It skips the
             // thing itself, its body and characters, and only the nearest valid hit counts.
             foreach (var h in Physics.RaycastAll(c + Vector3.up * 0.5f, Vector3.down, 200f, Combat.SolidMask,
                 QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
             {
                 if (h.collider == null || h.collider.transform.IsChildOf(transform)) continue;
-                if (_b != null && h.collider.attachedRigidbody == _b) continue;
+                if (_body != null && h.collider.attachedRigidbody == _body) continue;
                 if (h.collider.GetComponentInParent<Character>() != null) continue;
-                first = Mathf.Max(first, h.point.y);
+                ground = Mathf.Max(ground, h.point.y);
                 break;
             }
-            return first;
+            return ground;
         }
 
         // A rock let fall rather than thrown is set down upright on the ground
@@ -258,14 +258,14 @@ namespace Allfather
         /// `this != null` uses Unity's destroyed-object check, so this is false once the component
         /// is gone.
         /// </summary>
-        private bool Alive { get { return this != null && (_kind != Kind.Creature || (_c != null && !_c.IsDead())); } }
+        private bool Alive { get { return this != null && (_kind != Kind.Creature || (_creature != null && !_creature.IsDead())); } }
 
         private bool _gentle;
         private bool _replanted;
         /// <summary>
         /// Non-creatures use a local offset, so the centre follows the thing's rotation.
         /// </summary>
-        private Vector3 Center { get { return _kind == Kind.Creature && _c != null ? _c.GetCenterPoint() : transform.TransformPoint(_localCenter); } }
+        private Vector3 Center { get { return _kind == Kind.Creature && _creature != null ? _creature.GetCenterPoint() : transform.TransformPoint(_localCenter); } }
 
         private static void Seize(Player p)
         {
@@ -333,7 +333,7 @@ namespace Allfather
             return false;
         }
 
-        private static Bounds Size(GameObject go)
+        private static Bounds WorldBounds(GameObject go)
         {
             var b = new Bounds(go.transform.position, Vector3.zero);
             bool any = false;
@@ -371,7 +371,7 @@ namespace Allfather
                     else b.Encapsulate(local);
                 }
             }
-            if (!any) { var w = Size(go); b = new Bounds(go.transform.InverseTransformPoint(w.center), w.size); }
+            if (!any) { var w = WorldBounds(go); b = new Bounds(go.transform.InverseTransformPoint(w.center), w.size); }
             return b;
         }
 
@@ -417,7 +417,7 @@ namespace Allfather
             var mined = rock.GetComponent<MineRock>();
             // Captured before the rock is destroyed, for Shatter to play later.
             fx.Fx = dest != null ? dest.m_destroyedEffect : mined != null ? mined.m_destroyedEffect : null;
-            var at = Size(rock).center;
+            var at = WorldBounds(rock).center;
             try
             {
                 // Ownership is claimed before destroying. On failure the copy is removed and
@@ -445,7 +445,7 @@ namespace Allfather
 
             if (kind == Kind.Creature)
             {
-                var ab = Size(go); _localCenter = go.transform.InverseTransformPoint(ab.center);
+                var ab = WorldBounds(go); _localCenter = go.transform.InverseTransformPoint(ab.center);
                 _size = Mathf.Max(0.5f, Mathf.Max(ab.extents.x, Mathf.Max(ab.extents.y, ab.extents.z)));
                 _cross = _size;
             }
@@ -466,16 +466,16 @@ namespace Allfather
 
             if (kind == Kind.Creature)
             {
-                _c = go.GetComponent<Character>();
-                _b = F_Body.GetValue(_c) as Rigidbody;
-                _name = Localization.instance.Localize(_c.m_name);
+                _creature = go.GetComponent<Character>();
+                _body = F_Body.GetValue(_creature) as Rigidbody;
+                _name = Localization.instance.Localize(_creature.m_name);
                 _weight = 1f;
-                try { _c.Stagger(Vector3.up); } catch { }
+                try { _creature.Stagger(Vector3.up); } catch { }
             }
             else if (kind == Kind.Body)
             {
-                _b = go.GetComponent<Rigidbody>() ?? go.GetComponentInChildren<Rigidbody>();
-                if (_b != null) { _hadGravity = _b.useGravity; _b.useGravity = false; }
+                _body = go.GetComponent<Rigidbody>() ?? go.GetComponentInChildren<Rigidbody>();
+                if (_body != null) { _hadGravity = _body.useGravity; _body.useGravity = false; }
                 // Items are light at 0.35. Other bodies weigh 1..3; for example, size 5 gives 1.4.
                 _weight = go.GetComponent<ItemDrop>() != null ? 0.35f : Mathf.Clamp(1f + _size * 0.08f, 1f, 3f);
                 _spin = Vector3.zero;
@@ -646,9 +646,9 @@ namespace Allfather
                 Combat.SolidMask | Combat.CharMask, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
             {
                 if (h.collider == null || h.collider.transform.IsChildOf(transform)) continue;
-                if (_b != null && h.collider.attachedRigidbody == _b) continue;
+                if (_body != null && h.collider.attachedRigidbody == _body) continue;
                 var oc = h.collider.GetComponentInParent<Character>();
-                if (oc != null && (oc == _c || oc == _owner || oc.IsDead())) continue;
+                if (oc != null && (oc == _creature || oc == _owner || oc.IsDead())) continue;
                 struck = true; what = h.collider; other = oc;
                 // A distance of 0 means the sphere already overlapped at the start, where the hit
                 // point is not meaningful, so the centre is used.
@@ -670,22 +670,22 @@ namespace Allfather
         {
             // Rocks are moved by transform, not by a body. Bodies have their velocity overwritten
             // every step, so drag and gravity never build up.
-            if (_kind == Kind.Boulder || _b == null) { transform.position += v * dt; transform.Rotate(_spin * dt, Space.World); return; }
-            if (_b.isKinematic) _b.MovePosition(_b.position + v * dt);
-            else _b.linearVelocity = v;
-            if (_kind == Kind.Creature) { _b.angularVelocity = Vector3.zero; return; }
+            if (_kind == Kind.Boulder || _body == null) { transform.position += v * dt; transform.Rotate(_spin * dt, Space.World); return; }
+            if (_body.isKinematic) _body.MovePosition(_body.position + v * dt);
+            else _body.linearVelocity = v;
+            if (_kind == Kind.Creature) { _body.angularVelocity = Vector3.zero; return; }
             if (!_thrown && _elongated)
             {
-                var axis = _b.rotation * _long;
+                var axis = _body.rotation * _long;
                 var aim = _right;
                 // Flips the target direction when needed so the log turns by the shorter way, at
                 // most 90°.
                 if (Vector3.Dot(axis, aim) < 0f) aim = -aim;
-                var q = Quaternion.FromToRotation(axis, aim) * _b.rotation;
-                _b.angularVelocity = Vector3.zero;
-                _b.MoveRotation(Quaternion.Slerp(_b.rotation, q, Mathf.Clamp01(5f * dt)));
+                var q = Quaternion.FromToRotation(axis, aim) * _body.rotation;
+                _body.angularVelocity = Vector3.zero;
+                _body.MoveRotation(Quaternion.Slerp(_body.rotation, q, Mathf.Clamp01(5f * dt)));
             }
-            else _b.angularVelocity = _spin;
+            else _body.angularVelocity = _spin;
         }
 
         private void Impact(Vector3 at, Collider what, Character other)
@@ -699,7 +699,7 @@ namespace Allfather
             // The blast is wider for a bigger mass.
             float radius = Plugin.GripImpactRadius.Value * Mathf.Lerp(0.8f, 1.3f, Mathf.Clamp01((_size - 0.5f) / 3f));
             // A body keeps 5% of its speed after impact, so it settles instead of bouncing hard.
-            if (_b != null && _kind != Kind.Boulder && !_b.isKinematic) _b.linearVelocity = _vel * 0.05f;
+            if (_body != null && _kind != Kind.Boulder && !_body.isKinematic) _body.linearVelocity = _vel * 0.05f;
 
             FlightLook.MistBurst(at + Vector3.up * 0.2f, radius * 1.4f, 180, 7f * power);
             var puff = FlightLook.Mist(at + Vector3.up, null, 0f, radius * 0.4f, 2.5f, 2.5f, 2.5f, -0.2f);
@@ -719,16 +719,16 @@ namespace Allfather
                 Meteor.Crater(at, Plugin.GripCrater.Value * Mathf.Lerp(0.7f, 1.2f, (power - 0.5f) / 1.1f) * Mathf.Min(1.4f, _weight), Plugin.GripCrater.Value * 0.4f);
 
             // A tamed creature is flung without taking damage itself.
-            if (_kind == Kind.Creature && !_c.IsTamed())
+            if (_kind == Kind.Creature && !_creature.IsTamed())
             {
-                var h = Combat.Hit(_owner, _c.GetCenterPoint(), _vel);
+                var h = Combat.Hit(_owner, _creature.GetCenterPoint(), _vel);
                 h.m_damage.m_blunt = dmg;
                 h.m_damage.m_spirit = dmg * 0.3f;
                 h.m_pushForce = 30f;
                 h.m_staggerMultiplier = 4f;
                 h.m_blockable = false;
                 h.m_dodgeable = false;
-                Combat.Damage(_c, h);
+                Combat.Damage(_creature, h);
             }
             else if (_kind == Kind.Body)
             {
@@ -749,7 +749,7 @@ namespace Allfather
             foreach (var o in near)
             {
                 // The held creature is skipped here because it was already hit above.
-                if (o == _c || !Combat.IsFoe(o, _owner)) continue;
+                if (o == _creature || !Combat.IsFoe(o, _owner)) continue;
                 // The creature struck directly takes full damage. Others fall off linearly to half
                 // at the blast edge.
                 float full = o == other ? 1f : 1f - Mathf.Clamp01(Vector3.Distance(o.transform.position, at) / radius) * 0.5f;
@@ -810,7 +810,7 @@ namespace Allfather
             }
             if (_tether != null) { Destroy(_tether.gameObject, 0.6f); _tether = null; }
             // Gravity comes back on for items and logs even if it was off before the grip.
-            if (_b != null && _kind == Kind.Body) _b.useGravity = _hadGravity || _b.GetComponent<ItemDrop>() != null || _b.GetComponent<TreeLog>() != null;
+            if (_body != null && _kind == Kind.Body) _body.useGravity = _hadGravity || _body.GetComponent<ItemDrop>() != null || _body.GetComponent<TreeLog>() != null;
         }
 
         /// <summary>

@@ -89,17 +89,17 @@ namespace Allfather
             // the plain is a flat 36.5.
             float lift = 36.5f + field * Smooth(200f, 300f, along);
 
-            float lx = x - PX, lz = z - PZ, tow = Mathf.Sqrt(lx * lx + lz * lz);
+            float lx = x - PX, lz = z - PZ, fromLookout = Mathf.Sqrt(lx * lx + lz * lz);
             float ridge = DUtils.PerlinNoise(ox * 0.006f + 2.1f, oz * 0.006f + 6.3f);
             float hill = DUtils.PerlinNoise(ox * 0.015f + 9.4f, oz * 0.015f + 1.7f);
             float cut = Mathf.Max(0f, Mathf.Pow(Mathf.Clamp01(ridge), 1.6f) * 18f + (hill - 0.5f) * 5f);
             // Hills rise only where all three hold: beyond 200 m from the centre (fully from 320),
             // beyond 115 m inland (fully from 195), and beyond 42 m from the lookout (fully from
             // 105). Max(0, ...) keeps them from cutting below the plain.
-            lift += cut * Smooth(200f, 320f, along) * Smooth(115f, 195f, d) * Smooth(42f, 105f, tow);
+            lift += cut * Smooth(200f, 320f, along) * Smooth(115f, 195f, d) * Smooth(42f, 105f, fromLookout);
             // Within 16.5 m of the lookout the ground is pressed to 27; it is fully the shaped
             // ground again from 40.5 m.
-            lift = Mathf.Lerp(27f, lift, Smooth(16.5f, 40.5f, tow));
+            lift = Mathf.Lerp(27f, lift, Smooth(16.5f, 40.5f, fromLookout));
             lift = Mathf.Lerp(28.6f, lift, Smooth(BeachIn, Meadow, d));
             lift = Mathf.Lerp(21f, lift, Smooth(LagoonIn, LagoonOut, d));
 

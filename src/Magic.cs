@@ -169,9 +169,9 @@ namespace Allfather
             float torsoZ = float.MinValue;
             float torsoY = float.MinValue;
             float hipZ = float.MaxValue;
-            var vTr = c.GetVisual();
-            if (vTr != null)
-                foreach (var t in vTr.GetComponentsInChildren<Transform>())
+            var vis = c.GetVisual();
+            if (vis != null)
+                foreach (var t in vis.GetComponentsInChildren<Transform>())
                 {
                     string n = t.name.ToLower();
                     // Bone names ending in "end" are skipped.

@@ -16,7 +16,7 @@ namespace Allfather
         /// use _nextSummon. Using one of them delays the others.
         /// </summary>
         private static float _nextBlast, _nextShape, _nextFire, _nextIce, _nextEarth, _nextLoki, _nextInvis;
-        private static float _nextFenrir, _nextSwarm, _nextMeteor, _nextRed, _nextLightning, _nextGungnir;
+        private static float _nextFenrir, _nextSwarm, _nextMeteor, _nextThunderblood, _nextLightning, _nextGungnir;
         private static float _nextStorm, _nextFrost, _nextSummon, _nextBifrost, _nextRavens;
 
         // Attack animations borrowed from vanilla items, looked up once the ObjectDB is ready.
@@ -210,9 +210,9 @@ namespace Allfather
                     }
                     break;
                 case Power.Thunderblood:
-                    if (held && Now >= _nextRed)
+                    if (held && Now >= _nextThunderblood)
                     {
-                        _nextRed = Now + Plugin.ThunderbloodCooldown.Value;
+                        _nextThunderblood = Now + Plugin.ThunderbloodCooldown.Value;
                         Thunderblood.Fire(p, down);
                     }
                     break;

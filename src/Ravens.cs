@@ -302,8 +302,8 @@ public static class OldSky
             bool inOld = !inRealm && (OldHall.Contains(p) || Island.OnOldPlace(p) || (p.y < 1000f && (p.x - 8600f) * (p.x - 8600f) + p.z * p.z < 1000000f))
                 && z.GetLong(ZDOVars.s_creator, 0L) != 0L; // anything built by someone in the sky or east of the old camp
             if (!inRealm && !inOld) continue;
-            GameObject pfa = ZNetScene.instance.GetPrefab(z.GetPrefab());
-            if (HasItems(z, pfa))
+            GameObject prefab = ZNetScene.instance.GetPrefab(z.GetPrefab());
+            if (HasItems(z, prefab))
             {
                 // Into a tidy row on the shore near the camp, with everything that was in it
                 float rx = -10869f + (brought % 12) * 1.6f, rz = -100f - (brought / 12) * 2f;

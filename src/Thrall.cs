@@ -66,8 +66,8 @@ public class Thrall : MonoBehaviour
             // Players and tamed creatures are never chosen.
             if (c == null || c == _c || c.IsDead() || c.IsPlayer() || c.IsTamed() || c == Steed.Current) continue;
             if (!BaseAI.IsEnemy(_c, c)) continue;
-            var caiB = c.GetBaseAI();
-            if (c.GetFaction() == Character.Faction.AnimalsVeg && (caiB == null || !caiB.IsAlerted())) continue;
+            var baseAi = c.GetBaseAI();
+            if (c.GetFaction() == Character.Faction.AnimalsVeg && (baseAi == null || !baseAi.IsAlerted())) continue;
             float d = Vector3.Distance(c.transform.position, mp);
             if (d > 35f) continue;
             // Favors foes near the thrall, with distance to the player counted at half weight. For
