@@ -420,7 +420,7 @@ namespace Allfather
             Vector3 at; Collider c;
             Combat.Aim(p, 150f, out at, out c);
             at = Combat.Ground(at);
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(Rain(p, at));
+            Plugin.Instance.StartCoroutine(Rain(p, at));
             p.Message(MessageHud.MessageType.Center, "Muspelheim's fire falls");
         }
 
@@ -480,7 +480,7 @@ namespace Allfather
 
         public static void Earthquake(Player p)
         {
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(Quake(p));
+            Plugin.Instance.StartCoroutine(Quake(p));
         }
 
         static IEnumerator Quake(Player p)

@@ -314,8 +314,7 @@ namespace Allfather
             Color g = ArmorSets.Current.Glow;
             // The aura is parented to the player at chest height and tinted by the current armor
             // set's glow.
-            ParticleSystem aura = Particles(new Vector3(0f, 1.2f, 0f), p.transform, 30f, 0.75f, 0.8f, 0.05f, 1.6f, 0.14f, g, Color.Lerp(g, Color.white, 0.8f), -0.2f);
-            _aura = aura.gameObject;
+            _aura = Particles(new Vector3(0f, 1.2f, 0f), p.transform, 30f, 0.75f, 0.8f, 0.05f, 1.6f, 0.14f, g, Color.Lerp(g, Color.white, 0.8f), -0.2f).gameObject;
             Light light = _aura.AddComponent<Light>();
             light.color = Color.Lerp(g, Color.white, 0.3f);
             light.intensity = 1.6f;

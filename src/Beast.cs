@@ -86,10 +86,9 @@ public static class Beast
         AnimationClip[] clips = anim != null && anim.runtimeAnimatorController != null
             ? anim.runtimeAnimatorController.animationClips
             : new AnimationClip[0];
-        List<GameObject> loadout2 = loadout ?? new List<GameObject>();
         HashSet<string> seen = new();
 
-        foreach (GameObject item in loadout2)
+        foreach (GameObject item in loadout ?? new List<GameObject>())
         {
             ItemDrop idrop = item != null ? item.GetComponent<ItemDrop>() : null;
             if (idrop == null) continue;

@@ -237,10 +237,10 @@ namespace Allfather
 
         static void Pave(Player p)
         {
-            var zs0 = ZoneSystem.instance;
-            if (_paving || zs0 == null || ZNetScene.instance == null || zs0.GetGlobalKey(PavedKey)) return;
+            var zs = ZoneSystem.instance;
+            if (_paving || zs == null || ZNetScene.instance == null || zs.GetGlobalKey(PavedKey)) return;
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return; // one server owns paving
-            if (Bits().Count == 0) { zs0.SetGlobalKey(PavedKey); return; }
+            if (Bits().Count == 0) { zs.SetGlobalKey(PavedKey); return; }
             if (!Island.Contains(p.transform.position) || p.IsTeleporting()) return;
             var box = _box;
             // The centre and the four footprint corners must all be loaded before paving. The y of
@@ -248,7 +248,6 @@ namespace Allfather
             var probes = new[] { box.center, new Vector3(box.min.x, 0, box.min.z), new Vector3(box.max.x, 0, box.min.z),
                 new Vector3(box.min.x, 0, box.max.z), new Vector3(box.max.x, 0, box.max.z) };
             foreach (var q in probes) if (!ZNetScene.instance.IsAreaReady(q)) return;
-            var zs = zs0;
             // The key is set before the coroutine starts, so paving happens only once.
             zs.SetGlobalKey(PavedKey);
             Plugin.Instance.StartCoroutine(Paving());

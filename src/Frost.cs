@@ -54,7 +54,6 @@ public static class Frost
             Combat.Damage(ch, hit);
 
             // freeze: animation speed 0 + movement zeroed. When it thaws it shatters outward.
-            Player pp = p;
             Frozen.Freeze(ch, Plugin.FrostFreezeTime.Value, Fx.FrostColor, (Character d) =>
             {
                 Vector3 cp = d.GetCenterPoint();
@@ -65,10 +64,10 @@ public static class Frost
                     Fx.FrostColor, Color.white, 1.2f);
                 sh.Emit(120);
                 Object.Destroy(sh.gameObject, 2f);
-                if (pp == null) return;
+                if (p == null) return;
                 // The push points away from the cast center c0, not from the player's position at
                 // thaw time.
-                HitData h = Combat.Hit(pp, cp, d.transform.position - c0);
+                HitData h = Combat.Hit(p, cp, d.transform.position - c0);
                 h.m_damage.m_frost = Plugin.FrostDamage.Value;
                 h.m_damage.m_blunt = Plugin.FrostDamage.Value * 0.5f;
                 h.m_pushForce = Plugin.FrostPush.Value;

@@ -317,8 +317,7 @@ public static class Fx
         // Parenting core and forks under the outer line lets one FadeLines fade and destroy them
         // all.
         core.transform.SetParent(outer.transform);
-        var fade = outer.gameObject.AddComponent<FadeLines>();
-        fade.Life = life;
+        outer.gameObject.AddComponent<FadeLines>().Life = life;
 
         // Up to two short side forks for a living look.
         for (int k = 0; k < 2 && dist > 6f; k++)
@@ -390,7 +389,7 @@ public static class Fx
             lr.SetPositions(pts);
             lr.transform.SetParent(parent.transform);
         }
-        var f = parent.AddComponent<FadeLines>(); f.Life = life;
+        parent.AddComponent<FadeLines>().Life = life;
         Flash(center, c, 6f, 10f, life);
     }
 

@@ -563,7 +563,7 @@ namespace Allfather
             // line with a radius of 0.25.
             _nextWisp = Time.time + 0.03f;
             // Drawn from the hand to the held thing, coiling around that line.
-            var c = Center; var line = c - hand;
+            var line = Center - hand;
             int n = Plugin.LightEffects.Value ? 3 : 8;
             for (int i = 0; i < n; i++)
             {
@@ -625,8 +625,7 @@ namespace Allfather
                 var to = _target - transform.position;
                 // Speed is 10× the remaining distance, capped at 40 m/s. It is 2 m/s at 0.2 m
                 // away.
-                var vel = Vector3.ClampMagnitude(to * 10f, 40f);
-                Move(vel, dt);
+                Move(Vector3.ClampMagnitude(to * 10f, 40f), dt);
                 return;
             }
 

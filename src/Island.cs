@@ -473,8 +473,7 @@ namespace Allfather
                 float a = i / (float)count * Mathf.PI * 2f + 0.15f;
                 // The two stone models alternate around the ring.
                 GameObject bp = (i % 2 == 0) ? high : high2; if (bp == null) bp = high ?? high2;
-                float rr = 11.5f;
-                Vector3 pos = c + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * rr;
+                Vector3 pos = c + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * 11.5f;
                 pos.y = c.y - 0.6f;   // sunk a little into the ground
                 // Atan2(dx, dz) is the yaw facing the centre, measured from +z towards +x. Up to
                 // 12° of play is added either way, plus up to 4° of tilt on the other axes.

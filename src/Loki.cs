@@ -80,7 +80,7 @@ namespace Allfather
         {
             Wanted = !Wanted;
             // The caw and flash use the bird's position before Remove destroys it.
-            if (!Wanted) { if (Instance != null) { RavenKit.Caw(Instance.transform.position, 0.8f); Vector3 at = Instance.transform.position; Fx.Flash(at, Fx.SpectralColor, 3f, 5f, 0.3f); } Remove(); }
+            if (!Wanted) { if (Instance != null) { RavenKit.Caw(Instance.transform.position, 0.8f); Fx.Flash(Instance.transform.position, Fx.SpectralColor, 3f, 5f, 0.3f); } Remove(); }
             p.Message(MessageHud.MessageType.Center, Wanted ? "Huginn returns to your shoulder" : "Huginn flies off");
         }
         public static void Ensure(Player p)

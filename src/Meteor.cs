@@ -100,9 +100,8 @@ public class Meteor : MonoBehaviour
         light.range = 60f;
         light.shadows = LightShadows.None;
 
-        var fire = Ascension.Particles(Vector3.zero, go.transform, 250f, 2f, 0f, 0.5f, 0.8f, 1.6f,
+        m._fire = Ascension.Particles(Vector3.zero, go.transform, 250f, 2f, 0f, 0.5f, 0.8f, 1.6f,
             new Color(1f, 0.5f, 0.1f), new Color(1f, 0.9f, 0.4f), 0f);
-        m._fire = fire;
 
         p.Message(MessageHud.MessageType.Center, "The sky burns");
     }

@@ -378,8 +378,7 @@ public class Mjolnir : MonoBehaviour
         if (p < 1f) return;
 
         // down
-        float k = _k;
-        Thunderclap(_aim, Plugin.MjolnirSmiteRadius.Value * (0.6f + 0.4f * k), 0.5f + 0.5f * k);
+        Thunderclap(_aim, Plugin.MjolnirSmiteRadius.Value * (0.6f + 0.4f * _k), 0.5f + 0.5f * _k);
         // The hit and smashed sets are cleared so the same foes and objects can be struck again on
         // the way back.
         _returning = true;

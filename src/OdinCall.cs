@@ -171,23 +171,22 @@ public static class OdinCall
         if (p != null)
         {
             // the *Judgement* — Odin's verdict resolves
-            var c0 = home;
-            Fx.Flash(c0 + Vector3.up * 10f, Color.white, 20f, 150f, 1.5f);
+            Fx.Flash(home + Vector3.up * 10f, Color.white, 20f, 150f, 1.5f);
             for (var n = 0; n < 6; n++)
-                Fx.Bolt(c0 + Vector3.up * 150f + Random.insideUnitSphere * 10f,
-                        c0 + Random.insideUnitSphere * 3f, 2.5f, n % 2 == 0 ? Color.white : Fx.BoltColor, .7f);
-            Fx.Ring(c0, range, Color.white, 1.2f, 3f);
-            Fx.Ring(c0, range * .6f, Fx.BoltColor, 1f, 2f);
-            Fx.SpawnNamed(Fx.StrikeFx ?? Fx.LightningHitFx, c0);
-            Fx.SpawnNamed(Fx.ExplosionSfx, c0);
-            Fx.SpawnNamed(Fx.ThunderSfx, c0);
-            Fx.Shake(c0, 10f);
+                Fx.Bolt(home + Vector3.up * 150f + Random.insideUnitSphere * 10f,
+                        home + Random.insideUnitSphere * 3f, 2.5f, n % 2 == 0 ? Color.white : Fx.BoltColor, .7f);
+            Fx.Ring(home, range, Color.white, 1.2f, 3f);
+            Fx.Ring(home, range * .6f, Fx.BoltColor, 1f, 2f);
+            Fx.SpawnNamed(Fx.StrikeFx ?? Fx.LightningHitFx, home);
+            Fx.SpawnNamed(Fx.ExplosionSfx, home);
+            Fx.SpawnNamed(Fx.ThunderSfx, home);
+            Fx.Shake(home, 10f);
             // This uses home, not the player's current position, as the centre.
-            foreach (var c in Character.GetAllCharacters().Where(x => Combat.IsFoe(x, p) && Vector3.Distance(x.transform.position, c0) < range).ToList())
+            foreach (var c in Character.GetAllCharacters().Where(x => Combat.IsFoe(x, p) && Vector3.Distance(x.transform.position, home) < range).ToList())
             {
                 // With y zeroed the push is outward plus straight up, about 45°. A foe standing
                 // exactly at home is pushed straight up.
-                var dir = c.transform.position - c0; dir.y = 0;
+                var dir = c.transform.position - home; dir.y = 0;
                 var h = Combat.Hit(p, c.GetCenterPoint(), dir.normalized + Vector3.up);
                 h.m_damage.m_lightning = Plugin.OdinDamage.Value;
                 h.m_damage.m_spirit = Plugin.OdinDamage.Value * .5f;

@@ -625,8 +625,7 @@ namespace Allfather
                 MethodInfo explore = AccessTools.Method(typeof(Minimap), "Explore", new System.Type[] { typeof(Vector3), typeof(float) });
                 if (Minimap.instance != null && explore != null)
                 {
-                    float r = Plugin.RavenRadius.Value;
-                    explore.Invoke(Minimap.instance, new object[] { at, r });
+                    explore.Invoke(Minimap.instance, new object[] { at, Plugin.RavenRadius.Value });
                 }
             }
             catch (System.Exception e) { Plugin.Log.LogWarning("Ravens: " + e.Message); }

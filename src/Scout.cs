@@ -468,8 +468,7 @@ namespace Allfather
             foreach (Mark m in _marks)
             {
                 if (m.Gone) continue;
-                Vector3 top = m.Top;
-                Vector3 sp = cam.WorldToScreenPoint(top);
+                Vector3 sp = cam.WorldToScreenPoint(m.Top);
                 // Points behind or almost at the camera are skipped.
                 if (sp.z < 0.5f) continue;
                 float x = sp.x;

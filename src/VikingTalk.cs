@@ -96,8 +96,7 @@ namespace Allfather
                     : null;
             }
 
-            string line = Lines[Random.Range(0, Lines.Length)];
-            Say(line);
+            Say(Lines[Random.Range(0, Lines.Length)]);
 
             if (food != null)
             {
