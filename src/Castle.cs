@@ -55,7 +55,7 @@ namespace Allfather
                         var b = new Bit
                         {
                             Prefab = f[0],
-                            Pos = new Vector3(-10860f + float.Parse(f[1], inv), float.Parse(f[2], inv), float.Parse(f[3], inv)),
+                            Pos = new Vector3(Island.CX + float.Parse(f[1], inv), float.Parse(f[2], inv), float.Parse(f[3], inv)),
                             Rot = new Quaternion(float.Parse(f[4], inv), float.Parse(f[5], inv), float.Parse(f[6], inv), float.Parse(f[7], inv)),
                             Text = f.Length > 8 ? f[8] : string.Empty,
                             Item = f.Length > 9 ? f[9] : string.Empty,

@@ -322,7 +322,7 @@ namespace Allfather
             // Runs the action at once when nothing can host the delay or a pose can't play;
             // otherwise it waits 0.12 s so the point shows first.
             if (Plugin.Instance == null || p.InAttack() || Plugin.InForm) { then(); return; }
-            Plugin.Instance.StartCoroutine(After(0.12f, p, then));
+            Plugin.Instance.StartCoroutine(After(FlightPose.PointRise, p, then));
         }
 
         public static void HoldPoint(Player p, float range)
@@ -338,7 +338,7 @@ namespace Allfather
             if (p == null) return;
             FlightPose.ReachUp(hold);
             if (Plugin.Instance == null || p.InAttack() || Plugin.InForm) { then(); return; }
-            Plugin.Instance.StartCoroutine(After(0.2f, p, then));
+            Plugin.Instance.StartCoroutine(After(FlightPose.ReachRise, p, then));
         }
 
         static System.Collections.IEnumerator After(float s, Player p, Action then)

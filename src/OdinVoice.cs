@@ -76,7 +76,7 @@ public static class OdinVoice
         }
         if (r == 1)
         {
-            return "The pond, " + Dir(me, new UnityEngine.Vector3(-10760f, 0f, 520f)) + ", is calm. A bathhouse beside it, perhaps? Or a fishing hut.";
+            return "The pond, " + Dir(me, new UnityEngine.Vector3(Island.PX, 0f, Island.PZ)) + ", is calm. A bathhouse beside it, perhaps? Or a fishing hut.";
         }
         if (r == 2 && ValhallaExtras.Placed.Count > 0)
         {

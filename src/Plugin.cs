@@ -788,7 +788,7 @@ namespace Allfather
             if (vis != null && !Disguised)
             {
                 // One Above All stands taller than Allfather
-                Vector3 want = _baseVisScale * GodScale.Value * (Supreme.Active ? 1.35f : 1f);
+                Vector3 want = _baseVisScale * GodScale.Value * (Supreme.Active ? Supreme.Scale : 1f);
                 // Scale is only written when it differs by more than 0.001 in length (0.000001
                 // squared), so an unchanged scale is not rewritten every frame.
                 if ((vis.transform.localScale - want).sqrMagnitude > 0.000001f)
@@ -852,7 +852,7 @@ namespace Allfather
             // A time value of 0 or more marks a time slot, and that is checked first.
             if (slot.Weather != null) { Weather.Set(p, slot); return; }
             // the One Above All leaves any other form first
-            if (slot.Form == "supreme")
+            if (slot.Form == Supreme.Form)
             {
                 if (Shapeshift.Active || Disguised) Shapeshift.Become(p, "");
                 if (!Supreme.Active) Supreme.Toggle(p);

@@ -1064,7 +1064,7 @@ namespace Allfather
             // each has its own place around him, a slow halo of movement
             float a = Time.time * 2.6f + i * (Mathf.PI * 2 / 8);
             return p.transform.position + Vector3.up * (1.3f + Mathf.Sin(Time.time * 3f + i) * 0.3f)
-                + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * 6f;
+                + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * HaloRadius;
         }
 
         static void TickBlades(Player p)
@@ -1094,13 +1094,12 @@ namespace Allfather
                         if (foes == null)
                         {
                             // the foes in reach, nearest first
-                            float reach = 22f;
                             var wide = new List<Character>();
                             foreach (var c in Character.GetAllCharacters())
                                 if (Combat.IsFoe(c, p) && c != Steed.Current
                                     && Vector3.Distance(c.transform.position,
-                                        p.transform.position) <= reach) wide.Add(c);
-                            foes = wide.OrderBy(_ => Vector3.Distance(_.transform.position,
+                                        p.transform.position) <= HaloReach) wide.Add(c);
+                            foes = wide.OrderBy(f => Vector3.Distance(f.transform.position,
                                 p.transform.position)).ToList();
                         }
                         // one no other blade is already striking, if there is one

@@ -370,7 +370,7 @@ namespace Allfather
         {
             get
             {
-                float x = -10860f;
+                float x = Island.CX;
                 float z = -70f;
                 // Set 0.6 m above the island surface so the player does not arrive inside the
                 // ground.

@@ -305,8 +305,8 @@ public static class ValhallaExtras
                 continue;
             }
             // The second circle is the point OdinVoice calls the pond, kept 70 m clear.
-            if (hall.Contains(new UnityEngine.Vector3(site.x, hall.center.y, site.z)) || new UnityEngine.Vector2(site.x + 10860f, site.z + 70f).magnitude < 150f
-                || new UnityEngine.Vector2(site.x + 10760f, site.z - 520f).magnitude < 70f)
+            if (hall.Contains(new UnityEngine.Vector3(site.x, hall.center.y, site.z)) || new UnityEngine.Vector2(site.x - Island.CX, site.z + 70f).magnitude < 150f
+                || new UnityEngine.Vector2(site.x - Island.PX, site.z - Island.PZ).magnitude < 70f)
             {
                 continue;
             }
@@ -415,7 +415,7 @@ public static class ValhallaExtras
                 {
                     // Samples the same strip Places scans; a site gets 40 tries and is dropped if
                     // all fail.
-                    float x = -10860f + (float)(rnd.NextDouble() * 900d - 450d);
+                    float x = Island.CX + (float)(rnd.NextDouble() * 900d - 450d);
                     float z = (float)(rnd.NextDouble() * 2300d - 1150d);
                     if (Island.S(x, z) < 97f)
                     {
@@ -425,11 +425,11 @@ public static class ValhallaExtras
                     {
                         continue;
                     }
-                    if (new UnityEngine.Vector2(x + 10860f, z + 70f).magnitude < 25f)
+                    if (new UnityEngine.Vector2(x - Island.CX, z + 70f).magnitude < 25f)
                     {
                         continue;
                     }
-                    if (new UnityEngine.Vector2(x + 10760f, z - 520f).magnitude < 36f)
+                    if (new UnityEngine.Vector2(x - Island.PX, z - Island.PZ).magnitude < 36f)
                     {
                         continue;
                     }

@@ -537,7 +537,7 @@ public static class Wheel
         {
             // The shape to mark is chosen in priority order: supreme form, then the current
             // shape's prefab, then the guise, then the empty Form.
-            for (int i = 0; i < page.Count; i++) if (page[i].Form == (Supreme.Active ? "supreme" : Shapeshift.Current != null ? Shapeshift.Current.Prefab : Plugin.Disguised ? "guise" : string.Empty)) return i;
+            for (int i = 0; i < page.Count; i++) if (page[i].Form == (Supreme.Active ? Supreme.Form : Shapeshift.Current != null ? Shapeshift.Current.Prefab : Plugin.Disguised ? "guise" : string.Empty)) return i;
             return -1;
         }
         var current = k == WheelKind.Right ? Plugin.CurrentRight : Plugin.Current;
