@@ -163,7 +163,7 @@ namespace Allfather
 
         static Material _waterMat;
 
-        // ---------------------------------------------------------------- 9. Water
+        // ---------------------------------------------------------------- Water
         // One sheet laid over the shallows along the shore, in the ordinary sea's
         // colours rather than the Ashlands tint.
         static void MakeWaterMaterial(Material from)
@@ -487,7 +487,7 @@ namespace Allfather
             Plugin.Log.LogInfo("Valhalla: the ring of standing stones is raised");
         }
 
-        // --------------------------------------------- 3b. Wild beasts (host-side)
+        // --------------------------------------------- Wild beasts (host-side)
         // Counted by prefab hash across every ZDO inside the realm, and topped up.
         static float _nextHerd;
 
@@ -610,7 +610,7 @@ namespace Allfather
             return (at - p.transform.position).sqrMagnitude >= 40f * 40f;
         }
 
-        // ------------------------------------------------------------- 4. Journeys
+        // ------------------------------------------------------------- Journeys
         public static bool OnOldPlace(Vector3 p)
         {
             if (p.y > 2000f) return false;
@@ -648,7 +648,7 @@ namespace Allfather
             catch { }
         }
 
-        // ------------------------------------------------------ 8. Harmony patches
+        // ------------------------------------------------------ Harmony patches
         [HarmonyPatch(typeof(WorldGenerator), "GetBiomeHeight")]
         [HarmonyPriority(Priority.Last)]
         static class Patch_IslandHeight
@@ -841,7 +841,7 @@ namespace Allfather
         /// </summary>
         static readonly System.Reflection.FieldInfo F_WaterTime = AccessTools.Field(typeof(WaterVolume), "s_waterTime");
 
-        // ----------------------------------------- 9. Nothing spawns under all that
+        // ----------------------------------------- Nothing spawns under all that
 
         [HarmonyPatch(typeof(CreatureSpawner), "UpdateSpawner")]
         static class Patch_RealmNoGuardians
