@@ -216,7 +216,7 @@ namespace UnityEngine
 
         public GameObject gameObject => _gameObject;
         // As in the engine, a destroyed component's transform can no longer be read.
-        public Transform transform => Destroyed && !(this is Transform) ? throw new MissingReferenceException(GetType().Name + " has been destroyed") : _gameObject?.transform;
+        public Transform transform => Destroyed ? throw new MissingReferenceException(GetType().Name + " has been destroyed") : _gameObject?.transform;
         public override string name { get => _gameObject?.name; set { if (_gameObject != null) _gameObject.name = value; } }
         public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public bool CompareTag(string t) => _gameObject.CompareTag(t);
