@@ -428,7 +428,7 @@ namespace Allfather
             }
             else if (_vis.Count > 0 && !Ascension.Hidden && !Invisible)
             {
-                foreach (Renderer r in _vis) if (r != null && !Invisible) r.enabled = true;
+                foreach (Renderer r in _vis) if (r != null) r.enabled = true;
                 _vis.Clear();
             }
         }
