@@ -274,10 +274,10 @@ namespace Allfather
             }
             StopParticles(storm);
             StopParticles(column);
-            // Reveal runs before Unhide, so Recolor still sees Hidden as true and no aura is made
-            // here.
-            Reveal(p);
+            // Unhide runs before Reveal, so Recolor sees the body shown and makes the aura, as the
+            // instant path does.
             Unhide();
+            Reveal(p);
         }
 
         private static void StopParticles(ParticleSystem ps)

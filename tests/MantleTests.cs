@@ -69,6 +69,7 @@ namespace Allfather.Tests
                 Assert.Equal(1.25f, P.GetVisual().transform.localScale.y, 3);
                 Seconds(1f);                                   // the ascension's storm, then its strike
                 Assert.True(Boar == null && Greyling == null);
+                Assert.True(Ascension.Aura != null);          // the storm ends in the glowing aura
                 Assert.Equal("ArmorFlametalChest".GetStableHashCode(), Chest());
 
                 Press(KeyCode.F9);
